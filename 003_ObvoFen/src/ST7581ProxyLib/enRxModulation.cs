@@ -1,0 +1,14 @@
+namespace ObvoFen.ST7581ProxyLib {
+    public enum enRxModulation {
+
+        /// <summary>
+        /// Only FSK modulation
+        /// </summary>
+        Fsk,
+
+        /// <summary>
+        /// Any PSK modulation
+        /// </summary>
+        AnyPsk
+    }
+}
