@@ -1,0 +1,19 @@
+// Stand-ins for the devices and servers that cannot be had here: each is started by name,
+// listens where it is told and answers from what it receives.
+using System;
+
+namespace ObvoFen.Stubs.Devices
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                default:
+                    Console.Error.WriteLine("usage: Devices <device> <arguments>");
+                    return 2;
+            }
+        }
+    }
+}
