@@ -5,12 +5,6 @@ using System.Collections.Generic;
 using LVCTABLE_Lib;
 
 using ObvoFen.Common;
-using ObvoFen.Lib;
-using ObvoFen.Exceptions;
-using ObvoFen.ComponentInfo;
-using ObvoFen.Device;
-using ObvoFen.Drivers;
-using ObvoFen.Adapters;
 
 namespace ObvoFen.LvcProxyLib
 {
