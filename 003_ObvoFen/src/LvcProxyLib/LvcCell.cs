@@ -72,7 +72,7 @@ namespace ObvoFen.LvcProxyLib
 
                     throw new Exception(s);
                 }
-                rawData_ = value;
+                rawData_.ByteArray = value.ByteArray;
             }
             get
             {
