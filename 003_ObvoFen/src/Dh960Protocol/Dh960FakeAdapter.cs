@@ -99,9 +99,15 @@ namespace ObvoFen.Dh960Protocol
             return (result);
         }
 
+        /// <summary>
+        /// Runs the order at once and notifies its completion.
+        /// </summary>
         bool IDh960Adapter.PostWorkOrder(Dh960WorkOrder wo)
         {
-            return (true);
+            Dh960Report report;
+            bool result = (this as IDh960Adapter).ProcessWorkOrder(wo, out report);
+            wo.NotifyCompletion(report);
+            return (result);
         }
 
         void IDh960Adapter.RemovePendingWorkOrders()
@@ -142,7 +148,7 @@ namespace ObvoFen.Dh960Protocol
         {
             report = new Dh960Report(wo);
             // Reads report Busy as their error code, which Dh971-style callers treat as success.
-            // OverallResult is left unset here.
+            report.OverallResult = Dh960Report.enReportResult.Ok;
             report.DhErrCode = enErrCode.ErrCodeBusy;
             foreach (Dh960WorkOrderItem woi in wo.ItemList)
             {
@@ -179,15 +185,15 @@ namespace ObvoFen.Dh960Protocol
                     cachedWoi =(Dh960WorkOrderItem) cache_[key];
                 else
                 {
-                    // The incoming item itself is stored in the cache and then cast to a report
-                    // item. If it isn't a Dh960ReportItem this throws InvalidCastException.
-                    cachedWoi = (Dh960ReportItem)woi;
+                    // The incoming item itself is stored in the cache.
+                    cachedWoi = woi;
                     cache_[key] = cachedWoi;
                 }
                 cachedWoi.RawData = woi.RawData;
-                // Only reassigns the local, so the item added to the report above keeps its
-                // default values.
-                ri = (Dh960ReportItem)cachedWoi;
+                ri.TableId = woi.TableId;
+                ri.RowId = woi.RowId;
+                ri.ByteLen = woi.ByteLen;
+                ri.RawData = cachedWoi.RawData;
                 ri.Result = Dh960Report.enReportResult.Ok;
             }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ObvoFen.Common;
-using XmlHelpers;
 using System.Xml.XPath;
-using MeterManager;
 
 
 namespace ObvoFen.Dh960Protocol

@@ -1,6 +1,5 @@
 using System;
 using ObvoFen.MeterProxyLib;
-using Logger;
 using ObvoFen.Common;
 
 namespace ObvoFen.Dh960Protocol
@@ -95,6 +94,19 @@ namespace ObvoFen.Dh960Protocol
             //Control Element
             CE_STATUS_WORD = 118,
 
+            // Replies the emulator sends
+            NONE_000 = 0x00,
+            WRITETAB_RESP_111 = 111,
+
+        }
+
+        /// <summary>
+        /// Authentication modes of the meter session.
+        /// </summary>
+        public enum enAuthenticationMode
+        {
+            None,
+            Telvolor
         }
 
         /// <summary>

@@ -75,9 +75,9 @@ namespace ObvoFen.Dh960Protocol
         {
             get
             {
-                // Readable whenever the mode is neither NoAccess nor WriteOnly; the version flag
+                // Readable whenever the mode is neither None nor WriteOnly; the version flag
                 // is forced to true here, so a false value set earlier never blocks a read.
-                if (AccessMode == enAccessMode.NoAccess || AccessMode == enAccessMode.WriteOnly)
+                if (AccessMode == enAccessMode.None || AccessMode == enAccessMode.WriteOnly)
                     return false;
                 IsSupportedByCurrentSoftwareVersion = true;
                 return IsSupportedByCurrentSoftwareVersion;
@@ -87,7 +87,7 @@ namespace ObvoFen.Dh960Protocol
         {
             get
             {
-                if (AccessMode == enAccessMode.NoAccess || AccessMode == enAccessMode.ReadOnly)
+                if (AccessMode == enAccessMode.None || AccessMode == enAccessMode.ReadOnly)
                     return false;
                 // Handlers may set IsSupportedByCurrentSoftwareVersion before it is returned; with
                 // no handler attached the last stored value is used, which starts as true.

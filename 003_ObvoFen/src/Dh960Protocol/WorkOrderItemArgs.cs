@@ -1,7 +1,5 @@
 using System;
 
-using ObvoFen.Lib;
-using ObvoFen.Device;
 
 namespace ObvoFen.Dh960Protocol
 {

@@ -153,9 +153,15 @@ namespace ObvoFen.MeterProxyLib
     	{
     		// Raised on the WPF dispatcher so bound UI updates on its own thread; this requires
     		// Application.Current.
+    		RaiseOnDispatcher(propName);
+    	}
+    }
+
+    // Names WPF types, so it stays out of NotifyPropertyChange: with no subscriber no WPF is loaded.
+    private void RaiseOnDispatcher(string propName)
+    {
     		Application.Current.Dispatcher.BeginInvoke(new Action(()
     		   			=> { PropertyChanged(this, new PropertyChangedEventArgs(propName)); }));
-    	}
     }
     
     public virtual bool Update(byte[] data)

@@ -1,5 +1,4 @@
 using System;
-using LVCTABLE_Lib;
 using System.Xml.Linq;
 using System.Timers;
 using LOGGERATLLib;
@@ -52,22 +51,22 @@ namespace ObvoFen.MeterProxyLib
                 switch (ValueDataType)
                 {
                     // Any nonzero bit pattern reads as true.
-                    case enValueDataType.Boolean: s = (Convert.ToBoolean(parentRow.RawData.GetValue(BitOffset, BitLen))).ToString();  break;
-                    case enValueDataType.Numeric:
+                    case enValueDataType.Boolean: case enValueDataType.vdtBoolean: s = (Convert.ToBoolean(parentRow.RawData.GetValue(BitOffset, BitLen))).ToString();  break;
+                    case enValueDataType.Numeric: case enValueDataType.vdtByte: case enValueDataType.vdtUInt16: case enValueDataType.vdtUInt32:
                     case enValueDataType.DateTimeMeter:   
                     case enValueDataType.Float:
                         s = (parentRow.RawData.GetValue(BitOffset, BitLen)).ToString();
                         break;
-                    case enValueDataType.ArrayUint8:
-                    case enValueDataType.ArrayUint16:
-                    case enValueDataType.ArrayUint32: s = ArrayValueToString(parentRow); break;
+                    case enValueDataType.ArrayUint8: case enValueDataType.vdtByteString:
+                    case enValueDataType.ArrayUint16: case enValueDataType.vdtInt16Array:
+                    case enValueDataType.ArrayUint32: case enValueDataType.vdtUInt32Array: s = ArrayValueToString(parentRow); break;
                     case enValueDataType.DateTimeUnix: 
                         // The field is cast to uint, so only 32 bits of seconds are taken as a
                         // Unix time.
                         DateTime t = ((uint)parentRow.RawData.GetValue(BitOffset, BitLen)).UInt32ToUnixDate();
                         s = t.ToTimeStampFormat();
                         break;
-                    case enValueDataType.String:
+                    case enValueDataType.String: case enValueDataType.vdtString: case enValueDataType.vdtPassword:
                         // One character per whole byte; for example BitLen 20 yields two
                         // characters and ignores the last four bits.
                         for (int i = 0; i < BitLen / 8; i++)
@@ -91,9 +90,9 @@ namespace ObvoFen.MeterProxyLib
 
             switch (ValueDataType)
             {
-                case enValueDataType.ArrayUint8: arraySize = 8; break;
-                case enValueDataType.ArrayUint16: arraySize = 16; break;
-                case enValueDataType.ArrayUint32: arraySize = 32; break;
+                case enValueDataType.ArrayUint8: case enValueDataType.vdtByteString: arraySize = 8; break;
+                case enValueDataType.ArrayUint16: case enValueDataType.vdtInt16Array: arraySize = 16; break;
+                case enValueDataType.ArrayUint32: case enValueDataType.vdtUInt32Array: arraySize = 32; break;
                 default: throw new InvalidOperationException("Array data type expected");
             }
 

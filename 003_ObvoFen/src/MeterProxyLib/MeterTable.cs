@@ -66,15 +66,15 @@ namespace ObvoFen.MeterProxyLib
             if (rowsById_.ContainsKey(row.Id))
             {
                 Trace.WriteLine(string.Format("Table \"{0:s}\": duplicated row ID {1:d}", name_, row.Id));
+                rowsByName_.Remove(rowsById_[row.Id].Name);
                 rowsById_.Remove(row.Id);
-                rowsByName_.Remove(row.Name);
             }
             // The name is checked after the ID removal, because a row can clash on name alone
             // while having a fresh ID.
             if (rowsByName_.ContainsKey(row.Name))
             {
                 Trace.WriteLine(string.Format("Table \"{0:s}\": duplicated row Name {1:d}", name_, row.Id));
-                rowsById_.Remove(row.Id);
+                rowsById_.Remove(rowsByName_[row.Name].Id);
                 rowsByName_.Remove(row.Name);
             }
 
@@ -189,7 +189,7 @@ namespace ObvoFen.MeterProxyLib
 
         public bool DoOperationSync(GenericMeterProxy.enOperation op, bool markedOnly)
         {
-            return DoOperationSync(op, markedOnly);
+            return DoOperation(op, markedOnly, true).Status == Dh960WorkOrder.enStatus.Completed;
         }
 
         public Dh960WorkOrder DoOperation(GenericMeterProxy.enOperation op)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using XmlHelpers;
 using ObvoFen.MeterProxyLib;
 using System.Xml.XPath;
 
@@ -38,7 +37,7 @@ namespace ObvoFen.Scenario
             StreamWriter sw = new StreamWriter(fileName);
             foreach (ScenarioStatement statement in rows_)
             {
-                sw.WriteLine(statement.GetLine());
+                sw.Write(statement.GetLine() + "\r\n");
 
             }
 

@@ -4,7 +4,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 
 using ObvoFen.Common;
-using ObvoFen.Tables;
 
 namespace ObvoFen.Scenario
 {
