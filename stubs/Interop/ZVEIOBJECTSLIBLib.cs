@@ -22,4 +22,10 @@ namespace ZVEIOBJECTSLIBLib {
     public enum enConnectionSpeed {
         Connection_300_BPS, Connection_9600_BPS, Connection_19200_BPS
     }
+
+    /// <summary>
+    /// Manager of the probe devices; St7581Modem only holds one in a field.
+    /// </summary>
+    public class ZveiDeviceManager {
+    }
 }

@@ -1,6 +1,5 @@
 using System;
 
-using ObvoFen.Meter592;
 
 namespace ObvoFen.ST7581ProxyLib
 {

@@ -2,7 +2,6 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 
 using ObvoFen.MeterProxyLib;
-using ST7581_ProtocolLib.Protocol.Query;
 
 namespace ObvoFen.ST7581ProxyLib
 {

@@ -88,6 +88,29 @@ namespace ObvoFen.ST7581ProxyLib
 
         #endregion
 
+
+        #region Constructors
+
+        /// <summary>
+        /// Creates a modem with no port (set SerialPortName before Connect), the default
+        /// configuration and its network-management commands.
+        /// </summary>
+        public St7581Modem()
+        {
+            this.ackReceived_ = new AutoResetEvent(false);
+            this.nackReceived_ = new AutoResetEvent(false);
+            this.statusMessageReceived_ = new AutoResetEvent(false);
+            this.genericEventReceived_ = new AutoResetEvent(false);
+
+            this.serialPortName_ = "";
+            this.inputBuffer_ = new RawData();
+            this.valbezaProtocol_ = new ProtocolValbeza();
+            this.Config = new ModemConfig();
+            this.NetworkManagementCommands = new NetworkManagementCommands() { Modem = this };
+        }
+
+        #endregion
+
         
         #region Events
 
