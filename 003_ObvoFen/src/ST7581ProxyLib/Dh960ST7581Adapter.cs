@@ -13,7 +13,6 @@ using ObvoFen.Common;
 using ObvoFen.Logger;
 using ObvoFen.Dh960Protocol;
 using ObvoFen.Dh960Automation;
-using ObvoFen.Fwup;
 using ObvoFen.MeterProxyLib;
 
 namespace ObvoFen.ST7581ProxyLib
@@ -672,10 +671,10 @@ namespace ObvoFen.ST7581ProxyLib
 
       //epurate id
       Console.WriteLine(DateExtender.ToLogTimeFormat(DateTime.Now) + " reply received from plc");
-      // The reply id is the two hex characters at offset 26 of the received frame, and the payload
-      // is everything from offset 28. Both offsets assume the full frame is hex encoded.
-      replyId = this.lastPlcReply_.Info.HexString.Substring(26, 2);
-      replyData = this.lastPlcReply_.Info.HexString.Substring(28);
+      // The reply id is the first byte of the indication's data, which starts behind the
+      // repeater chain, and the payload is the rest of it.
+      replyId = this.lastPlcReply_.Data.HexString.Substring(0, 2);
+      replyData = this.lastPlcReply_.Data.HexString.Substring(2);
       //check if it's a synchronization frame (id=F5)
       if (replyId == "F5" && replyData.Substring(0, 2) == "0A")
       {

@@ -43,7 +43,7 @@ namespace ObvoFen.ST7581ProxyLib
     	set 
     	{
     		modem_ = value; 
-    		modem_.OnGoodMessageReceived += modem__OnMessageReceived;
+    		modem_.OnGoodMessageReceived += modem__OnMessageReceived; modem_.OnBadMessageReceived += modem__OnMessageReceived;
     	}
     }
 
