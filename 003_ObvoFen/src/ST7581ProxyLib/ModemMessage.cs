@@ -439,14 +439,15 @@ namespace ObvoFen.ST7581ProxyLib
         }
 
         /// <summary>
-        /// Returns the buffer length when the buffer is too short to decode, so a short buffer and
-        /// a complete one both return ByteLen and the caller cannot tell them apart by the result.
+        /// Returns the length of the frame at the start of the buffer, so a frame behind it stays for
+        /// the caller; a buffer too short to decode returns its whole length.
         /// </summary>
         public virtual int ParseBuffer(RawData inputBuffer_, ModemMessage_ProtocolInfo protocolInfo)
         {
             int iBytesProcessed = 0;
+            ProtocolInfo = protocolInfo;
 
-            if (inputBuffer_.ByteLen < 12)
+            if (inputBuffer_.ByteLen < 6)
             {
                 return inputBuffer_.ByteLen;
             }
@@ -460,7 +461,6 @@ namespace ObvoFen.ST7581ProxyLib
                 return inputBuffer_.ByteLen;
             }
 
-            ProtocolInfo = protocolInfo;
             FullPacketLenght = inputBuffer_[1]; //the expected full packet lenght
             CommandCode = (enCommandCode)inputBuffer_[2];          
             // Bytes 6 to 11 are the device address, stored reversed.
@@ -507,7 +507,7 @@ namespace ObvoFen.ST7581ProxyLib
                     iBytesProcessed = 16 + (RepeaterCount * 6);//se le suma 16 porque en esta posicion comienza la trama de datos
                 }
 
-                int dataLen = inputBuffer_.ByteLen;
+                int dataLen = totalLenght + 5;
                 if (dataLen < (iBytesProcessed + 2 + 2))
                 {
                     return dataLen;
@@ -537,7 +537,7 @@ namespace ObvoFen.ST7581ProxyLib
                 }
             }
 
-            return inputBuffer_.ByteLen;
+            return totalLenght + 5;
         }
     }
 }
