@@ -12,8 +12,8 @@ namespace ObvoFen.Stubs.Devices
     /// The modem's side of the serial line (57600 8N1). Every frame 02 L CC payload CRC from the host
     /// is answered with ACK (06), or NACK (15) when its CRC is wrong, then handled by HandleFrame.
     /// A pty has no RTS line, so the status frame (3F status 00 FF) that the host asks for before each
-    /// frame is sent ahead: one after each frame, and again while the line is idle (the host drops
-    /// what came before it opened its port).
+    /// frame is sent ahead: one after each frame, and again while the line is idle (SerialPort raises
+    /// no DataReceived for bytes that came before it opened, until more come).
     /// </summary>
     public class St7581 : IDisposable
     {
@@ -66,7 +66,7 @@ namespace ObvoFen.Stubs.Devices
                 }
                 catch (TimeoutException)
                 {
-                    // Idle line: the status frame again (the host drops what came before it opened its port).
+                    // Idle line: the status frame again, so that a host that has just opened its port hears one.
                     SendStatus();
                 }
                 catch (Exception) when (closing_)
