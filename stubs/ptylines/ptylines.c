@@ -6,7 +6,10 @@
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
+#include <string.h>
 #include <sys/ioctl.h>
+#include <termios.h>
+#include <unistd.h>
 
 #define MAX_FD 4096
 
@@ -34,5 +37,25 @@ int ioctl(int fd, unsigned long request, ...)
         case TIOCMBIC: lines_[fd] &= ~*bits; return 0;
         }
     }
+    return rc;
+}
+
+/* A pty has no data bits or parity either: the kernel keeps CS8 and clears PARENB, and glibc then
+ * reports EINVAL when nothing else (the speed) changed, so reopening a port at the same speed with
+ * 7 data bits or parity fails. On a pty, that refusal is answered as success. */
+int tcsetattr(int fd, int action, const struct termios *t)
+{
+    static int (*real_tcsetattr)(int, int, const struct termios *);
+    struct termios now;
+    char name[64];
+    int rc;
+
+    if (!real_tcsetattr)
+        real_tcsetattr = (int (*)(int, int, const struct termios *))dlsym(RTLD_NEXT, "tcsetattr");
+    rc = real_tcsetattr(fd, action, t);
+    if (rc == -1 && errno == EINVAL && ttyname_r(fd, name, sizeof name) == 0
+        && strncmp(name, "/dev/pts/", 9) == 0 && tcgetattr(fd, &now) == 0
+        && (now.c_cflag & ~(CSIZE | PARENB | PARODD)) == (t->c_cflag & ~(CSIZE | PARENB | PARODD)))
+        return 0;
     return rc;
 }

@@ -147,7 +147,10 @@ namespace ObvoFen.Dh960Protocol
 
                         if (IncomingWorkOrder != null)
                         {
-                            IncomingWorkOrder( this, new Dh960IncomingWorkOrder( ) { WorkOrder = wo } );
+                            Dh960IncomingWorkOrder args = new Dh960IncomingWorkOrder( ) { WorkOrder = wo };
+                            IncomingWorkOrder( this, args );
+                            // An order that no meter took (another address) stays unanswered.
+                            if( !args.Handled ) return;
                         }
                         if( wo.Report.OverallResult == Dh960Report.enReportResult.Ok )
                         {
@@ -185,7 +188,10 @@ namespace ObvoFen.Dh960Protocol
 
                     if (IncomingWorkOrder != null)
                     {
-                        IncomingWorkOrder(this, new Dh960IncomingWorkOrder() { WorkOrder = wo });
+                        Dh960IncomingWorkOrder args = new Dh960IncomingWorkOrder() { WorkOrder = wo };
+                        IncomingWorkOrder(this, args);
+                        // An order that no meter took (another address) stays unanswered.
+                        if( !args.Handled ) return;
                     }
 
                     if( wo.Report.OverallResult == Dh960Report.enReportResult.Ok )
@@ -234,7 +240,8 @@ namespace ObvoFen.Dh960Protocol
                             // bad row.
                             ev.Reply.Id = channelEmulator_.Nack;
                             // Stops at once: items already parsed are dropped, no subscriber sees
-                            // them, and Handled is left unset.
+                            // them, and the Nack is sent.
+                            ev.Handled = true;
                             return;
                         }
 
@@ -256,9 +263,10 @@ namespace ObvoFen.Dh960Protocol
                     {
                         Dh960IncomingWorkOrder args = new Dh960IncomingWorkOrder() { WorkOrder = wo };
                         IncomingWorkOrder(this, args);
-                        
+                        // An order that no meter took (another address) stays unanswered.
+                        if( !args.Handled ) return;
                         // let it to provide a reply if any.
-                        ev.Reply.Data = args.AdditionalData;
+                        ev.Reply.Data = args.AdditionalData ?? ev.Reply.Data;
                     }
 
                     if( wo.Report.IsOk )
@@ -397,19 +405,19 @@ namespace ObvoFen.Dh960Protocol
             switch( (Dh960CommandDictionary.enOpCodes)requestId )
             {
                 case Dh960CommandDictionary.enOpCodes.READTAB_REQ_006:
-                    retAck = (byte)Dh960CommandDictionary.enOpCodes.READTAB_RESP_007;
+                    retAck = (byte)Dh960CommandDictionary.enOpCodes.READTAB_RESP_006;
                     break;
 
                 case Dh960CommandDictionary.enOpCodes.WRITETAB_REQ_AUTH_110:
-                    retAck = (byte)Dh960CommandDictionary.enOpCodes.WRITETAB_RESP_111;
+                    retAck = 111;
                     break;
 
                 case Dh960CommandDictionary.enOpCodes.READ_REQ_002:
-                    retAck = (byte)Dh960CommandDictionary.enOpCodes.RESP_003;
+                    retAck = (byte)Dh960CommandDictionary.enOpCodes.READ_RESP_002;
                     break;
 
                 default:
-                    retAck = (byte)Dh960CommandDictionary.enOpCodes.NONE_000;
+                    retAck = 0;
                     break;
             }
 
@@ -475,7 +483,7 @@ namespace ObvoFen.Dh960Protocol
             {
                 // Throws if the emulator is unset or does not implement IChannelEmulatorInfo.
                 string ret = ( channelEmulator_ as IChannelEmulatorInfo ).Description;
-                string status = Enum.GetName( typeof( ZveiDeviceEmulation.ZveiChannelEmulator.enProtocolStatus ), channelEmulator_.Status );
+                string status = Enum.GetName( typeof( enDh960ChannelStatus ), channelEmulator_.Status );
 
                 ret += "::" + status;
 

@@ -115,7 +115,7 @@ namespace ObvoFen.ZveiDeviceEmulation
             
         }
 
-        Common.enCeInternalDevice IMeterInternalDevice.Id
+        enCeInternalDevice IMeterInternalDevice.Id
         {
             get;
             set;

@@ -684,7 +684,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 		private void ProcessIncomingMsg()
 		{
 			enStubErrCode ec;
-			ec = currentProtocol_.ValidateRequest(currentMsg_, currentMsgOffset_);
+			ec = currentProtocol_.ValidateRequest(currentMsg_[..currentMsgOffset_], currentMsgOffset_);
 			Dh960Message request;
 			Dh960TransactionArgs rv;
 			RawData target;
@@ -694,7 +694,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 			{
 				case enStubErrCode.Ok:
 					rv = new Dh960TransactionArgs();
-					ec = currentProtocol_.ParseRequest(currentMsg_, currentMsgOffset_, out request, out target);
+					ec = currentProtocol_.ParseRequest(currentMsg_[..currentMsgOffset_], currentMsgOffset_, out request, out target);
 					// A parse failure still raises OnInvalidRequest, with args that have no
 					// request set.
 					if (ec == enStubErrCode.Ok) 
@@ -726,6 +726,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 					xc = new Dh960TransactionArgs();
 					if(OnInvalidRequest != null)
 						OnInvalidRequest(this, xc);
+					currentMsgOffset_ = 0;
 					break;
 				// The buffer is kept so the rest of the message can accumulate.
 				case enStubErrCode.IncompleteMsg:

@@ -123,9 +123,9 @@ namespace ObvoFen.ZveiDeviceEmulation
             if (request.Length < 3)
                 return false;
 
-            // Byte 1 gives the data length, and the data starts at byte 3, after the start, length
-            // and id bytes.
-            int len = request[1];
+            // Byte 1 counts the id and the data, and the data starts at byte 3, after the start,
+            // length and id bytes.
+            int len = request[1] - 1;
             if (request.Length < 3 + len)
                 return false;
 
@@ -239,12 +239,12 @@ namespace ObvoFen.ZveiDeviceEmulation
             replyMessageArray.Add((byte)(request.Data.ByteLen + 1));  // len of data won't change as nacks are represented as single 0x05 bytes in both directions
             replyMessageArray.Add(request.Id);
 
-            for (int i = 0; i < request.Data.ByteArray.Length; i++ )
+            for (int i = 0; i < request.Data.ByteLen; i++ )
                 replyMessageArray.Add(request.Data.ByteArray[i]);
 
-            // Count as numChar makes the XOR run from byte 1 through the last data byte; the start
-            // byte is left out and the checksum is not yet added.
-            replyCrc = CalculateCrc((byte[])replyMessageArray.ToArray(typeof(byte)), replyMessageArray.Count);
+            // Count - 1 as numChar makes the XOR run from byte 1 through the last data byte; the
+            // start byte is left out and the checksum is not yet added.
+            replyCrc = CalculateCrc((byte[])replyMessageArray.ToArray(typeof(byte)), replyMessageArray.Count - 1);
             replyMessageArray.Add(replyCrc);
 
             // encode
