@@ -6,6 +6,7 @@ using Xunit;
 
 namespace ObvoFen.Tests
 {
+    [Collection("LogServiceManager")]
     public class LoggerTests
     {
         [Fact]

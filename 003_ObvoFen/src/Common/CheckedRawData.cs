@@ -86,9 +86,9 @@ namespace ObvoFen.Common
                 // len_ counts hex characters, and a byte takes two, so a len_ of 12 gives a 6-byte
                 // buffer.
                 RawData rd = new RawData(len_/2);
-                // The string goes through the HexString setter. An odd-length or unparsable string
-                // is ignored, and Value then becomes the buffer as it was.
-                rd.HexString = Value;
+                // The string, padded with leading zeros, goes through the HexString setter. An
+                // unparsable string is ignored, and Value then becomes the buffer as it was.
+                rd.HexString = (Value ?? "").PadLeft(len_, '0');
                 Value = rd.HexString;
             }
         }

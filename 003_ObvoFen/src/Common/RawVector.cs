@@ -122,9 +122,9 @@ namespace ObvoFen.Common
                 }
                 else
                 {
-                    // The loop runs ByteLen times whatever T is, and each pass raises a change
-                    // notification through the indexer.
-                    for (int index = 0; index < ByteLen; index++)
+                    // The loop runs once per item, and each pass raises a change notification
+                    // through the indexer.
+                    for (int index = 0; index < bitLen_ / itemBitSize_; index++)
                     {
                         switch(type.FullName)
                         {
@@ -159,7 +159,7 @@ namespace ObvoFen.Common
                 string  format  = "";
                 Type    type    = typeof(T);
 
-                for (int index = 0; index < ByteLen; index++)
+                for (int index = 0; index < bitLen_ / itemBitSize_; index++)
                 {
                     switch(type.FullName)
                     {
