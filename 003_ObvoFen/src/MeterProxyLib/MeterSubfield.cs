@@ -70,7 +70,7 @@ namespace ObvoFen.MeterProxyLib
                         // One character per whole byte; for example BitLen 20 yields two
                         // characters and ignores the last four bits.
                         for (int i = 0; i < BitLen / 8; i++)
-                            s += Convert.ToChar(parentRow.RawData.GetValue(BitOffset + i * 8, 8)).ToString();
+                            s = Convert.ToChar(parentRow.RawData.GetValue(BitOffset + i * 8, 8)).ToString() + s;
                         break;
                 }
             }
