@@ -204,7 +204,7 @@ namespace ObvoFen.ZveiDeviceEmulation
             byte[] payload;
 
 
-            targetAddress = new Common.RawData();
+            targetAddress = new Common.RawData(6);
             request = new Dh960Protocol.Dh960Message();
 
             // decode

@@ -271,7 +271,7 @@ namespace ObvoFen.ZveiDeviceEmulation
         public enStubErrCode ParseRequest(byte[] rawRequest, int byteLen, out Dh960Message request, out RawData targetAddress)
         {
             request = new Dh960Message();
-            targetAddress = new RawData();
+            targetAddress = new RawData(6);
             enStubErrCode rc = ValidateRequest(rawRequest, byteLen);
             if (rc != enStubErrCode.Ok)
             {
