@@ -1,6 +1,7 @@
-/* Stand-in for the modem-control lines (RTS, DTR, CTS...) that a pseudo-terminal lacks.
- * Loaded with LD_PRELOAD, it answers TIOCMGET/TIOCMSET/TIOCMBIS/TIOCMBIC where the kernel refuses
- * them on a pty, keeping the lines of each file descriptor in memory.
+/* Stand-in for the modem-control lines (RTS, DTR, CTS...) and the data bits and parity that a
+ * pseudo-terminal lacks. Loaded with LD_PRELOAD, it answers TIOCMGET/TIOCMSET/TIOCMBIS/TIOCMBIC
+ * where the kernel refuses them on a pty, keeping the lines of each file descriptor in memory, and
+ * lets tcsetattr ask a pty for 7 data bits or parity.
  * Build: gcc -shared -fPIC -o libptylines.so ptylines.c -ldl */
 #define _GNU_SOURCE
 #include <dlfcn.h>
