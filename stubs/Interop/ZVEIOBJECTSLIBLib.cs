@@ -22,4 +22,9 @@ namespace ZVEIOBJECTSLIBLib {
     public enum enConnectionSpeed {
         Connection_300_BPS, Connection_9600_BPS, Connection_19200_BPS
     }
+    /// <summary>
+    /// The probe's serial devices by port name. Dh960VaisalaHMT300Adapter only declares a field of it.
+    /// </summary>
+    public class ZveiDeviceManager {
+    }
 }

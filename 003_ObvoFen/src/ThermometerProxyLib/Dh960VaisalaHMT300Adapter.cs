@@ -109,6 +109,24 @@ namespace ObvoFen.ThermometerProxyLib
         protected Dh960WorkOrder lastWorkOrder_;
         #endregion
 
+        #region constructor
+
+        /// <summary>
+        /// One queue per priority, the automaton's events, the post-connection list and the
+        /// activity timer.
+        /// </summary>
+        public Dh960VaisalaHMT300Adapter()
+        {
+            woList_ = new SortedList<Dh960WorkOrder.enPriority, Queue<Dh960WorkOrder>>();
+            foreach (Dh960WorkOrder.enPriority priority in Enum.GetValues(typeof(Dh960WorkOrder.enPriority)))
+                woList_.Add(priority, new Queue<Dh960WorkOrder>());
+            postConnectionEvents_ = new List<ManualResetEvent>();
+            woQueuedEvent_ = new ManualResetEvent(false);
+            woProcessAbort_ = new ManualResetEvent(false);
+            InitializeActivityTimer();
+        }
+        #endregion
+
 		#region Dh960Adapter events management
 
         /// <summary>
@@ -460,9 +478,9 @@ namespace ObvoFen.ThermometerProxyLib
                         switch(woItem.RowId)
                         {
                             case 1: // Temperature
-                                // The value is scaled by 100, truncated and written as at least 8
-                                // hex digits, e.g. 23.45 becomes 2345, which is "00000929".
-                                itemResultDescription = String.Format("{0:X08}", (long)(vaisalaHMT300_.Temperature * 100));
+                                // The value is scaled by 100, truncated and written as 8 hex digits
+                                // (a negative one in two's complement), e.g. 23.45 becomes 2345, which is "00000929".
+                                itemResultDescription = String.Format("{0:X08}", (int)(vaisalaHMT300_.Temperature * 100));
                                 break;
                             case 2: // Relative humidity
                                 itemResultDescription = String.Format("{0:X08}", (long)(vaisalaHMT300_.RelativeHumidity * 100));
@@ -753,6 +771,7 @@ namespace ObvoFen.ThermometerProxyLib
                                     success = adapter.Read(wo, out report);
                                     break;
                                 default:
+                                    report = new Dh960Report(wo) { OverallResult = Dh960Report.enReportResult.Nack };
                                     success = false;
                                     break;
                             }

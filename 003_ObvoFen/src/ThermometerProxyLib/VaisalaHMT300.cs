@@ -6,7 +6,6 @@ using LOGGERATLLib;
 using ObvoFen.Logger;
 using ObvoFen.Common;
 using System.Text;
-using System.Windows.Threading;
 using System.Windows;
 using System.Globalization;
 
@@ -319,9 +318,9 @@ namespace ObvoFen.ThermometerProxyLib
         /// <example>"RH=   2.53X %", ("RH=", "%) returns "  2.53X "</example>
         private string GetStringBetween(string inputString, string startTag, string endTag)
         {
-            // The first match counts. In "RH=... RH= 31.15 %RH" the first "RH=" is taken, so
-            // everything up to "%RH" is passed to TryParse.
-            int start = inputString.IndexOf(startTag) + startTag.Length;
+            // The match nearest before the end tag counts. In "RH=... RH= 31.15 %RH" the second
+            // "RH=" is taken, so only " 31.15 " is passed to TryParse.
+            int start = inputString.LastIndexOf(startTag, inputString.IndexOf(endTag)) + startTag.Length;
             int end = inputString.IndexOf(endTag);
 
             int length = end - start;
@@ -423,6 +422,13 @@ namespace ObvoFen.ThermometerProxyLib
         {
             if (PropertyChanged != null)
             {
+                RaiseOnDispatcher(propertyName);
+            }
+        }
+
+        // Names WPF types, so it stays out of NotifyPropertyChanged: with no subscriber no WPF is loaded.
+        private void RaiseOnDispatcher(String propertyName)
+        {
                 System.Windows.Threading.Dispatcher dispatcher = System.Windows.Application.Current != null
                     ? System.Windows.Application.Current.Dispatcher
                     : null;
@@ -436,7 +442,6 @@ namespace ObvoFen.ThermometerProxyLib
                     // arrive on the serial-port thread.
                     dispatcher.BeginInvoke(new Action(() => PropertyChanged(this, new PropertyChangedEventArgs(propertyName))));
                 }
-            }
         }
     }
 }
