@@ -1,0 +1,87 @@
+using System.Linq;
+using System.Threading.Tasks;
+using ObvoFen.Dh960Protocol;
+using ObvoFen.Stubs.Devices;
+using ObvoFen.ThermometerProxyLib;
+using Xunit;
+
+namespace ObvoFen.Tests
+{
+    // VaisalaHMT300.Connect waits 5 s for a reading: the classes below run side by side.
+    public class VaisalaTests
+    {
+        static double[] ConnectTo(double temperature, double humidity)
+        {
+            using (PtyPair pair = new PtyPair())
+            using (new Hmt300(pair.B, temperature, humidity))
+            {
+                VaisalaHMT300 sensor = new VaisalaHMT300() { SerialPortName = pair.A };
+                bool connected = sensor.Connect();
+                sensor.Disconnect();
+                return new[] { connected ? 1 : 0, sensor.Temperature, sensor.RelativeHumidity };
+            }
+        }
+
+        [Fact]
+        public void ConnectGivesTheTemperatureAndHumidityTheSensorSends()
+        {
+            Task<double[]> first = Task.Run(() => ConnectTo(23.45, 41.2));
+            Task<double[]> second = Task.Run(() => ConnectTo(-7.25, 88.5));
+            Assert.Equal(new[] { 1, 23.45, 41.2 }, first.Result);
+            Assert.Equal(new[] { 1, -7.25, 88.5 }, second.Result);
+        }
+
+        internal static Dh960WorkOrder Order(Dh960WorkOrder.enType type, params int[] rows)
+        {
+            Dh960WorkOrder wo = new Dh960WorkOrder() { Type = type };
+            foreach (int row in rows)
+            {
+                Dh960WorkOrderItem item = wo.AddItem();
+                item.TableId = 1;
+                item.RowId = row;
+            }
+            return wo;
+        }
+    }
+
+    public class VaisalaAdapterTests
+    {
+        [Fact]
+        public void AdapterReadsRowsOneAndTwoAsHexAndRefusesAWrite()
+        {
+            using (PtyPair pair = new PtyPair())
+            using (new Hmt300(pair.B, -12.34, 56.78))
+            {
+                IDh960Adapter adapter = new Dh960VaisalaHMT300Adapter() { VaisalaHMT300 = new VaisalaHMT300() { SerialPortName = pair.A } };
+                Dh960WorkOrder read = VaisalaTests.Order(Dh960WorkOrder.enType.Read, 1, 2), write = VaisalaTests.Order(Dh960WorkOrder.enType.Write, 1);
+                adapter.ProcessWorkOrder(read, out Dh960Report report);
+                adapter.ProcessWorkOrder(write, out Dh960Report refused);
+                adapter.Disconnect();
+
+                Assert.Equal(Dh960WorkOrder.enStatus.Completed, read.Status);
+                Assert.Equal(new[] { "FFFFFB2E", "0000162E" }, report.ItemList.Select(i => i.RawData.HexString));
+                Assert.Equal(Dh960WorkOrder.enStatus.Failed, write.Status);
+                Assert.Equal(Dh960Report.enReportResult.Nack, refused.OverallResult);
+                Assert.Equal(enAdapterStatus.Disconnected, adapter.Status);
+            }
+        }
+    }
+
+    public class VaisalaSilentSensorTests
+    {
+        [Fact]
+        public void ASensorThatSendsNothingLeavesTheAdapterDisconnected()
+        {
+            using (PtyPair pair = new PtyPair())
+            {
+                IDh960Adapter adapter = new Dh960VaisalaHMT300Adapter() { VaisalaHMT300 = new VaisalaHMT300() { SerialPortName = pair.A } };
+                adapter.ProcessWorkOrder(VaisalaTests.Order(Dh960WorkOrder.enType.Read, 1), out Dh960Report report);
+
+                Assert.Equal(Dh960Report.enReportResult.NotConnected, report.OverallResult);
+                Assert.False(adapter.IsConnected);
+                Assert.Equal(enAdapterStatus.ConnectionError, adapter.Status);
+                adapter.Disconnect();
+            }
+        }
+    }
+}
