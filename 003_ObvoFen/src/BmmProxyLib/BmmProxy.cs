@@ -209,6 +209,7 @@ namespace ObvoFen.BmmProxyLib
             set
             {
                 socketServer_ = value;
+                if (socketServer_ != null) socketServer_.MessageReceived += socketServer__MessageReceived;
             }
         }
 
@@ -250,6 +251,7 @@ namespace ObvoFen.BmmProxyLib
                 // untouched.
                 if (e.Request.Name == MSG_NOTIFY_NEURON_ID_LIST_CHANGED)
                 {
+                    e.Reply = new GenericMessage();
                     e.Reply.Name = MSG_REPLY;
                     e.Reply.AddParameter(PARAM_RESULT, "string", "Ack");
                     UpdateMeterList();

@@ -190,7 +190,7 @@ namespace ObvoFen.Dh960Protocol
             report = new Dh960Report(wo);
             report.OverallResult = Dh960Report.enReportResult.Ok;
 
-            string messageId = String.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.COMMAND_READ_MEM_06);
+            string messageId = String.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.READTAB_REQ_006);
             string messageData;
             string replyId;
             string replyData;
@@ -212,18 +212,18 @@ namespace ObvoFen.Dh960Protocol
 
                 logClient_.Log(enLogLevel.LOG_INF, "Read", "Request [" + wo.TargetAddress.HexString + "] -> Id=" + messageId + "; Data=" + messageData, false, 0);
                 enErrCode err = bmmProxy_.SendMessage(wo.TargetAddress, messageId, messageData);
-                // EC_ACK_AMR_WRITE is the only SendMessage code taken as "request accepted". Any
+                // Pending is the only SendMessage code taken as "request accepted". Any
                 // other code ends the order before polling.
-                if (err != enErrCode.EC_ACK_AMR_WRITE)
+                if (err != enErrCode.Pending)
                 {
                     switch (err)
                     {
-                        case enErrCode.EC_PORT_NOT_FOUND:
+                        case enErrCode.Timeout:
                             report.OverallResult = Dh960Report.enReportResult.Error;
                             report.ErrorDescription = "Bmm server not found";
                             logClient_.Log(enLogLevel.LOG_ERR, "Read", report.ErrorDescription, false, 0);
                             break;
-                        case enErrCode.EC_USER_METER_NOT_SELECTED:
+                        case enErrCode.ArgumentError:
                             report.OverallResult = Dh960Report.enReportResult.InvalidData;
                             report.ErrorDescription = "No meter selected";
                             logClient_.Log(enLogLevel.LOG_ERR, "Read", report.ErrorDescription, false, 0);
@@ -237,12 +237,12 @@ namespace ObvoFen.Dh960Protocol
                     return false;
                 }
                 // Polls every 500 ms, with no upper bound, for as long as the proxy reports
-                // Transacting. SendRawMessages caps the same wait at 20 polls.
+                // WaitingTbReply. SendRawMessages caps the same wait at 20 polls.
                 do
                 {
                     System.Threading.Thread.Sleep(500);
                     err = bmmProxy_.GetReply(out replyId, out replyData);
-                } while(bmmProxy_.Status == BmmProxy.enStatus.Transacting);
+                } while(bmmProxy_.Status == BmmProxy.enStatus.WaitingTbReply);
 
                 ObvoFen.Common.RawData reply = new RawData();
                 // The first two hex characters (one byte) of the reply are skipped, and each item
@@ -354,7 +354,7 @@ namespace ObvoFen.Dh960Protocol
             report = new Dh960Report(wo);
             report.OverallResult = Dh960Report.enReportResult.Ok;
 
-            string messageId = String.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.COMMAND_WRITE_MEM_6E);
+            string messageId = String.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.WRITETAB_REQ_AUTH_110);
             string messageData;
             string replyId;
             string replyData;
@@ -377,16 +377,16 @@ namespace ObvoFen.Dh960Protocol
 
                 logClient_.Log(enLogLevel.LOG_INF, "Write", "Request [" + wo.TargetAddress.HexString + "] -> Id=" + messageId + "; Data=" + messageData, false, 0);
                 wError = bmmProxy_.SendMessage(wo.TargetAddress, messageId, messageData);
-                if (wError != enErrCode.EC_ACK_AMR_WRITE)
+                if (wError != enErrCode.Pending)
                 {
                     switch (wError)
                     {
-                        case enErrCode.EC_PORT_NOT_FOUND:
+                        case enErrCode.Timeout:
                             report.OverallResult = Dh960Report.enReportResult.Error;
                             report.ErrorDescription = "Bmm server not found";
                             logClient_.Log(enLogLevel.LOG_ERR, "Write", report.ErrorDescription, false, 0);
                             break;
-                        case enErrCode.EC_USER_METER_NOT_SELECTED:
+                        case enErrCode.ArgumentError:
                             report.OverallResult = Dh960Report.enReportResult.InvalidData;
                             report.ErrorDescription = "No meter selected";
                             logClient_.Log(enLogLevel.LOG_ERR, "Write", report.ErrorDescription, false, 0);
@@ -403,7 +403,7 @@ namespace ObvoFen.Dh960Protocol
                 {
                     System.Threading.Thread.Sleep(500);
                     wError = bmmProxy_.GetReply(out replyId, out replyData);
-                } while (bmmProxy_.Status == BmmProxy.enStatus.Transacting);
+                } while (bmmProxy_.Status == BmmProxy.enStatus.WaitingTbReply);
 
                 ObvoFen.Common.RawData reply = new RawData();
                 foreach (Dh960WorkOrderItem woItem in al)
@@ -412,9 +412,9 @@ namespace ObvoFen.Dh960Protocol
                     reportItem.TableId = woItem.TableId;
                     reportItem.RowId = woItem.RowId;
 
-                    // One reply code covers the whole chunk. EC_ACK_OK and EC_ACK_AMR_READ both
-                    // count as success for every item in it.
-                    if (wError == enErrCode.EC_ACK_OK || wError == enErrCode.EC_ACK_AMR_READ)
+                    // One reply code covers the whole chunk. Ok counts
+                    // as success for every item in it.
+                    if (wError == enErrCode.Ok)
                     {
                         logClient_.Log(enLogLevel.LOG_SUC, "Write", "Ack", false, 0);
                         reportItem.Result = Dh960Report.enReportResult.Ok;
@@ -436,11 +436,11 @@ namespace ObvoFen.Dh960Protocol
                         // for that chunk, and its remaining items get none.
                         switch (wError)
                         {
-                            case enErrCode.EC_ACK_TIMEOUT:
+                            case enErrCode.Timeout:
                                 reportItem.Result = report.OverallResult = Dh960Report.enReportResult.Timeout;
                                 report.ErrorDescription = "Timeout";
                                 break;
-                            case enErrCode.EC_ACK_NACK:
+                            case enErrCode.Nack:
                                 reportItem.Result = report.OverallResult = Dh960Report.enReportResult.Nack;
                                 report.ErrorDescription = "Nack";
                                 break;
@@ -489,7 +489,7 @@ namespace ObvoFen.Dh960Protocol
 
             ObvoFen.Common.RawData reply = new RawData();
 
-            // Every code other than EC_ACK_OK is recorded as Nack, yet the method still returns
+            // Every code other than Pending is recorded as Nack, yet the method still returns
             // true and the worker raises WorkOrderComplete. The failure shows only in
             // OverallResult and DhErrCode.
             switch (wError)
@@ -498,7 +498,7 @@ namespace ObvoFen.Dh960Protocol
                     report.OverallResult = Dh960Report.enReportResult.Nack;
                     report.DhErrCode = wError;
                     break;
-                case enErrCode.EC_ACK_OK:
+                case enErrCode.Pending:
                     break;
                 default:
                     report.OverallResult = Dh960Report.enReportResult.Nack;
@@ -535,15 +535,15 @@ namespace ObvoFen.Dh960Protocol
                     string.Format("{0:X02}", msg.MessageId) + " " + msg.MessageData,
                     false, 0);
                 err = bmmProxy_.SendMessage(wo.TargetAddress, string.Format("{0:X02}", msg.MessageId), msg.MessageData);
-                if (err != enErrCode.EC_ACK_AMR_WRITE)
+                if (err != enErrCode.Pending)
                 {
                     switch (err)
                     {
-                        case enErrCode.EC_PORT_NOT_FOUND:
+                        case enErrCode.Timeout:
                             report.OverallResult = Dh960Report.enReportResult.Error;
                             report.ErrorDescription = "Bmm server not found";
                             break;
-                        case enErrCode.EC_USER_METER_NOT_SELECTED:
+                        case enErrCode.ArgumentError:
                             report.OverallResult = Dh960Report.enReportResult.InvalidData;
                             report.ErrorDescription = "No meter selected";
                             break;
@@ -556,19 +556,19 @@ namespace ObvoFen.Dh960Protocol
                         false, 0);
                     return false;
                 }
-                // Waits at most 20 x 500 ms = 10 s. If the proxy is still Transacting after that,
+                // Waits at most 20 x 500 ms = 10 s. If the proxy is still WaitingTbReply after that,
                 // err is just the last GetReply result.
                 for (int i = 0; i < 20; i++)
                 {
                     System.Threading.Thread.Sleep(500);
                     err = bmmProxy_.GetReply(out replyId, out replyData);
-                    if (bmmProxy_.Status != BmmProxy.enStatus.Transacting) break;
+                    if (bmmProxy_.Status != BmmProxy.enStatus.WaitingTbReply) break;
                 }
 
                 Dh960ReportItem reportItem = report.AddItem();
                 switch (err)
                 {
-                    case enErrCode.EC_ACK_OK:
+                    case enErrCode.Ok:
                     case enErrCode.EC_ACK_AMR_READ:
                     case enErrCode.EC_ACK_AMR_WRITE:
                         logClient_.Log(enLogLevel.LOG_INF, "SendRawmessage", "Reply <- " +
@@ -596,7 +596,7 @@ namespace ObvoFen.Dh960Protocol
                         reportItem.Result = Dh960Report.enReportResult.Error;
                         break;
 
-                    case enErrCode.EC_ACK_NACK:
+                    case enErrCode.Nack:
                         reportItem.Result = Dh960Report.enReportResult.Nack;
                         logClient_.Log(enLogLevel.LOG_INF, "SendRawmessage", "Nack : " + bmmProxy_.LastTbResultInfo,
                             false, 0);
@@ -608,7 +608,7 @@ namespace ObvoFen.Dh960Protocol
                             false, 0);
                         break;
 
-                    case enErrCode.EC_ACK_TIMEOUT:
+                    case enErrCode.Timeout:
                         reportItem.Result = Dh960Report.enReportResult.Timeout;
                         logClient_.Log(enLogLevel.LOG_INF, "SendRawmessage", "Timeout",
                             false, 0);
@@ -635,7 +635,7 @@ namespace ObvoFen.Dh960Protocol
                 // keeps its error code.
                 if (err != enErrCode.EC_ACK_AMR_WRITE &&
                     err != enErrCode.EC_ACK_AMR_READ &&
-                    err != enErrCode.EC_ACK_OK)
+                    err != enErrCode.Ok)
                 {
                     report.OverallResult = Dh960Report.enReportResult.Nack;
                     report.DhErrCode = err;
@@ -756,7 +756,7 @@ namespace ObvoFen.Dh960Protocol
 
         /// <summary>
         /// This getter has side effects. Every read raises StatusChanged, and when the proxy is
-        /// neither Connected nor Transacting it tries to reconnect the socket. The worker reads it
+        /// neither Connected nor WaitingTbReply it tries to reconnect the socket. The worker reads it
         /// once per wake, so a reconnect is attempted each time work is queued.
         /// </summary>
         protected bool ConnectionIsActive
@@ -770,7 +770,7 @@ namespace ObvoFen.Dh960Protocol
                 }
 
                 if (bmmProxy_.Status == BmmProxy.enStatus.Connected ||
-                    bmmProxy_.Status == BmmProxy.enStatus.Transacting)
+                    bmmProxy_.Status == BmmProxy.enStatus.WaitingTbReply)
                 {
                     UpdateStatus(enAdapterStatus.Connected);
                     return true;
@@ -907,7 +907,7 @@ namespace ObvoFen.Dh960Protocol
                                 }
 
                                 wo.NotifyCompletion(report);
-                                return;
+                                continue;
                             }
 
                             wo.Status = Dh960WorkOrder.enStatus.InProgress;

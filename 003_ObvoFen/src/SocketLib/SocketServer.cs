@@ -50,12 +50,11 @@ public class SocketServer
     public void Start()
     {
 
-        // A previous session thread is aborted and joined first, so at most one session thread
+        // A previous session thread is stopped and joined first, so at most one session thread
         // runs.
         if (serverMainThread_ != null && serverMainThread_.IsAlive)
         {
-            serverMainThread_.Abort();
-            serverMainThread_.Join();
+            Stop();
         }
 
         serverMainThread_ = new Thread(new ParameterizedThreadStart(MainThread));
@@ -64,15 +63,17 @@ public class SocketServer
 
     public void Stop()
     {
-        // Stopping the listener unblocks a pending AcceptSocket, and the abort ends a running
-        // session.
+        // Stopping the listener unblocks a pending AcceptSocket, and closing the session socket
+        // ends a running session.
         tcpListener_.Stop();
-        serverMainThread_.Abort();
+        if (sessionSocket_ != null) sessionSocket_.Close();
         serverMainThread_.Join();
     }
 
 
     protected TcpListener tcpListener_;
+
+    protected Socket sessionSocket_;
 
 
 
@@ -100,7 +101,7 @@ public class SocketServer
 
             // Only one client is accepted. When that session ends the thread returns, and Start
             // must be called again.
-            Socket s = self.tcpListener_.AcceptSocket();
+            Socket s = self.sessionSocket_ = self.tcpListener_.AcceptSocket();
             self.state_ = "InSession";
             if (self.StatusChanged != null)
             {
@@ -111,8 +112,8 @@ public class SocketServer
         }
         catch
         {
-            // Any failure, including the abort from Stop or Start, sets the state back to Idle. A
-            // ThreadAbortException is raised again after this block.
+            // Any failure, including the listener or session socket closed by Stop or Start, sets
+            // the state back to Idle.
             self.state_ = "Idle";
             if (self.StatusChanged != null)
             {
@@ -132,7 +133,7 @@ public class SocketServer
             byte[] message = new byte[10000];
             int received = 0;
             byte[] answer;
-            SoapProtocol protocol = new SoapProtocol();
+            IProtocol protocol = protocol_ ?? new SoapProtocol();
 
             // The loop ends only by an exception, which closes the socket.
             while (true)
@@ -198,10 +199,12 @@ public class SocketServer
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
             ObvoFen.Logger.LogServiceManager.Instance[this].Log(LOGGERATLLib.enLogLevel.enLogLevelDebug, "ProcessIncomingMessage", "Closing socket......");
             s.Close();
+            // The socket closed by Stop or Start ends the session as a failure of the main thread.
+            if (ex is ObjectDisposedException) throw;
         }
     }
 
