@@ -10,6 +10,7 @@ namespace ObvoFen.Stubs.Devices
         {
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "bmm": return BmmConcentrator.Run(args);
                 default:
                     Console.Error.WriteLine("usage: Devices <device> <arguments>");
                     return 2;
