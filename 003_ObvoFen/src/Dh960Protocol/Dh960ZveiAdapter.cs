@@ -5,7 +5,6 @@ using System.Threading;
 using System.Collections;
 using System.Diagnostics;
 using ObvoFen.MeterProxyLib;
-using ObvoFen.MeterProxyLib.CommandDictionaryM25;
 using ObvoFen.Common;
 
 using LOGGERATLLib;
@@ -37,7 +36,7 @@ namespace ObvoFen.Dh960Protocol
         private ZveiGenericDevice genericDevice_;
         protected IDh960 deviceChannel_;
         protected enConnectionSpeed startSpeed_;
-        protected enConnectionSpeed sessionSpeed_ = enConnectionSpeed.enConnectionSpeed_9600;
+        protected enConnectionSpeed sessionSpeed_ = enConnectionSpeed.Connection_9600_BPS;
 
         public const string KP = "FEB0FEB0FEB0FEB0FEB0FEB0";
         public const string K0 = "000000000000000000000000";
@@ -280,9 +279,9 @@ namespace ObvoFen.Dh960Protocol
             // The authenticated and plain read opcodes differ; the order's IsAuthenticated flag
             // picks one, and it is sent as two hex digits.
             if (wo.IsAuthenticated)
-                requestCommand = string.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.COMMAND_REQ_R2_106);
+                requestCommand = string.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.READTAB_REQ_AUTH_106);
             else
-                requestCommand = string.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.COMMAND_REQ_R1_006);
+                requestCommand = string.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.READTAB_REQ_006);
 
             if (!SplitWorkOrder(wo, out woSplit, out tableId, out filteredItemsCount))
                 return false;
@@ -434,9 +433,9 @@ namespace ObvoFen.Dh960Protocol
             report = new Dh960Report(wo);
             report.OverallResult = Dh960Report.enReportResult.Ok;
             if (wo.IsAuthenticated)
-                requestCommand = string.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.COMMAND_REQ_W2_110);
+                requestCommand = string.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.WRITETAB_REQ_AUTH_110);
             else
-                requestCommand = string.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.COMMAND_REQ_W1_010);
+                requestCommand = string.Format("{0:X2}", (byte)Dh960CommandDictionary.enOpCodes.WRITETAB_REQ_10);
             if (!SplitWorkOrder(wo, out woSplit, out tableId, out filteredItemsCount))
                 return false;
 
@@ -570,7 +569,7 @@ namespace ObvoFen.Dh960Protocol
 
             // The reset opcode depends on the order's overall security level, not on
             // IsAuthenticated.
-            if (wo.OverallSecurityLevel == GenericMeterProxy.enSecurityLevel.enSecurityNone)
+            if (wo.OverallSecurityLevel == GenericMeterProxy.enSecurityLevel.None)
                 requestCommand = Dh960CommandDictionary.OpCodeToHex(Dh960CommandDictionary.enOpCodes.COMMAND_REQ_018);
             else
                 requestCommand = Dh960CommandDictionary.OpCodeToHex(Dh960CommandDictionary.enOpCodes.COMMAND_REQ_AUTH_118);
@@ -667,7 +666,7 @@ namespace ObvoFen.Dh960Protocol
                             messageId = msg.MessageIdHex;
                             break;
                         case Dh960RawWorkOrder.enSecurityIncompatibleCmdAction.ForceToSecurityLevel:
-                            messageId = secLevel == GenericMeterProxy.enSecurityLevel.enSecurityNone
+                            messageId = secLevel == GenericMeterProxy.enSecurityLevel.None
                                             ? String.Format("{0:X02}",msg.NotAuthVersion)
                                             : String.Format("{0:X02}",msg.AuthVersion);
                             break;
@@ -1236,6 +1235,8 @@ namespace ObvoFen.Dh960Protocol
                         {
                             lock (adapter.woList_)
                             {
+                                // The order taken above is failed with the queued ones.
+                                adapter.woList_[wo.Priority].Enqueue(wo);
                                 foreach (Queue<Dh960WorkOrder> woQueue in adapter.woList_.Values)
                                 {
                                     while (woQueue.Count > 0)
@@ -1446,9 +1447,9 @@ namespace ObvoFen.Dh960Protocol
         {
             if (inactivityMonitor_ != null)
             {
-                // Thread.Abort is used to stop the loop; the monitor catches the
-                // ThreadAbortException and only logs it.
-                inactivityMonitor_.Abort();
+                // Thread.Interrupt ends the monitor's sleep; the monitor catches the
+                // ThreadInterruptedException and only logs it.
+                inactivityMonitor_.Interrupt();
                 inactivityMonitor_ = null;
             }
         }
@@ -1708,7 +1709,7 @@ namespace ObvoFen.Dh960Protocol
                     }
                 }
             }
-            catch (ThreadAbortException excep)
+            catch (ThreadInterruptedException excep)
             {
                 Trace.WriteLine(System.DateTime.Now.Ticks.ToString() + " ActivityMonitor : " + excep.Message);
             }
