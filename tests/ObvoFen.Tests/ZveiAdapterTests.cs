@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LOGGERATLLib;
+using ObvoFen.Common;
+using ObvoFen.Dh960Automation;
+using ObvoFen.Dh960Protocol;
+using ObvoFen.MeterProxyLib;
+using ObvoFen.ZveiDeviceEmulation;
+using Xunit;
+using ZVEIOBJECTSLIBLib;
+
+namespace ObvoFen.Tests
+{
+    public class ZveiAdapterTests
+    {
+        /// <summary>A Kaifa meter emulated on pty B, answering from table 1 of the shipped model.</summary>
+        static GenericMeterEmulator EmulatedMeter(PtyPair pty, out Dh960Dispatcher dispatcher)
+        {
+            ZveiChannelEmulator emulator = new ZveiChannelEmulator() { PortName = pty.B };
+            emulator.EmulationMode = ZveiChannelEmulator.enEmulationMode.KaifaMeter;
+            emulator.SerialNumber = "/KFM5METER0001";
+            dispatcher = new Dh960Dispatcher() { ChannelEmulator = emulator };
+            GenericMeterEmulator meter = new GenericMeterEmulator();
+            meter.MeterProxy.MemoryModel = new MeterMemoryModel() { MeterProxy = meter.MeterProxy };
+            meter.MeterProxy.MemoryModel.AddModelFiles(Path.Combine(AppContext.BaseDirectory, "models"));
+            MeterTable table = meter.MeterProxy.MemoryModel.FindTable(1);
+            foreach (MeterRow row in table.RowsById.Values)
+                dispatcher.ByteLenList[(1 << 8) + row.Id] = row.ByteLen;
+            table.FindRow(1).RawData.HexString = "00003039";
+            table.FindRow(2).RawData.HexString = "0B";
+            meter.Dh960Dispatcher = dispatcher;
+            emulator.IsEnabled = true;
+            dispatcher.Enabled = true;
+            return meter;
+        }
+
+        static IDh960Adapter Adapter(string port)
+        {
+            IDh960Adapter adapter = new Dh960ZveiAdapter() { SerialPortName = port, EnableAutoConnect = true };
+            adapter.LogManager = new LogManagerClass();
+            return adapter;
+        }
+
+        static Dh960WorkOrder Order(Dh960WorkOrder.enType type, params (int row, string data)[] rows)
+        {
+            Dh960WorkOrder wo = new Dh960WorkOrder() { Type = type };
+            foreach (var (row, data) in rows)
+            {
+                Dh960WorkOrderItem item = wo.AddItem();
+                item.TableId = 1;
+                item.RowId = row;
+                item.ByteLen = data.Length / 2;
+                item.AccessMode = enAccessMode.Full;
+                item.RawData.HexString = data;
+            }
+            return wo;
+        }
+
+        [Fact]
+        public void AdapterRunsEveryOrderKindAgainstAnEmulatedMeter()
+        {
+            using PtyPair pty = new PtyPair();
+            GenericMeterEmulator meter = EmulatedMeter(pty, out Dh960Dispatcher dispatcher);
+            List<string> packets = new List<string>();
+            dispatcher.PreviewIncomingMessage += (s, e) =>
+            {
+                if (e.Request.Id != (byte)Dh960CommandDictionary.enOpCodes.REPROG_100) return;
+                packets.Add(e.Request.Data.HexString);
+                e.Reply.Id = 0x06;
+                e.Handled = true;
+            };
+            dispatcher.IncomingCommand += (s, e) => meter.ProcessCommandRequest(e.WorkOrder);
+            meter.BeforeWrite += (s, e) => e.Cancel = e.WorkOrder.ItemList[0].RowId == 2;
+            IDh960Adapter adapter = Adapter(pty.A);
+            Dh960Report report;
+
+            Assert.True(adapter.Connect());
+            Assert.True(adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Read, (1, "00000000"), (2, "00")), out report));
+            Assert.Equal(new[] { "00003039", "0B" }, report.ItemList.Select(i => i.RawData.HexString));
+            Assert.True(adapter.IsConnected);
+            Assert.Equal("/KFM5METER0001", adapter.SerialNumber);
+
+            Assert.True(adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Write, (3, "41424344")), out report));
+            Assert.Equal("41424344", meter.MeterProxy.MemoryModel.FindRow(1, 3).RawData.HexString);
+            Assert.True(adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Read, (3, "00000000")), out report));
+            Assert.Equal("41424344", report.ItemList[0].RawData.HexString);
+
+            Dh960WorkOrder reset = Order(Dh960WorkOrder.enType.Reset, (0, "01"));
+            reset.OverallSecurityLevel = GenericMeterProxy.enSecurityLevel.Authentication;
+            Assert.True(adapter.ProcessWorkOrder(reset, out report));
+            Assert.Equal(Dh960Report.enReportResult.Ok, report.OverallResult);
+
+            Dh960RawWorkOrder raw = new Dh960RawWorkOrder() { Type = Dh960WorkOrder.enType.RawMessageList, MessageList = new RawMessageList() { new RawMessage("060101"), new RawMessage("0A010300000001") } };
+            Assert.True(adapter.ProcessWorkOrder(raw, out report));
+            Assert.Equal(new[] { "070100003039", "" }, report.ItemList.Select(i => i.RawData.HexString));
+            Assert.Equal(new[] { Dh960Report.enReportResult.Ok, Dh960Report.enReportResult.Ack }, report.ItemList.Select(i => i.Result));
+
+            Dh960BinDownloadWorkOrder download = new Dh960BinDownloadWorkOrder();
+            download.Packets.AddRange(new[] { new RawData("A1A2"), new RawData("B1B2"), new RawData("C1") });
+            Assert.True(adapter.ProcessWorkOrder(download, out report));
+            Assert.Equal(new[] { "0000A1A2", "0001B1B2", "0002C1" }, packets);
+
+            List<string> events = new List<string>();
+            adapter.WorkOrderBegin += (s, e) => events.Add("begin");
+            adapter.WorkOrderItemProcessed += (s, e) => events.Add("item " + e.ReportItem.RawData.HexString);
+            adapter.WorkOrderComplete += (s, e) => events.Add("complete");
+            adapter.WorkOrderFailed += (s, e) => events.Add("failed " + e.OverallResult);
+            Dh960WorkOrder posted = Order(Dh960WorkOrder.enType.Read, (1, "00000000"));
+            Assert.True(adapter.PostWorkOrder(posted));
+            Assert.True(posted.WaitCompletion(out report));
+            adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Write, (2, "0F")), out report);
+            Assert.Equal(enErrCode.enErrCode_Nack, report.DhErrCode);
+            Assert.Equal(new[] { "begin", "item 00003039", "complete", "begin", "item ", "failed Nack" }, events);
+            Assert.Equal("0B", meter.MeterProxy.MemoryModel.FindRow(1, 2).RawData.HexString);
+
+            adapter.Disconnect();
+            for (int i = 0; i < 100 && (adapter as Dh960ZveiAdapter).Status != enAdapterStatus.Disconnected; i++) System.Threading.Thread.Sleep(20);
+            Assert.Equal(enAdapterStatus.Disconnected, (adapter as Dh960ZveiAdapter).Status);
+            (adapter as Dh960ZveiAdapter).StopAutomatonManager();
+        }
+
+        [Fact]
+        public void OrderOnAPortWithNothingOnItFailsNotConnected()
+        {
+            using PtyPair pty = new PtyPair();
+            IDh960Adapter adapter = Adapter(pty.A);
+
+            Assert.True(adapter.Connect());
+            Assert.True(adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Read, (1, "00000000")), out Dh960Report report));
+            Assert.Equal(Dh960Report.enReportResult.NotConnected, report.OverallResult);
+            Assert.Equal(enErrCode.enErrCode_Timeout, report.DhErrCode);
+            (adapter as Dh960ZveiAdapter).StopAutomatonManager();
+        }
+    }
+}
