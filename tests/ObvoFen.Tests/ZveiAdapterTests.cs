@@ -6,6 +6,7 @@ using LOGGERATLLib;
 using ObvoFen.Common;
 using ObvoFen.Dh960Automation;
 using ObvoFen.Dh960Protocol;
+using ObvoFen.Dh971Protocol;
 using ObvoFen.MeterProxyLib;
 using ObvoFen.ZveiDeviceEmulation;
 using Xunit;
@@ -119,6 +120,7 @@ namespace ObvoFen.Tests
             for (int i = 0; i < 100 && (adapter as Dh960ZveiAdapter).Status != enAdapterStatus.Disconnected; i++) System.Threading.Thread.Sleep(20);
             Assert.Equal(enAdapterStatus.Disconnected, (adapter as Dh960ZveiAdapter).Status);
             (adapter as Dh960ZveiAdapter).StopAutomatonManager();
+            dispatcher.Enabled = false;
         }
 
         [Fact]
@@ -132,6 +134,51 @@ namespace ObvoFen.Tests
             Assert.Equal(Dh960Report.enReportResult.NotConnected, report.OverallResult);
             Assert.Equal(enErrCode.enErrCode_Timeout, report.DhErrCode);
             (adapter as Dh960ZveiAdapter).StopAutomatonManager();
+        }
+        static Dh971WorkOrder Dh971Order(Dh971WorkOrder.enWorkOrderType type, ulong cellId, params (ushort row, string data)[] rows)
+        {
+            Dh971WorkOrder wo = new Dh971WorkOrder() { Type = type };
+            foreach (var (row, data) in rows)
+            {
+                Dh971ReportItem item = wo.AddItem();
+                item.TableId = 1;
+                item.RowId = row;
+                item.CellId = cellId;
+                item.ByteLen = (byte)(data.Length / 2);
+                item.AccessMode = enAccessMode.Full;
+                item.RawData = Convert.FromHexString(data);
+            }
+            return wo;
+        }
+
+        static string[] Bytes(Dh971Report report)
+        {
+            return report.Items.Cast<Dh971ReportItem>().Select(i => Convert.ToHexString(i.RawData)).ToArray();
+        }
+
+        [Fact]
+        public void Dh971AdaptersWriteThenReadATable()
+        {
+            IDh971Adapter fake = new Dh971FakeAdapter();
+            Assert.True(fake.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Write, 0, (1, "0A0B"), (2, "0C")), out Dh971Report report));
+            Assert.True(fake.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, 0, (1, "0000"), (2, "00")), out report));
+            Assert.Equal(new[] { "0A0B", "0C" }, Bytes(report));
+
+            using PtyPair pty = new PtyPair();
+            ZveiConcentratorClass concentrator = (ZveiConcentratorClass)new ZveiDeviceManagerClass().get_device(pty.A).Concentrator;
+            concentrator.SetCell(1, 1, 0, new byte[] { 0x0A, 0x0B });
+            concentrator.SetCell(1, 2, 0, new byte[] { 0x0C });
+            concentrator.SetCell(1, 2, 1, new byte[] { 0x0D });
+            IDh971Adapter zvei = new Dh971ZveiAdapter() { CommPortName = pty.A };
+            Assert.True(zvei.Connect());
+            // Writes are not carried out by this adapter: the concentrator keeps its cells.
+            Assert.True(zvei.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Write, 0, (1, "FFFF")), out report));
+            Assert.True(zvei.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, Dh971WorkOrderItem.INVALID_CELL_ID, (1, "0000"), (2, "0000")), out report));
+            Assert.Equal(new[] { "0A0B", "0C0D" }, Bytes(report));
+            Assert.True(zvei.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, 1, (2, "00")), out report));
+            Assert.Equal(new[] { "0D" }, Bytes(report));
+            Assert.False(zvei.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, 5, (2, "00")), out report));
+            Assert.Equal(Dh971Report.enReportResult.Nack, report.OverallResult);
         }
     }
 }

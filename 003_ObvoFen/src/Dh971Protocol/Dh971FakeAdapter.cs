@@ -164,6 +164,11 @@ namespace ObvoFen.Dh971Protocol
                 }
             }
 
+            // Write and AddtoCache keep whole items under the "TTRR" key.
+            key = string.Format("{0:X2}{1:X2}", item.TableId, item.RowId);
+            if (ret == null && cache_.ContainsKey(key))
+                ret = (Dh971WorkOrderItem)cache_[key];
+
             return ret;
         }
 

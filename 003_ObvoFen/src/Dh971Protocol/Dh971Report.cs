@@ -1,10 +1,5 @@
 using ZVEIOBJECTSLIBLib;
 
-using ObvoFen.Lib;
-using ObvoFen.Drivers;
-using ObvoFen.TableTransfer;
-using ObvoFen.Exceptions;
-using ObvoFen.Database;
 
 
 namespace ObvoFen.Dh971Protocol

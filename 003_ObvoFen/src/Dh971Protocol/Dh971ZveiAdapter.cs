@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using ObvoFen.MeterProxyLib;
-using Logger;
 
 namespace ObvoFen.Dh971Protocol
 {
@@ -41,7 +40,7 @@ namespace ObvoFen.Dh971Protocol
         protected const int TB_MIN_TRANSACTION_ID = 12048;
         protected const int TB_MAX_TRANSACTION_ID = 19999;
 
-        ZVEIOBJECTSLIBLib.ZveiDeviceManagerClass deviceManager_;
+        ZVEIOBJECTSLIBLib.ZveiDeviceManagerClass deviceManager_ = new ZVEIOBJECTSLIBLib.ZveiDeviceManagerClass();
         ZVEIOBJECTSLIBLib.ZveiGenericDevice genericDevice_;
         ZVEIOBJECTSLIBLib.ZveiConcentrator concentrator_;
 
@@ -354,8 +353,8 @@ namespace ObvoFen.Dh971Protocol
 
                 ObvoFen.Common.RawData rd = new ObvoFen.Common.RawData();
                 int offset;
-                // Every item is cut from the same offset, so with several items each report item
-                // gets the same leading bytes. Offset 2 skips one hex byte of the row reply.
+                // Each item is cut where the one before it ends. Offset 2 skips one hex byte of
+                // the row reply.
                 if (sparse)
                     offset = 0;
                 else
@@ -376,6 +375,7 @@ namespace ObvoFen.Dh971Protocol
                         rd.HexString = rxStr.Substring(offset, woi.ByteLen * 2);
                         ri.Result = Dh971Report.enReportResult.Ok;
                         ri.RawData = rd.ByteArray;
+                        offset += woi.ByteLen * 2;
                     }
                     else
                     {
