@@ -1,4 +1,4 @@
-// Stand-in for the ST7581 power-line modem on a serial port: acknowledges frames, keeps the MIBs written to it, answers MIB reads and BiosReset.
+// Stand-in for the ST7581 power-line modem on a serial port: acknowledges frames, keeps the MIBs written to it, answers MIB reads and BiosReset, and hands MacData requests to the meters of St7581Meters.cs.
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -15,7 +15,7 @@ namespace ObvoFen.Stubs.Devices
     /// frame is sent ahead: one after each frame, and again while the line is idle (SerialPort raises
     /// no DataReceived for bytes that came before it opened, until more come).
     /// </summary>
-    public class St7581 : IDisposable
+    public partial class St7581 : IDisposable
     {
         protected SerialPort port_;
         protected List<byte> input_ = new List<byte>();
@@ -41,11 +41,13 @@ namespace ObvoFen.Stubs.Devices
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: Devices st7581 <port>");
+                Console.Error.WriteLine("usage: Devices st7581 <port> [<address>:<ttrr>=<hex>,...]...");
                 return 2;
             }
-            using (new St7581(args[1]))
+            using (St7581 device = new St7581(args[1]))
             {
+                for (int i = 2; i < args.Length; i++)
+                    device.Meters.Add(PlcMeter.Parse(args[i]));
                 Console.WriteLine("st7581 on " + args[1]);
                 Thread.Sleep(Timeout.Infinite);
             }
@@ -132,6 +134,10 @@ namespace ObvoFen.Stubs.Devices
                         SendFrame(ModemMessage.enCommandCode.MibWrite_Indication, new RawData(value));
                     else
                         SendFrame(ModemMessage.enCommandCode.MibWrite_Nack, payload.GetRange(0, 1));
+                    break;
+
+                case ModemMessage.enCommandCode.MacData_Request:
+                    HandleMacData(payload);
                     break;
 
                 case ModemMessage.enCommandCode.BiosReset_Request:

@@ -12,13 +12,16 @@ namespace ObvoFen.ST7581ProxyLib
     /// </summary>
     public class ProtocolValbeza
     {
+        protected byte transactionId_ = 0;
+
         /// <summary>
         /// A MacData request in the layout of the MacData indication that ModemMessage parses:
-        /// 02 L 24, the timeout in ms (2 bytes), the message length, the target address (low byte
-        /// first), Ctl, the repeaters (low byte first; 2 bytes each behind an ADBR target, else 6),
-        /// Nb, the security level, Lsap, then the payload of Nb bytes: for a secured request the
-        /// lmon counter (8 bytes, low byte first), the request id and its data; then the CRC.
-        /// The keys are not applied.
+        /// 02 L 24, 00 and the transaction id (one more per request, so a resent frame keeps its
+        /// id), the message length, the target address (low byte first), Ctl, the repeaters (low
+        /// byte first; 2 bytes each behind an ADBR target, else 6), Nb, the security level, Lsap,
+        /// then the payload of Nb bytes: for a secured request the lmon counter (8 bytes, low byte
+        /// first), the request id and its data; then the CRC. The keys are not applied; the
+        /// timeout is the caller's wait for the reply.
         /// </summary>
         public RawData ComposeRequest(RawData targetAddress, IEnumerable<RawData> repeaterChain, GenericMeterProxy.enSecurityLevel securityLevel,
                                       ulong lmon, string readKey, string writeKey, string requestId, string requestData, int timeout)
@@ -48,7 +51,8 @@ namespace ObvoFen.ST7581ProxyLib
             frame.Add(St7581Modem.STX);
             frame.Add((byte)(message.ByteLen + 3 - 1));
             frame.Add((byte)ModemMessage.enCommandCode.MacData_Request);
-            frame.Add(string.Format("{0:X04}", Math.Min(timeout, 0xFFFF)));
+            frame.Add((byte)0x00);
+            frame.Add(transactionId_++);
             frame.Add((byte)message.ByteLen);
             frame.Add(message);
             long crc = CalculateCrc(frame, 1, frame.ByteLen - 1);
