@@ -11,12 +11,14 @@ using ObvoFen.ST7581ProxyLib;
 namespace ObvoFen.Stubs.Devices
 {
     /// <summary>
-    /// A meter on the power line: its address and its rows (key table * 256 + row).
+    /// A meter on the power line: its address, its rows (key table * 256 + row) and the packets of
+    /// an image downloaded to it (key packet index).
     /// </summary>
     public class PlcMeter
     {
         public RawData Address { get; set; }
         public SortedDictionary<int, RawData> Rows { get; } = new SortedDictionary<int, RawData>();
+        public SortedDictionary<int, RawData> Image { get; } = new SortedDictionary<int, RawData>();
 
         /// <summary>
         /// "address:ttrr=hex,ttrr=hex" (table and row in hex), as on the command line.
@@ -31,7 +33,7 @@ namespace ObvoFen.Stubs.Devices
         }
 
         /// <summary>
-        /// Answers one request: the reply id and its data. Reads reply with the request id
+        /// Answers one request: the reply id and its data, or null. Reads reply with the request id
         /// plus one; writes and commands with FD (F3 authenticated), an unknown row or request with
         /// FF (F5 authenticated), each followed by the request id; an ADCE request with the address.
         /// </summary>
@@ -63,6 +65,12 @@ namespace ObvoFen.Stubs.Devices
                     return Ack(auth ? "F3" : "FD", id);
                 case Dh960CommandDictionary.enOpCodes.COMMAND_REQ_018:
                     return Ack(auth ? "F3" : "FD", id);
+                case Dh960CommandDictionary.enOpCodes.REPROG_100:
+                case Dh960CommandDictionary.enOpCodes.REPROG_AUTH_101:
+                    // A packet of an image: its index (2 bytes), then its bytes; a broadcast one
+                    // (101) gets no answer.
+                    Image[data[0] * 256 + data[1]] = data.GetRange(2, data.ByteLen - 2);
+                    return id == (byte)Dh960CommandDictionary.enOpCodes.REPROG_100 ? Ack("FD", id) : null;
             }
             switch ((MeterMessage.enCommandCode)id)
             {
@@ -115,7 +123,7 @@ namespace ObvoFen.Stubs.Devices
         /// <summary>
         /// A MacData request (the layout of ProtocolValbeza.ComposeRequest): MacData ack at once,
         /// then, after the frame has gone through the repeaters and back, an indication from the
-        /// addressed meter (from each meter, one after another, for FFFFFFFFFFFF). When a repeater
+        /// addressed meter (from each meter, one after another, for FFFFFFFFFFFF or 03FFFFFFFFFF). When a repeater
         /// or the target is not on the line, the last repeater reached answers with a CRP; with
         /// none reached the request stays silent.
         /// </summary>
@@ -155,7 +163,7 @@ namespace ObvoFen.Stubs.Devices
             int reached = 0;
             while (reached < route.Count && Meters.Any(m => RawData.Reverse(m.Address).HexString.StartsWith(route[reached].HexString)))
                 lastNode = route[reached++];
-            List<PlcMeter> targets = Meters.Where(m => reached == route.Count && (m.Address.HexString == target.HexString || target.HexString == "FFFFFFFFFFFF")).ToList();
+            List<PlcMeter> targets = Meters.Where(m => reached == route.Count && (m.Address.HexString == target.HexString || target.HexString == "FFFFFFFFFFFF" || Adce.IsBroadcast(target))).ToList();
             if (targets.Count == 0 && lastNode != null)
                 SendLater(HOP_DELAY * 2 * reached, Indication(payload[1], lastNode, 0x03, new List<RawData>(), lastNode, new RawData(new byte[] { id })));
 
@@ -163,6 +171,7 @@ namespace ObvoFen.Stubs.Devices
             foreach (PlcMeter meter in targets)
             {
                 RawData reply = meter.Answer(id, data);
+                if (reply == null) continue;
                 reply.Add(trailer);
                 RawData message2 = new RawData();
                 message2.Add((byte)reply.ByteLen);
