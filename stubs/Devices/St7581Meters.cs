@@ -123,9 +123,9 @@ namespace ObvoFen.Stubs.Devices
         /// <summary>
         /// A MacData request (the layout of ProtocolValbeza.ComposeRequest): MacData ack at once,
         /// then, after the frame has gone through the repeaters and back, an indication from the
-        /// addressed meter (from each meter, one after another, for FFFFFFFFFFFF or 03FFFFFFFFFF). When a repeater
-        /// or the target is not on the line, the last repeater reached answers with a CRP; with
-        /// none reached the request stays silent.
+        /// addressed meter (from each meter, one after another, for FFFFFFFFFFFF or 03FFFFFFFFFF).
+        /// When a repeater or the target is not on the line, the last repeater reached answers
+        /// with a CRP; with none reached the request stays silent.
         /// </summary>
         protected void HandleMacData(RawData payload)
         {
@@ -173,12 +173,12 @@ namespace ObvoFen.Stubs.Devices
                 RawData reply = meter.Answer(id, data);
                 if (reply == null) continue;
                 reply.Add(trailer);
-                RawData message2 = new RawData();
-                message2.Add((byte)reply.ByteLen);
-                message2.Add(security);
-                message2.Add(payload[at + 2]);
-                message2.Add(reply);
-                SendLater(delay, Indication(payload[1], RawData.Reverse(meter.Address), (byte)((ctl & 0xF0) | (count == 0 ? 0x05 : ctl & 0x0F)), route, null, message2));
+                RawData rest = new RawData();
+                rest.Add((byte)reply.ByteLen);
+                rest.Add(security);
+                rest.Add(payload[at + 2]);
+                rest.Add(reply);
+                SendLater(delay, Indication(payload[1], RawData.Reverse(meter.Address), (byte)((ctl & 0xF0) | (count == 0 ? 0x05 : ctl & 0x0F)), route, null, rest));
                 delay += HOP_DELAY * 2;
             }
         }
