@@ -65,14 +65,7 @@ namespace ObvoFen.Tests
             using PtyPair pty = new PtyPair();
             GenericMeterEmulator meter = EmulatedMeter(pty, out Dh960Dispatcher dispatcher);
             List<string> packets = new List<string>();
-            dispatcher.PreviewIncomingMessage += (s, e) =>
-            {
-                if (e.Request.Id != (byte)Dh960CommandDictionary.enOpCodes.REPROG_100) return;
-                packets.Add(e.Request.Data.HexString);
-                e.Reply.Id = 0x06;
-                e.Handled = true;
-            };
-            dispatcher.IncomingCommand += (s, e) => meter.ProcessCommandRequest(e.WorkOrder);
+            meter.BeforeReprog += (s, e) => packets.Add(e.Data.HexString);
             meter.BeforeWrite += (s, e) => e.Cancel = e.WorkOrder.ItemList[0].RowId == 2;
             IDh960Adapter adapter = Adapter(pty.A);
             Dh960Report report;

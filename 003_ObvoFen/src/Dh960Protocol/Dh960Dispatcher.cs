@@ -282,11 +282,11 @@ namespace ObvoFen.Dh960Protocol
                 case Dh960CommandDictionary.enOpCodes.REPROG_100:
                     if (IncomingReprog100 != null)
                     {
-                        Dh960IncomingReprog100 args = new Dh960IncomingReprog100();
+                        Dh960IncomingReprog100 args = new Dh960IncomingReprog100() { Request = ev.Request, Report = wo.Report };
                         IncomingReprog100(this, args);
 
                         // let it to provide a reply if any.
-                        ev.Reply.Data = args.AdditionalData;
+                        ev.Reply.Data = args.AdditionalData ?? ev.Reply.Data;
                     }
 
                     // Reprog100 never fills the work order, so whether the reply is Ack or Nack
@@ -310,7 +310,7 @@ namespace ObvoFen.Dh960Protocol
 						IncomingCommand(this, args);
 
 						// let it to provide a reply if any.
-						ev.Reply.Data = args.AdditionalData;
+						ev.Reply.Data = args.AdditionalData ?? ev.Reply.Data;
 					}
 
 					if (wo.Report.OverallResult == Dh960Report.enReportResult.Ok)

@@ -15,6 +15,10 @@ namespace ObvoFen.Dh960Protocol
         /// </summary>
         public RawData AdditionalData { get; set; }
 
+        public Dh960Message Request { get; set; }
+
+        public Dh960Report Report { get; set; }
+
         /// <summary>
         /// Handled
         /// </summary>

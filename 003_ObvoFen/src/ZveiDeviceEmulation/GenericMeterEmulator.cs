@@ -48,6 +48,8 @@ namespace ObvoFen.ZveiDeviceEmulation
                 if (dispatcher_ != null)
                 {
                     dispatcher_.IncomingWorkOrder += new EventHandler<Dh960IncomingWorkOrder>(dispatcher__IncomingWorkOrder);
+                    dispatcher_.IncomingCommand += (sender, e) => ProcessCommandRequest(e.WorkOrder);
+                    dispatcher_.IncomingReprog100 += (sender, e) => ProcessReprogRequest(e.Request, e.Report);
                 }
             }
         }
@@ -170,9 +172,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 
         internal bool ProcessReprogRequest(Dh960Message dh960Message, Dh960Report report)
         {
-            // The report is replaced by a local object, so the caller's report never receives the
-            // Ack or Nack set here.
-            report = new Dh960Report(null) { OverallResult = Dh960Report.enReportResult.Ack };
+            report.OverallResult = Dh960Report.enReportResult.Ack;
             if (BeforeReprog != null)
             {
                 WorkOrderReprogArgs args = new ObvoFen.Dh960Protocol.WorkOrderReprogArgs() { Data = dh960Message.Data, };
