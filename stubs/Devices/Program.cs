@@ -12,6 +12,7 @@ namespace ObvoFen.Stubs.Devices
             {
                 case "bmm": return BmmConcentrator.Run(args);
                 case "hmt300": return Hmt300.Run(args);
+                case "st7581": return St7581.Run(args);
                 default:
                     Console.Error.WriteLine("usage: Devices <device> <arguments>");
                     return 2;
