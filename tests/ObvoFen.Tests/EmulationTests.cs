@@ -61,7 +61,7 @@ namespace ObvoFen.Tests
             public void AskUnanswered(byte[] request)
             {
                 Hhu.Write(request, 0, request.Length);
-                Thread.Sleep(300);
+                Thread.Sleep(1000);
                 Assert.Equal(0, Hhu.BytesToRead);
             }
 

@@ -114,6 +114,23 @@ namespace ObvoFen.Tests
         }
 
         [Fact]
+        public void DisconnectWhileBytesArriveLeavesNoHandlerReadingAClosedPort()
+        {
+            using (PtyPair pty = new PtyPair())
+            using (St7581 device = new St7581(pty.B))
+            {
+                St7581Modem modem = new St7581Modem() { SerialPortName = pty.A };
+                Assert.True(modem.Connect());
+                Thread sender = new Thread(() => { for (int i = 0; i < 300; i++) device.Write(new byte[] { St7581Modem.ACK }); });
+                sender.Start();
+                Thread.Sleep(20);
+                modem.Disconnect();
+                sender.Join();
+                Thread.Sleep(200);   // a handler left on a closed port would end the test process here
+            }
+        }
+
+        [Fact]
         public void ModemConfigIsSavedAndLoadedBackEqual()
         {
             ModemConfig config = new ModemConfig();

@@ -582,9 +582,14 @@ namespace ObvoFen.ST7581ProxyLib
                 {
                     // forcing port to close after wrong serial port name config may stall
                     // ObvoFen.DevProxy application without any warning. (A reset may be required)
-                    this.serialPort_.DiscardInBuffer();
-                    this.serialPort_.DiscardOutBuffer();
-                    this.serialPort_.Close();
+                    // SerialPort raises DataReceived under the lock of its stream: discarding and closing
+                    // under it let a running handler finish and keep a queued one from reading a closed port.
+                    lock (this.serialPort_.BaseStream)
+                    {
+                        this.serialPort_.DiscardInBuffer();
+                        this.serialPort_.DiscardOutBuffer();
+                        this.serialPort_.Close();
+                    }
                     this.serialPort_.Dispose();
                     // Forces collection after Dispose so the port handle is released before a
                     // later reopen of the same port.
