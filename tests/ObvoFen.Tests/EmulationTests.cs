@@ -9,6 +9,7 @@ using ObvoFen.Common;
 using ObvoFen.DeviceEmulation;
 using ObvoFen.Dh960Protocol;
 using ObvoFen.MeterProxyLib;
+using ObvoFen.ST7581ProxyLib;
 using ObvoFen.ZveiDeviceEmulation;
 using Xunit;
 using Mode = ObvoFen.ZveiDeviceEmulation.ZveiChannelEmulator.enEmulationMode;
@@ -101,7 +102,7 @@ namespace ObvoFen.Tests
         static byte[] Valbeza(string address, byte id, string data)
         {
             byte[] f = new byte[] { 0x02, (byte)(7 + data.Length / 2) }.Concat(Bytes(address)).Append(id).Concat(Bytes(data)).ToArray();
-            ushort crc = ZveiValbezaProtocol.CalculateCrc(f, 1, f.Length - 1);
+            long crc = ProtocolValbeza.CalculateCrc(new RawData(f), 1, f.Length - 1);
             return f.Append((byte)crc).Append((byte)(crc >> 8)).ToArray();
         }
 

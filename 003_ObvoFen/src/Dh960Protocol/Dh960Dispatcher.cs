@@ -409,7 +409,7 @@ namespace ObvoFen.Dh960Protocol
                     break;
 
                 case Dh960CommandDictionary.enOpCodes.WRITETAB_REQ_AUTH_110:
-                    retAck = 111;
+                    retAck = (byte)Dh960CommandDictionary.enOpCodes.WRITETAB_RESP_111;
                     break;
 
                 case Dh960CommandDictionary.enOpCodes.READ_REQ_002:
@@ -417,7 +417,7 @@ namespace ObvoFen.Dh960Protocol
                     break;
 
                 default:
-                    retAck = 0;
+                    retAck = (byte)Dh960CommandDictionary.enOpCodes.NONE_000;
                     break;
             }
 

@@ -96,18 +96,18 @@ namespace ObvoFen.Dh960Protocol
                     throw (new Exception("Invalid work order type"));
             }
 
+            // The order is done at once: its completion is notified here, as the queuing adapters do.
+            wo.NotifyCompletion(report);
             return (result);
         }
 
         /// <summary>
-        /// Runs the order at once and notifies its completion.
+        /// Runs the order at once.
         /// </summary>
         bool IDh960Adapter.PostWorkOrder(Dh960WorkOrder wo)
         {
             Dh960Report report;
-            bool result = (this as IDh960Adapter).ProcessWorkOrder(wo, out report);
-            wo.NotifyCompletion(report);
-            return (result);
+            return (this as IDh960Adapter).ProcessWorkOrder(wo, out report);
         }
 
         void IDh960Adapter.RemovePendingWorkOrders()

@@ -82,16 +82,11 @@ namespace ObvoFen.MeterProxyLib
         }
 
         /// <summary>
-        /// Runs the order to its end. An adapter that answers at once leaves the order's status
-        /// alone; its completion is then notified here, so handlers and callbacks run as they do
-        /// for a queued order.
+        /// Runs the order to its end.
         /// </summary>
         public bool ProcessWorkOrder(Dh960WorkOrder wo, out Dh960Report report)
         {
-            bool result = Adapter.ProcessWorkOrder(wo, out report);
-            if (wo.Status != Dh960WorkOrder.enStatus.Completed && wo.Status != Dh960WorkOrder.enStatus.Failed)
-                wo.NotifyCompletion(report);
-            return result;
+            return Adapter.ProcessWorkOrder(wo, out report);
         }
 
         #endregion Work orders

@@ -3,15 +3,17 @@ using System.Collections;
 
 using ObvoFen.Dh960Protocol;
 using ObvoFen.Common;
+using ObvoFen.ST7581ProxyLib;
 
 namespace ObvoFen.ZveiDeviceEmulation
 {
     /// <summary>
     /// Framing of a Valbeza meter once its session is open (binary mode): STX, a length byte, the
-    /// 6-byte target address, the request id, the data, then a 16-bit CRC sent low byte first. The
-    /// length counts the address, id and data bytes; the CRC covers the length byte through the
-    /// last data byte. A reply has the same layout and carries the address of the request it
-    /// answers; Ack and Nack are replies with the ids 0xFD and 0xFF.
+    /// 6-byte target address, the request id, the data, then the CRC of the Valbeza frames that
+    /// the modem carries (ProtocolValbeza), sent low byte first. The length counts the address, id
+    /// and data bytes; the CRC covers the length byte through the last data byte. A reply has the
+    /// same layout and carries the address of the request it answers; Ack and Nack are replies
+    /// with the ids 0xFD and 0xFF.
     /// Example: 02 08 010203040506 06 01 CRC asks meter 010203040506 for a read of table 01.
     /// </summary>
     class ZveiValbezaProtocol : IZveiProtocol
@@ -22,30 +24,6 @@ namespace ObvoFen.ZveiDeviceEmulation
         const int ADDRESS_LEN = 6;
 
         private RawData lastTargetAddress_ = new RawData(ADDRESS_LEN);
-
-        #region private_methods
-
-        /// <summary>
-        /// CRC-16 of HDLC frames (polynomial 0x1021 bit-reversed, start 0xFFFF, result inverted)
-        /// over count bytes from offset.
-        /// </summary>
-        internal static ushort CalculateCrc(byte[] msg, int offset, int count)
-        {
-            int crc = 0xFFFF;
-
-            for (int i = offset; i < offset + count; i++)
-            {
-                crc ^= msg[i];
-                for (int bit = 0; bit < 8; bit++)
-                {
-                    crc = ((crc & 0x0001) != 0) ? ((crc >> 1) ^ 0x8408) : (crc >> 1);
-                }
-            }
-
-            return (ushort)(crc ^ 0xFFFF);
-        }
-
-        #endregion
 
         #region IZveiProtocol contained methods
 
@@ -72,7 +50,7 @@ namespace ObvoFen.ZveiDeviceEmulation
             {
                 return enStubErrCode.ProtocolError;
             }
-            ushort crc = CalculateCrc(rawRequest, 1, frameLen - 3);
+            long crc = ProtocolValbeza.CalculateCrc(new RawData(rawRequest), 1, frameLen - 3);
             if ((rawRequest[frameLen - 2] != (byte)(crc & 0xFF)) || (rawRequest[frameLen - 1] != (byte)(crc >> 8)))
             {
                 return enStubErrCode.CrcError;
@@ -114,7 +92,7 @@ namespace ObvoFen.ZveiDeviceEmulation
             {
                 resp.Add(reply.Data[i]);
             }
-            ushort crc = CalculateCrc((byte[])resp.ToArray(typeof(byte)), 1, resp.Count - 1);
+            long crc = ProtocolValbeza.CalculateCrc(new RawData((byte[])resp.ToArray(typeof(byte))), 1, resp.Count - 1);
             resp.Add((byte)(crc & 0xFF));
             resp.Add((byte)(crc >> 8));
             rawReply = (byte[])resp.ToArray(typeof(byte));
