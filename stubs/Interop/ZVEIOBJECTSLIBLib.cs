@@ -108,7 +108,10 @@ namespace ZVEIOBJECTSLIBLib {
 
         public ZveiDeviceClass(string portName) { meter_ = new ZveiMeterClass(portName); }
 
-        public enAuthenticationMode AuthenticationMode { get; set; }
+        public enAuthenticationMode AuthenticationMode {
+            get { return meter_.AuthenticationMode; }
+            set { meter_.AuthenticationMode = value; }
+        }
         public ZveiMeter Meter { get { return meter_; } }
         public ZveiConcentrator Concentrator { get { return concentrator_; } }
         /// <summary>
@@ -132,8 +135,14 @@ namespace ZVEIOBJECTSLIBLib {
     /// the XOR of every byte after the first, up to ETX. The meter answers ACK (Ack), NACK (Nack)
     /// or STX "(" id data ")" ETX BCC (AckData, id and data handed back as hex text); nothing within
     /// the timeout is Timeout. CloseSession sends the break SOH "B0" ETX BCC.
+    /// In Telvolor mode (a Valbeza meter, 8N1) the session opens with "/?!" CR LF, the meter's
+    /// identification line and ACK "2" speed "2" CR LF, which the meter repeats; a request is the
+    /// binary frame STX, length, the 6-byte NetworkAddress, id, data, and the 16-bit sum of the
+    /// bytes from the length on (low byte first), where the length counts address, id and data.
+    /// The meter answers in the same frame: id FD is Ack, FF Nack, any other id AckData. The keys
+    /// and the two flags are only held.
     /// </summary>
-    public class ZveiMeterClass : ZveiMeter {
+    public class ZveiMeterClass : ZveiMeter, IDh962Valbeza {
         private const byte SOH = 0x01, STX = 0x02, ETX = 0x03, ACK = 0x06, NACK = 0x15;
         /// <summary>
         /// The meter pauses before it answers at the session speed.
@@ -154,6 +163,13 @@ namespace ZVEIOBJECTSLIBLib {
         public string PortName { get; private set; }
         public string Identification { get; private set; }
         internal ILogClient LogClient { get; set; }
+        internal enAuthenticationMode AuthenticationMode { get; set; }
+
+        public string ReadKey { get; set; }
+        public string WriteKey { get; set; }
+        public bool AuthenticationEnabled { get; set; }
+        public bool EncryptionEnabled { get; set; }
+        public string NetworkAddress { get; set; }
 
         public bool SessionIsOpen { get { return port_ != null; } }
         public enErrCode LastError { get { return lastError_; } }
@@ -161,7 +177,9 @@ namespace ZVEIOBJECTSLIBLib {
         public void OpenSession(string accessKey, enConnectionSpeed startSpeed, enConnectionSpeed sessionSpeed, int timeout) {
             if (port_ != null)
                 return;
-            SerialPort port = new SerialPort(PortName, Bps(startSpeed), Parity.Even, 7, StopBits.One);
+            bool telvolor = AuthenticationMode == enAuthenticationMode.Telvolor;
+            SerialPort port = telvolor ? new SerialPort(PortName, Bps(startSpeed), Parity.None, 8, StopBits.One)
+                                       : new SerialPort(PortName, Bps(startSpeed), Parity.Even, 7, StopBits.One);
             try {
                 key_ = Convert.FromHexString(accessKey);
                 port.Open();
@@ -169,6 +187,17 @@ namespace ZVEIOBJECTSLIBLib {
                 Send(port, Encoding.ASCII.GetBytes("/?!\r\n"));
                 port.ReadTimeout = timeout;
                 string identification = ReadLine(port);
+                if (telvolor) {
+                    string binaryMode = "\x06" + "2" + SpeedChar(sessionSpeed) + "2";
+                    Send(port, Encoding.ASCII.GetBytes(binaryMode + "\r\n"));
+                    if (ReadLine(port) != binaryMode) {
+                        Fail(port, enErrCode.enErrCode_Error, "binary mode not acknowledged");
+                        return;
+                    }
+                    port.BaudRate = Bps(sessionSpeed);
+                    OpenDone(port, identification, timeout);
+                    return;
+                }
                 Send(port, Encoding.ASCII.GetBytes("\x06" + "0" + SpeedChar(sessionSpeed) + "1\r\n"));
                 port.BaudRate = Bps(sessionSpeed);
                 port.ReadTimeout = timeout + SPEED_SWITCH_MS;
@@ -183,11 +212,7 @@ namespace ZVEIOBJECTSLIBLib {
                     Fail(port, enErrCode.enErrCode_NotAuthenticated, "password refused");
                     return;
                 }
-                Identification = identification;
-                timeout_ = timeout;
-                port_ = port;
-                lastError_ = enErrCode.enErrCode_Ok;
-                Log("OpenSession", "session open with " + identification);
+                OpenDone(port, identification, timeout);
             }
             catch (TimeoutException) {
                 Fail(port, enErrCode.enErrCode_Timeout, "no answer");
@@ -195,6 +220,14 @@ namespace ZVEIOBJECTSLIBLib {
             catch (Exception e) {
                 Fail(port, enErrCode.enErrCode_Error, e.Message);
             }
+        }
+
+        private void OpenDone(SerialPort port, string identification, int timeout) {
+            Identification = identification;
+            timeout_ = timeout;
+            port_ = port;
+            lastError_ = enErrCode.enErrCode_Ok;
+            Log("OpenSession", "session open with " + identification);
         }
 
         public void CloseSession() {
@@ -212,17 +245,23 @@ namespace ZVEIOBJECTSLIBLib {
             byte id;
             if (!byte.TryParse(requestId, NumberStyles.HexNumber, null, out id) || requestData == null || requestData.Length % 2 != 0)
                 return lastError_ = enErrCode.enErrCode_InvalidParameter;
+            bool telvolor = AuthenticationMode == enAuthenticationMode.Telvolor;
             // Authenticated requests (ids above 101) carry a 16-byte digest before ')'.
             string body = requestId + "(" + requestData + (id > 101 ? Digest(requestId + requestData) : "") + ")";
             try {
                 port_.DiscardInBuffer();
-                Send(port_, Frame(Array.IndexOf(readIds_, id) >= 0 ? "R1" : "W1", body));
+                Send(port_, telvolor ? ValbezaFrame(id, requestData) : Frame(Array.IndexOf(readIds_, id) >= 0 ? "R1" : "W1", body));
+            }
+            catch (FormatException) {
+                return lastError_ = enErrCode.enErrCode_InvalidParameter;
             }
             catch (Exception e) {
                 Log("SendMessage", e.Message);
                 return lastError_ = enErrCode.enErrCode_SendError;
             }
             try {
+                if (telvolor)
+                    return lastError_ = ReadValbezaReply(ref replyId, ref replyData);
                 int first = port_.ReadByte();
                 if (first == ACK)
                     return lastError_ = enErrCode.enErrCode_Ack;
@@ -242,6 +281,44 @@ namespace ZVEIOBJECTSLIBLib {
                 Log("SendMessage", e.Message);
                 return lastError_ = enErrCode.enErrCode_LostConnection;
             }
+        }
+
+        private byte[] ValbezaFrame(byte id, string requestData) {
+            List<byte> frame = new List<byte> { STX, 0 };
+            frame.AddRange(Convert.FromHexString(NetworkAddress ?? ""));
+            frame.Add(id);
+            frame.AddRange(Convert.FromHexString(requestData));
+            frame[1] = (byte)(frame.Count - 2);
+            int sum = Sum(frame, frame.Count);
+            frame.Add((byte)sum);
+            frame.Add((byte)(sum >> 8));
+            return frame.ToArray();
+        }
+
+        private enErrCode ReadValbezaReply(ref object replyId, ref object replyData) {
+            List<byte> reply = new List<byte> { (byte)port_.ReadByte(), (byte)port_.ReadByte() };
+            while (reply.Count < reply[1] + 4)
+                reply.Add((byte)port_.ReadByte());
+            int sum = Sum(reply, reply.Count - 2);
+            if (reply[0] != STX || reply[1] < 7 || reply[^2] != (byte)sum || reply[^1] != (byte)(sum >> 8))
+                return enErrCode.enErrCode_Error;
+            if (reply[8] == 0xFD)
+                return enErrCode.enErrCode_Ack;
+            if (reply[8] == 0xFF)
+                return enErrCode.enErrCode_Nack;
+            replyId = reply[8].ToString("X2");
+            replyData = Convert.ToHexString(reply.ToArray(), 9, reply.Count - 11);
+            return enErrCode.enErrCode_AckData;
+        }
+
+        /// <summary>
+        /// 16-bit sum of the bytes after the first, up to count.
+        /// </summary>
+        private static int Sum(List<byte> frame, int count) {
+            int sum = 0;
+            for (int i = 1; i < count; i++)
+                sum += frame[i];
+            return sum & 0xFFFF;
         }
 
         private void Fail(SerialPort port, enErrCode error, string text) {

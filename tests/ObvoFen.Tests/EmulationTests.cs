@@ -166,6 +166,31 @@ namespace ObvoFen.Tests
         }
 
         [Fact]
+        public void CommandsAndImagePacketsReachOnlyTheMeterAddressed()
+        {
+            using Rig rig = new Rig(Mode.ValbezaMeter);
+            rig.Meter.Address.HexString = "010203040506";
+            GenericMeterEmulator other = new GenericMeterEmulator() { Dh960Dispatcher = rig.Dispatcher };
+            other.Address.HexString = "0A0B0C0D0E0F";
+            List<string> seen = new List<string>();
+            rig.Meter.Command += (s, e) => seen.Add("A");
+            other.Command += (s, e) => seen.Add("B");
+            rig.Meter.BeforeReprog += (s, e) => e.Cancel = true;
+            ZveiValbezaProtocol p = new ZveiValbezaProtocol();
+            Assert.Equal("/EMU5TEST\r\n", Ascii(rig.Ask(Ascii("/?!\r\n"), 11)));
+            Assert.Equal("\u0006262\r\n", Ascii(rig.Ask(Ascii("\u0006262\r\n"), 6)));
+
+            byte[] command = Valbeza("010203040506", 118, "01");
+            Assert.Equal(Reply(p, command, p.Ack, ""), rig.Ask(command, 11));
+            Assert.Equal(new[] { "A" }, seen);
+            byte[] packet = Valbeza("010203040506", 100, "0000A1A2");
+            Assert.Equal(Reply(p, packet, p.Nack, ""), rig.Ask(packet, 11));
+            byte[] unknown = Valbeza("111111111111", 118, "01");
+            Assert.Equal(Reply(p, unknown, p.Nack, ""), rig.Ask(unknown, 11));
+            Assert.Equal(new[] { "A" }, seen);
+        }
+
+        [Fact]
         public void NlSessionSelectsADeviceWritesItsMemoryAndReadsItBack()
         {
             using Rig rig = new Rig(Mode.KaifaMeter);

@@ -16,11 +16,11 @@ namespace ObvoFen.Tests
 {
     public class ZveiAdapterTests
     {
-        /// <summary>A Kaifa meter emulated on pty B, answering from table 1 of the shipped model.</summary>
-        static GenericMeterEmulator EmulatedMeter(PtyPair pty, out Dh960Dispatcher dispatcher)
+        /// <summary>A Kaifa (or other) meter emulated on pty B, answering from table 1 of the shipped model.</summary>
+        static GenericMeterEmulator EmulatedMeter(PtyPair pty, out Dh960Dispatcher dispatcher, ZveiChannelEmulator.enEmulationMode mode = ZveiChannelEmulator.enEmulationMode.KaifaMeter)
         {
             ZveiChannelEmulator emulator = new ZveiChannelEmulator() { PortName = pty.B };
-            emulator.EmulationMode = ZveiChannelEmulator.enEmulationMode.KaifaMeter;
+            emulator.EmulationMode = mode;
             emulator.SerialNumber = "/KFM5METER0001";
             dispatcher = new Dh960Dispatcher() { ChannelEmulator = emulator };
             GenericMeterEmulator meter = new GenericMeterEmulator();
@@ -117,6 +117,42 @@ namespace ObvoFen.Tests
         }
 
         [Fact]
+        public void TelvolorOrdersGoToTheMeterAtTheirTargetAddress()
+        {
+            using PtyPair pty = new PtyPair();
+            GenericMeterEmulator meter = EmulatedMeter(pty, out Dh960Dispatcher dispatcher, ZveiChannelEmulator.enEmulationMode.ValbezaMeter);
+            meter.Address.HexString = "010203040506";
+            IDh960Adapter adapter = Adapter(pty.A);
+            Dh960ZveiAdapter zvei = (Dh960ZveiAdapter)adapter;
+            zvei.AuthenticationMode = enAuthenticationMode.Telvolor;
+            zvei.StartSpeed = enConnectionSpeed.Connection_9600_BPS;
+            zvei.SessionSpeed = enConnectionSpeed.Connection_19200_BPS;
+            Dh960Report report;
+            Assert.True(adapter.Connect());
+
+            Dh960WorkOrder write = Order(Dh960WorkOrder.enType.Write, (3, "41424344"));
+            write.TargetAddress.HexString = "010203040506";
+            Assert.True(adapter.ProcessWorkOrder(write, out report));
+            Assert.Equal("41424344", meter.MeterProxy.MemoryModel.FindRow(1, 3).RawData.HexString);
+            Dh960WorkOrder read = Order(Dh960WorkOrder.enType.Read, (1, "00000000"), (3, "00000000"));
+            read.TargetAddress.HexString = "010203040506";
+            Assert.True(adapter.ProcessWorkOrder(read, out report));
+            Assert.Equal(new[] { "00003039", "41424344" }, report.ItemList.Select(i => i.RawData.HexString));
+            Assert.Equal("/KFM5METER0001", adapter.SerialNumber);
+
+            Dh960WorkOrder nobody = Order(Dh960WorkOrder.enType.Read, (1, "00000000"));
+            nobody.TargetAddress.HexString = "0A0B0C0D0E0F";
+            adapter.ProcessWorkOrder(nobody, out report);
+            Assert.False(report.IsOk);
+            Dh960WorkOrder shortAddress = Order(Dh960WorkOrder.enType.Read, (1, "00000000"));
+            shortAddress.TargetAddress = new RawData("0102030405");
+            adapter.ProcessWorkOrder(shortAddress, out report);
+            Assert.Equal(Dh960Report.enReportResult.InvalidData, report.OverallResult);
+            zvei.StopAutomatonManager();
+            dispatcher.Enabled = false;
+        }
+
+        [Fact]
         public void OrderOnAPortWithNothingOnItFailsNotConnected()
         {
             using PtyPair pty = new PtyPair();
@@ -154,7 +190,8 @@ namespace ObvoFen.Tests
         {
             IDh971Adapter fake = new Dh971FakeAdapter();
             Assert.True(fake.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Write, 0, (1, "0A0B"), (2, "0C")), out Dh971Report report));
-            Assert.True(fake.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, 0, (1, "0000"), (2, "00")), out report));
+            // A whole-row read (no cell id) with no row structure.
+            Assert.True(fake.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, Dh971WorkOrderItem.INVALID_CELL_ID, (1, "0000"), (2, "00")), out report));
             Assert.Equal(new[] { "0A0B", "0C" }, Bytes(report));
 
             using PtyPair pty = new PtyPair();

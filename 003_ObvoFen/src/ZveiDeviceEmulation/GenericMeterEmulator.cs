@@ -48,8 +48,9 @@ namespace ObvoFen.ZveiDeviceEmulation
                 if (dispatcher_ != null)
                 {
                     dispatcher_.IncomingWorkOrder += new EventHandler<Dh960IncomingWorkOrder>(dispatcher__IncomingWorkOrder);
-                    dispatcher_.IncomingCommand += (sender, e) => ProcessCommandRequest(e.WorkOrder);
-                    dispatcher_.IncomingReprog100 += (sender, e) => ProcessReprogRequest(e.Request, e.Report);
+                    // As for reads and writes: only an order for this meter that no other meter took.
+                    dispatcher_.IncomingCommand += (sender, e) => { if (!e.Handled && IsOwnOrBroadcast(e.WorkOrder.TargetAddress)) { ProcessCommandRequest(e.WorkOrder); e.Handled = true; } };
+                    dispatcher_.IncomingReprog100 += (sender, e) => { if (!e.Handled && IsOwnOrBroadcast(e.Request.TargetAddress)) { ProcessReprogRequest(e.Request, e.Report); e.Handled = true; } };
                 }
             }
         }
@@ -185,6 +186,11 @@ namespace ObvoFen.ZveiDeviceEmulation
                 }
             }
             return true;
+        }
+
+        private bool IsOwnOrBroadcast(RawData target)
+        {
+            return target.HexString == Address.HexString || target.HexString == "03FFFFFFFFFF";
         }
 
         public int GetByteLen(byte tableId, byte rowId)
