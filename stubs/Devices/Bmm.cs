@@ -21,7 +21,8 @@ namespace ObvoFen.Stubs.Devices
 
     /// <summary>
     /// Answers OpenSession, GetMeterCount, GetMeterInfo, SendMessage and GetReply. A SendMessage runs
-    /// the request on the addressed meter (06 reads table rows, 0A/6E writes them); GetReply gives
+    /// the request on the addressed meter (06 reads table rows, 0A/6E writes them, 76 takes a
+    /// command); GetReply gives
     /// its outcome: Ack with reply id (request id + 1) and data, or Nack with the reason.
     /// </summary>
     public class BmmConcentrator
@@ -33,6 +34,8 @@ namespace ObvoFen.Stubs.Devices
         protected string replyId_ = "";
         protected string replyData_ = "";
         protected string errorDescription_ = "No request sent";
+        protected SocketClient listener_;
+        protected int listenerPort_;
 
         public BmmConcentrator(int port)
         {
@@ -45,17 +48,26 @@ namespace ObvoFen.Stubs.Devices
         public event Action<GenericMessage, GenericMessage> Exchanged;
 
         public void Start() { server_.Start(); }
-        public void Stop() { server_.Stop(); }
+        public void Stop()
+        {
+            server_.Stop();
+            if (listener_ != null)
+                listener_.Disconnect();
+        }
 
         /// <summary>
-        /// Tells a listener (BmmProxy's server) that the meter list changed; true when it acks.
+        /// Tells a listener (BmmProxy's server) that the meter list changed; true when it acks. The
+        /// connection is kept for the next notices: the listener serves one client.
         /// </summary>
         public bool NotifyNeuronIdListChanged(int listenerPort)
         {
-            SocketClient client = new SocketClient(IPAddress.Loopback, listenerPort) { Protocol = protocol_ };
+            if (listener_ == null || listenerPort_ != listenerPort)
+            {
+                listener_ = new SocketClient(IPAddress.Loopback, listenerPort) { Protocol = new SoapProtocol() };
+                listenerPort_ = listenerPort;
+            }
             GenericMessage reply;
-            bool sent = client.Send(new GenericMessage() { Name = "NotifyNeuronIdListChanged" }, out reply);
-            client.Disconnect();
+            bool sent = listener_.Send(new GenericMessage() { Name = "NotifyNeuronIdListChanged" }, out reply);
             return sent && reply.ContainsParameter("result") && reply.GetParamValue("result") == "Ack";
         }
 
@@ -116,14 +128,14 @@ namespace ObvoFen.Stubs.Devices
                 return;
             }
             byte opCode = Convert.ToByte(requestId, 16);
-            if (data.ByteLen < 1 || (opCode != 0x06 && opCode != 0x0A && opCode != 0x6E))
+            if (data.ByteLen < 1 || (opCode != 0x06 && opCode != 0x0A && opCode != 0x6E && opCode != 0x76))
             {
                 errorDescription_ = "Unsupported request " + requestId;
                 return;
             }
             int tableId = data[0];
             List<byte> reply = new List<byte>() { (byte)tableId };
-            for (int i = 1; i < data.ByteLen; )
+            for (int i = 1; opCode != 0x76 && i < data.ByteLen; )
             {
                 Tuple<int, int> key = Tuple.Create(tableId, (int)data[i++]);
                 byte[] row;
@@ -145,23 +157,51 @@ namespace ObvoFen.Stubs.Devices
         }
 
         /// <summary>
-        /// bmm port [neuronId ...]: serves one caller on 127.0.0.1:port; each meter (two by default)
-        /// holds table 01, rows 01 to 04 of four zero bytes.
+        /// Adds a meter holding table 01, rows 01 to 04 of four zero bytes.
+        /// </summary>
+        private void AddMeter(string neuronId)
+        {
+            BmmMeter meter = new BmmMeter() { NeuronId = neuronId, TableIndex = Meters.Count == 0 ? 1 : Meters.Max(m => m.TableIndex) + 1 };
+            for (int row = 1; row <= 4; row++)
+                meter.Rows[Tuple.Create(1, row)] = new byte[4];
+            Meters.Add(meter);
+        }
+
+        /// <summary>
+        /// bmm port [--listener listenerPort] [neuronId ...]: serves one caller on 127.0.0.1:port,
+        /// with two meters by default. Lines on standard input add ("+ neuronId") or remove
+        /// ("- neuronId") a meter; each change is then noticed to the listener on 127.0.0.1, when
+        /// one was given.
         /// </summary>
         public static int Run(string[] args)
         {
             BmmConcentrator bmm = new BmmConcentrator(int.Parse(args[1]));
-            string[] ids = args.Length > 2 ? args.Skip(2).ToArray() : new string[] { "010203040506", "0A0B0C0D0E0F" };
+            int listenerPort = args.Length > 3 && args[2] == "--listener" ? int.Parse(args[3]) : 0;
+            string[] ids = args.Length > (listenerPort > 0 ? 4 : 2) ? args.Skip(listenerPort > 0 ? 4 : 2).ToArray() : new string[] { "010203040506", "0A0B0C0D0E0F" };
             foreach (string id in ids)
-            {
-                BmmMeter meter = new BmmMeter() { NeuronId = id, TableIndex = bmm.Meters.Count + 1 };
-                for (int row = 1; row <= 4; row++)
-                    meter.Rows[Tuple.Create(1, row)] = new byte[4];
-                bmm.Meters.Add(meter);
-            }
+                bmm.AddMeter(id);
             bmm.Exchanged += (request, reply) => Console.WriteLine("<- " + request + "\n-> " + reply);
             bmm.Start();
             Console.WriteLine("bmm concentrator on 127.0.0.1:" + args[1] + ", meters " + string.Join(", ", ids));
+            for (string line; (line = Console.ReadLine()) != null; )
+            {
+                string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length != 2 || (words[0] != "+" && words[0] != "-"))
+                {
+                    Console.WriteLine("+ neuronId adds a meter, - neuronId removes one");
+                    continue;
+                }
+                lock (bmm.Meters)
+                {
+                    if (words[0] == "+")
+                        bmm.AddMeter(words[1]);
+                    else
+                        bmm.Meters.RemoveAll(m => string.Equals(m.NeuronId, words[1], StringComparison.OrdinalIgnoreCase));
+                    Console.WriteLine("meters " + string.Join(", ", bmm.Meters.Select(m => m.NeuronId + "/" + m.TableIndex)));
+                }
+                if (listenerPort > 0)
+                    Console.WriteLine("notice to 127.0.0.1:" + listenerPort + (bmm.NotifyNeuronIdListChanged(listenerPort) ? " acked" : " not acked"));
+            }
             return 0;
         }
     }

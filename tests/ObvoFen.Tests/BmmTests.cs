@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using ObvoFen.BmmProxyLib;
 using ObvoFen.Common;
+using ObvoFen.Dh960Automation;
 using ObvoFen.Dh960Protocol;
 using ObvoFen.MeterProxyLib;
 using ObvoFen.SocketLib;
@@ -80,6 +81,9 @@ namespace ObvoFen.Tests
                 Assert.True(bmm_.NotifyNeuronIdListChanged(port));
                 Assert.Equal("1112131415AB", proxy_.MeterList.Last().Aca.HexString);
                 Assert.Equal(3, proxy_.MeterList.Count);
+                bmm_.Meters.RemoveAt(0);
+                Assert.True(bmm_.NotifyNeuronIdListChanged(port));
+                Assert.Equal(new[] { Meter2, "1112131415AB" }, proxy_.MeterList.Select(m => m.Aca.HexString));
             }
             finally { server.Stop(); }
         }
@@ -132,6 +136,34 @@ namespace ObvoFen.Tests
                 Assert.Equal(Dh960WorkOrder.enStatus.Failed, unknown.Status);
             }
             finally { adapter.Disconnect(); }
+        }
+
+        [Fact]
+        public void AdapterResetsRunsARawListReadsAModelRowAndDisconnectsRightAfterAnOrder()
+        {
+            IDh960Adapter adapter = new Dh960BmmAdapter() { BmmProxy = proxy_ };
+            proxy_.OpenSession();
+            Assert.Equal(Dh960Report.enReportResult.Ok, Done(PostOrder(adapter, Dh960WorkOrder.enType.Reset, Meter1, "01")).OverallResult);
+            Assert.Equal(enErrCode.Ok, proxy_.GetReply(out string replyId, out _));
+            Assert.Equal("77", replyId);
+
+            Dh960RawWorkOrder raw = new Dh960RawWorkOrder() { Type = Dh960WorkOrder.enType.RawMessageList, TargetAddress = new RawData(Meter1), MessageList = new RawMessageList() { new RawMessage("060101"), new RawMessage("0A0101A1A2A3A4") } };
+            adapter.PostWorkOrder(raw);
+            Dh960Report report = Done(raw);
+            for (int i = 0; i < raw.MessageList.Count; i++)
+                raw.MessageList[i].SetResult(report.ItemList[i]);
+            Assert.Equal(new[] { "070111121314", "" }, raw.MessageList.Select(m => m.Result));
+
+            MeterMemoryModel model = new MeterMemoryModel() { MeterProxy = new GenericMeterProxy() { Adapter = adapter, AbsoluteAddress = new RawData(Meter2) } };
+            model.AddModelFiles(System.IO.Path.Combine(AppContext.BaseDirectory, "models"));
+            Assert.Equal(Dh960Report.enReportResult.Ok, Done(model.FindRow(1, 1).DoOperation(GenericMeterProxy.enOperation.Read)).OverallResult);
+            Assert.Equal("11121314", model.FindRow(1, 1).RawData.HexString);
+            for (int i = 0; i < 100; i++)
+            {
+                adapter.Connect();
+                Done(PostOrder(adapter, Dh960WorkOrder.enType.Reset, Meter1, "01"));
+                adapter.Disconnect();
+            }
         }
 
         static Dh960WorkOrder PostOrder(IDh960Adapter adapter, Dh960WorkOrder.enType type, string address, params string[] rows)

@@ -50,7 +50,7 @@ namespace ObvoFen.Tests
         public void AdapterReadsRowsOneAndTwoAsHexAndRefusesAWrite()
         {
             using (PtyPair pair = new PtyPair())
-            using (new Hmt300(pair.B, -12.34, 56.78))
+            using (new Hmt300(pair.B, -4.35, 64.35))
             {
                 IDh960Adapter adapter = new Dh960VaisalaHMT300Adapter() { VaisalaHMT300 = new VaisalaHMT300() { SerialPortName = pair.A } };
                 Dh960WorkOrder read = VaisalaTests.Order(Dh960WorkOrder.enType.Read, 1, 2), write = VaisalaTests.Order(Dh960WorkOrder.enType.Write, 1);
@@ -59,7 +59,7 @@ namespace ObvoFen.Tests
                 adapter.Disconnect();
 
                 Assert.Equal(Dh960WorkOrder.enStatus.Completed, read.Status);
-                Assert.Equal(new[] { "FFFFFB2E", "0000162E" }, report.ItemList.Select(i => i.RawData.HexString));
+                Assert.Equal(new[] { "FFFFFE4D", "00001923" }, report.ItemList.Select(i => i.RawData.HexString));
                 Assert.Equal(Dh960WorkOrder.enStatus.Failed, write.Status);
                 Assert.Equal(Dh960Report.enReportResult.Nack, refused.OverallResult);
                 Assert.Equal(enAdapterStatus.Disconnected, adapter.Status);

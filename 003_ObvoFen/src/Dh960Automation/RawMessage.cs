@@ -138,7 +138,7 @@ namespace ObvoFen.Dh960Automation
                 case Dh960Report.enReportResult.Ok:
                     // For Ok the result shows the whole reply including the id byte, unlike
                     // ReplyData which drops it.
-                    Result = new RawData(reportItem.RawData).HexString;
+                    Result = reportItem.RawData.HexString;
                     break;
                 case Dh960Report.enReportResult.Nack:
                     Result = "Nack";

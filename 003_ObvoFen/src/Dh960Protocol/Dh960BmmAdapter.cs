@@ -999,7 +999,7 @@ namespace ObvoFen.Dh960Protocol
             if (automatonManager_ != null && automatonManager_.IsAlive)
             {
                 woProcessAbort_.Set();
-                automatonManager_.Join();
+                automatonManager_?.Join(); // the worker clears the field as it ends
                 automatonManager_ = null;
             }
         }

@@ -202,6 +202,7 @@ namespace ObvoFen.MeterProxyLib
 				wo.Priority = Dh960WorkOrder.enPriority.Low;
 				wo.OverallSecurityLevel = securityLevel;
 
+				wo.TargetAddress.HexString = memoryModel_.MeterProxy.AbsoluteAddress.HexString;
 				wo.RepeaterChain = memoryModel_.MeterProxy.RepeaterChain;
 
 				Dh960WorkOrderItem item = wo.AddItem();

@@ -478,12 +478,12 @@ namespace ObvoFen.ThermometerProxyLib
                         switch(woItem.RowId)
                         {
                             case 1: // Temperature
-                                // The value is scaled by 100, truncated and written as 8 hex digits
+                                // The value is scaled by 100, rounded and written as 8 hex digits
                                 // (a negative one in two's complement), e.g. 23.45 becomes 2345, which is "00000929".
-                                itemResultDescription = String.Format("{0:X08}", (int)(vaisalaHMT300_.Temperature * 100));
+                                itemResultDescription = String.Format("{0:X08}", (int)Math.Round(vaisalaHMT300_.Temperature * 100));
                                 break;
                             case 2: // Relative humidity
-                                itemResultDescription = String.Format("{0:X08}", (long)(vaisalaHMT300_.RelativeHumidity * 100));
+                                itemResultDescription = String.Format("{0:X08}", (long)Math.Round(vaisalaHMT300_.RelativeHumidity * 100));
                                 break;
                             default:
                                 itemResultDescription = "";
