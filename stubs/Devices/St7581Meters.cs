@@ -35,7 +35,8 @@ namespace ObvoFen.Stubs.Devices
         /// <summary>
         /// Answers one request: the reply id and its data, or null. Reads reply with the request id
         /// plus one; writes and commands with FD (F3 authenticated), an unknown row or request with
-        /// FF (F5 authenticated), each followed by the request id; an ADCE request with the address.
+        /// FF (F5 authenticated), each followed by the request id; an ADCE request (direct or relayed)
+        /// with the address.
         /// </summary>
         public RawData Answer(byte id, RawData data)
         {
@@ -75,8 +76,9 @@ namespace ObvoFen.Stubs.Devices
             switch ((MeterMessage.enCommandCode)id)
             {
                 case MeterMessage.enCommandCode.CmdADCEreq:
+                case MeterMessage.enCommandCode.CmdAdceDetectionAndAdceReq:
                     reply = new RawData();
-                    reply.Add((byte)MeterMessage.enCommandCode.CmdADCEdet);
+                    reply.Add((byte)(id == (byte)MeterMessage.enCommandCode.CmdADCEreq ? MeterMessage.enCommandCode.CmdADCEdet : MeterMessage.enCommandCode.CmdADCEredo));
                     reply.Add(Address);
                     return reply;
                 case MeterMessage.enCommandCode.CmdAssignTCT:
@@ -123,7 +125,8 @@ namespace ObvoFen.Stubs.Devices
         /// <summary>
         /// A MacData request (the layout of ProtocolValbeza.ComposeRequest): MacData ack at once,
         /// then, after the frame has gone through the repeaters and back, an indication from the
-        /// addressed meter (from each meter, one after another, for FFFFFFFFFFFF or 03FFFFFFFFFF).
+        /// addressed meter (from each meter but the repeaters, one after another, for FFFFFFFFFFFF or
+        /// 03FFFFFFFFFF, also written low byte first).
         /// When a repeater or the target is not on the line, the last repeater reached answers
         /// with a CRP; with none reached the request stays silent.
         /// </summary>
@@ -161,9 +164,10 @@ namespace ObvoFen.Stubs.Devices
 
             RawData lastNode = null;
             int reached = 0;
-            while (reached < route.Count && Meters.Any(m => RawData.Reverse(m.Address).HexString.StartsWith(route[reached].HexString)))
+            while (reached < route.Count && Meters.Any(m => IsHop(m, route[reached])))
                 lastNode = route[reached++];
-            List<PlcMeter> targets = Meters.Where(m => reached == route.Count && (m.Address.HexString == target.HexString || target.HexString == "FFFFFFFFFFFF" || Adce.IsBroadcast(target))).ToList();
+            bool broadcast = target.HexString == "FFFFFFFFFFFF" || Adce.IsBroadcast(target) || Adce.IsBroadcast(RawData.Reverse(target));
+            List<PlcMeter> targets = Meters.Where(m => reached == route.Count && (m.Address.HexString == target.HexString || (broadcast && !route.Any(hop => IsHop(m, hop))))).ToList();
             if (targets.Count == 0 && lastNode != null)
                 SendLater(HOP_DELAY * 2 * reached, Indication(payload[1], lastNode, 0x03, new List<RawData>(), lastNode, new RawData(new byte[] { id })));
 
@@ -181,6 +185,14 @@ namespace ObvoFen.Stubs.Devices
                 SendLater(delay, Indication(payload[1], RawData.Reverse(meter.Address), (byte)((ctl & 0xF0) | (count == 0 ? 0x05 : ctl & 0x0F)), route, null, rest));
                 delay += HOP_DELAY * 2;
             }
+        }
+
+        /// <summary>
+        /// Whether the meter is the repeater hop (as the request carries it: low byte first).
+        /// </summary>
+        private static bool IsHop(PlcMeter meter, RawData hop)
+        {
+            return RawData.Reverse(meter.Address).HexString.StartsWith(hop.HexString);
         }
 
         /// <summary>

@@ -85,6 +85,15 @@ namespace ObvoFen.Tests
             result.SetTargetNodeResult(target, Code.Nack);
             Assert.Equal(NetworkActivityResult.enType.TargetError, result.Type);
             Assert.Equal(Code.Timeout, result.GetNodeResults(new RawData("010203040506")).GetNodeResult());
+            // The result added last, however close together the results come.
+            for (int i = 0; i < 500; i++)
+            {
+                NetworkActivityResult closeTogether = new NetworkActivityResult();
+                closeTogether.AddNodeResult(target, Code.Timeout);
+                closeTogether.AddNodeResult(target, Code.Ack);
+                closeTogether.AddNodeResult(target, Code.Timeout);
+                Assert.Equal(Code.Timeout, closeTogether.GetNodeResults(target).GetNodeResult());
+            }
 
             string folder = Path.Combine(Path.GetTempPath(), "obvofen-stat-" + Guid.NewGuid().ToString("N"));
             MeterCommStatistics statistics = new MeterCommStatistics { StorageFolder = folder, Aca = target, Index = 2 };

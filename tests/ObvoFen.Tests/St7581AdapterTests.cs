@@ -156,6 +156,11 @@ namespace ObvoFen.Tests
             List<RawData> found;
             Assert.Equal(St7581Modem.enModemErrCode.Ack, line_.Modem.NetworkManagementCommands.AdceRequest(1, out found, 800));
             Assert.Equal(new[] { Meter1, Meter2 }, found.Select(a => a.HexString));
+            // Relayed by meter 2, the detection finds the meters behind it.
+            Assert.Equal(St7581Modem.enModemErrCode.Ack, line_.Modem.NetworkManagementCommands.AdceIndirectRequest(1, new RawData(Meter2), out found, 800));
+            Assert.Equal(new[] { Meter1 }, found.Select(a => a.HexString));
+            // Right after an order of the adapter on the same modem, whose reply must not answer it.
+            Assert.True(Run(Order(Dh960WorkOrder.enType.Read, Meter1, "0201=00")).IsOk);
             Assert.Equal(NetworkActivityResult.enNetworkErrCode.Ack, line_.Modem.NetworkManagementCommands.SetTctLevel(new RawData(Meter1), 2, 1000).TargetNodeResult);
             // Behind a repeater, the repeater's CRP blames the silent target.
             NetworkActivityResult crp = line_.Modem.NetworkManagementCommands.SetTctLevel(new RawData(Silent), new List<RawData>() { new RawData(Meter2) }, 2, 1000);

@@ -12,6 +12,7 @@ namespace ObvoFen.Common
     public class MeterActivityResults
     {
         private List<MeterActivityItem> items_ = new List<MeterActivityItem>();
+        private NetworkActivityResult.enNetworkErrCode lastResult_ = NetworkActivityResult.enNetworkErrCode.Unknown;
 
         public MeterActivityResults() { }
 
@@ -28,6 +29,7 @@ namespace ObvoFen.Common
         public void AddResult(NetworkActivityResult.enNetworkErrCode result)
         {
             AddItem(result, 1, DateTime.Now);
+            lastResult_ = result;
         }
 
         public void AddResult(MeterActivityResults results)
@@ -36,15 +38,17 @@ namespace ObvoFen.Common
             {
                 AddItem(item.NetworkErrorCode, item.Count, item.TimeStamp);
             }
+            if (results.items_.Count > 0)
+                lastResult_ = results.lastResult_;
         }
 
         /// <summary>
-        /// The result added last; Unknown when none was added.
+        /// The result added last (of merged results, the last of the merged set); Unknown when none
+        /// was added.
         /// </summary>
         public NetworkActivityResult.enNetworkErrCode GetNodeResult()
         {
-            MeterActivityItem last = items_.OrderBy(x => x.TimeStamp).LastOrDefault();
-            return last == null ? NetworkActivityResult.enNetworkErrCode.Unknown : last.NetworkErrorCode;
+            return lastResult_;
         }
 
         /// <summary>

@@ -66,6 +66,8 @@ namespace ObvoFen.ST7581ProxyLib
                                                         string.Format("{0:X02}0000", tctLevel), 
                                                         timeout);
     	
+    	// A reply to an earlier request (the adapter's, on the same modem) must not answer this one.
+    	messageReceivedEvent_.Reset();
     	St7581Modem.enModemErrCode err = modem_.PostRawMessage(new RawData(rd));
     	if (err != St7581Modem.enModemErrCode.Ack) return err;
     	
@@ -106,6 +108,7 @@ namespace ObvoFen.ST7581ProxyLib
                                                         string.Format("{0:X02}0000", tctLevel), 
                                                         timeout);
     	
+    	messageReceivedEvent_.Reset();
     	St7581Modem.enModemErrCode err = modem_.PostRawMessage(new RawData(rd));
     	if (err != St7581Modem.enModemErrCode.Ack) return err;
     	
@@ -158,6 +161,7 @@ namespace ObvoFen.ST7581ProxyLib
     {
     	RawData rd = modem_.ValbezaProtocol.ComposeRequest(targetAddress, repeaterChain, string.Format("{0:X02}", (byte)MeterMessage.enCommandCode.CmdAssignTCT), string.Format("{0:X02}", tctLevel), timeout);
     	
+    	messageReceivedEvent_.Reset();
     	St7581Modem.enModemErrCode err = modem_.PostRawMessage(new RawData(rd));
     	// A rejected post is reported as the media result, with no node results.
     	if (err != St7581Modem.enModemErrCode.Ack) return new NetworkActivityResult() { MediaResult = ModemErrorToMediaError(err) };
