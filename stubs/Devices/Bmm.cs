@@ -22,8 +22,8 @@ namespace ObvoFen.Stubs.Devices
     /// <summary>
     /// Answers OpenSession, GetMeterCount, GetMeterInfo, SendMessage and GetReply. A SendMessage runs
     /// the request on the addressed meter (06 reads table rows, 0A/6E writes them, 76 takes a
-    /// command); GetReply gives
-    /// its outcome: Ack with reply id (request id + 1) and data, or Nack with the reason.
+    /// command); GetReply gives its outcome: Ack with reply id (request id + 1) and data, or Nack
+    /// with the reason.
     /// </summary>
     public class BmmConcentrator
     {
@@ -177,7 +177,8 @@ namespace ObvoFen.Stubs.Devices
         {
             BmmConcentrator bmm = new BmmConcentrator(int.Parse(args[1]));
             int listenerPort = args.Length > 3 && args[2] == "--listener" ? int.Parse(args[3]) : 0;
-            string[] ids = args.Length > (listenerPort > 0 ? 4 : 2) ? args.Skip(listenerPort > 0 ? 4 : 2).ToArray() : new string[] { "010203040506", "0A0B0C0D0E0F" };
+            int firstId = listenerPort > 0 ? 4 : 2;
+            string[] ids = args.Length > firstId ? args.Skip(firstId).ToArray() : new string[] { "010203040506", "0A0B0C0D0E0F" };
             foreach (string id in ids)
                 bmm.AddMeter(id);
             bmm.Exchanged += (request, reply) => Console.WriteLine("<- " + request + "\n-> " + reply);
