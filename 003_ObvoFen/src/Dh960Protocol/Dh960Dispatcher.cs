@@ -162,10 +162,18 @@ namespace ObvoFen.Dh960Protocol
                                 }
                             }
 
-                            // Reply data is set only on success; on failure the reply code is not
-                            // changed to Nack here.
+                            // Reply data is set only on success; a failure gets the Nack code
+                            // below.
                             ev.Reply.Data.ByteArray = (byte [])data.ToArray( typeof( byte ) );
                         }
+                        else
+                        {
+                            ev.Reply.Id = channelEmulator_.Nack;
+                        }
+                    }
+                    else
+                    {
+                        ev.Reply.Id = channelEmulator_.Nack;
                     }
                     break;
 
