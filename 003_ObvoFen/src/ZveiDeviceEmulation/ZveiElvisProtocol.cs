@@ -168,21 +168,21 @@ namespace ObvoFen.ZveiDeviceEmulation
                 return err;
 
             // check length
-            dataLen = rawRequest[1];
+            dataLen = decodedMessage[1];
             // Example: a length byte of 4 makes requestLen 7, and a frame of 6 bytes is incomplete
             // while 8 bytes is a protocol error.
             requestLen = dataLen + 2 + 1; // payload + data + CRC
 
-            if (rawRequest.Length < requestLen)
+            if (decodedMessage.Length < requestLen)
                 return enStubErrCode.IncompleteMsg;
-            else if (rawRequest.Length > requestLen)
+            else if (decodedMessage.Length > requestLen)
                 return enStubErrCode.ProtocolError;
 
             // proper length, crc is in place
-            decodedCrc = rawRequest[rawRequest.Length - 1];
+            decodedCrc = decodedMessage[decodedMessage.Length - 1];
             // Covers bytes 1 through Length-2, which is everything between the start byte and the
             // checksum byte.
-            calculatedCrc = CalculateCrc(rawRequest, rawRequest.Length - 2);
+            calculatedCrc = CalculateCrc(decodedMessage, decodedMessage.Length - 2);
             if (decodedCrc != calculatedCrc)
                 return enStubErrCode.CrcError;
 
