@@ -195,7 +195,7 @@ namespace ObvoFen.ZveiDeviceEmulation
         }
 
         /// <summary>
-        /// The id is taken from the decoded message, while the data is taken from the raw bytes.
+        /// The id and the data are both taken from the decoded message.
         /// </summary>
         public enStubErrCode ParseRequest(byte[] rawRequest, int byteLen, out Dh960Protocol.Dh960Message request, out Common.RawData targetAddress)
         {
@@ -216,7 +216,7 @@ namespace ObvoFen.ZveiDeviceEmulation
                 return enStubErrCode.ProtocolError;
 
             // extract data
-            if (!ExtractData(rawRequest, out payload))
+            if (!ExtractData(decodedMessage, out payload))
                 return enStubErrCode.ProtocolError;
 
 
