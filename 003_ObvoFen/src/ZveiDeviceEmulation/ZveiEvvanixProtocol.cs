@@ -306,8 +306,11 @@ namespace ObvoFen.ZveiDeviceEmulation
             {
                 rawDataLen = (idx - 7);
             }
-            // An odd character count loses its last character, because the division rounds down
-            // and the loop would read one byte past the data.
+            // An odd character count, or a frame too short for its digest, is a protocol error.
+            if (rawDataLen < 0 || rawDataLen % 2 != 0)
+            {
+                return enStubErrCode.ProtocolError;
+            }
             request.Data.ByteLen = rawDataLen / 2;
             for (int i = 0; i < rawDataLen; i += 2)
             {
