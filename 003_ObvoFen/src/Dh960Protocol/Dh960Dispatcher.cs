@@ -43,10 +43,18 @@ namespace ObvoFen.Dh960Protocol
         public IDh960ChannelEmulator ChannelEmulator
         {
             get { return channelEmulator_; }
-            // Handlers are added on every assignment and the old emulator is never unsubscribed,
-            // so setting it twice sends each request twice.
+            // The old emulator's handlers are removed first, so setting it twice sends each
+            // request once.
             set
             {
+                if (channelEmulator_ != null)
+                {
+                    channelEmulator_.OnRequest -= new EventHandler< Dh960TransactionArgs >( protocolEmulator__OnRequest );
+                    channelEmulator_.OnInvalidRequest -= new EventHandler<Dh960TransactionArgs>(protocolEmulator__OnInvalidRequest);
+                    channelEmulator_.OnNegotiationBegin -= new EventHandler(protocolEmulator__OnNegotiationBegin);
+                    channelEmulator_.OnSessionClosed -= new EventHandler(protocolEmulator__OnSessionClosed);
+                    channelEmulator_.OnSessionEstablished -= new EventHandler(protocolEmulator__OnSessionEstablished);
+                }
                 channelEmulator_ = value;
 
                 // event subscribe
