@@ -189,7 +189,12 @@ namespace ObvoFen.Dh960Protocol
                     wo.Type = Dh960WorkOrder.enType.Read;
 
                     // Byte 0 is the single table id and every following byte is a row; an empty
-                    // request throws here.
+                    // request is Nacked.
+                    if( ev.Request.Data.ByteLen == 0 )
+                    {
+                        ev.Reply.Id = channelEmulator_.Nack;
+                        break;
+                    }
                     tableId = ev.Request.Data[0];
                     // The table id leads the reply data, followed by the row bytes in item order.
                     data.Add( tableId );
@@ -233,6 +238,11 @@ namespace ObvoFen.Dh960Protocol
                 case Dh960CommandDictionary.enOpCodes.WRITETAB_REQ_AUTH_110:
                     wo.Type = Dh960WorkOrder.enType.Write;
 
+                    if( ev.Request.Data.ByteLen == 0 )
+                    {
+                        ev.Reply.Id = channelEmulator_.Nack;
+                        break;
+                    }
                     tableId = ev.Request.Data[0];
 
                     int i1 = 1;
