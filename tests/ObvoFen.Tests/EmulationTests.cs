@@ -128,6 +128,8 @@ namespace ObvoFen.Tests
             Assert.Equal(enDh960ChannelStatus.InSession, rig.Dispatcher.Status);
             Assert.Equal(new byte[] { p.Ack }, rig.Ask(Iec("W1", "0A", "010205"), 1));
             Assert.Equal("05", rig.Model.FindRow(1, 2).RawData.HexString);
+            byte[] odd = Iec("R1", "06", "01010");
+            Assert.Equal(enStubErrCode.ProtocolError, p.ParseRequest(odd, odd.Length, out _, out _));
 
             rig.AskUnanswered(Ascii("\u0001B0\u0003q"));
             Assert.Equal(ZveiChannelEmulator.enProtocolStatus.Idle, rig.Emulator.ProtocolStatus);
@@ -148,6 +150,9 @@ namespace ObvoFen.Tests
             byte[] write = Elvis(0x0A, "010100000042");
             Assert.Equal(Reply(p, write, p.Ack, ""), rig.Ask(write, 4));
             Assert.Equal("00000042", rig.Model.FindRow(1, 1).RawData.HexString);
+            p.ComposeReply(new Dh960Message() { Id = 0x0A, Data = new RawData("01010000007E") }, out write); // framed and escaped as a hand-held unit sends it
+            Assert.Equal(Reply(p, write, p.Ack, ""), rig.Ask(write, 4));
+            Assert.Equal("0000007E", rig.Model.FindRow(1, 1).RawData.HexString);
         }
 
         [Fact]
@@ -185,6 +190,8 @@ namespace ObvoFen.Tests
             Assert.Equal(new[] { "A" }, seen);
             byte[] packet = Valbeza("010203040506", 100, "0000A1A2");
             Assert.Equal(Reply(p, packet, p.Nack, ""), rig.Ask(packet, 11));
+            packet = Valbeza("0A0B0C0D0E0F", 100, "0000A1A2");
+            Assert.Equal(Reply(p, packet, p.Ack, ""), rig.Ask(packet, 11));
             byte[] unknown = Valbeza("111111111111", 118, "01");
             Assert.Equal(Reply(p, unknown, p.Nack, ""), rig.Ask(unknown, 11));
             Assert.Equal(new[] { "A" }, seen);
@@ -226,12 +233,17 @@ namespace ObvoFen.Tests
 
             byte[] unknownRow = Elvis(0x0A, "010905");
             Assert.Equal(Reply(p, unknownRow, p.Nack, ""), rig.Ask(unknownRow, 4));
+            byte[] oddRead = Elvis(0x02, "010101");
+            Assert.Equal(Reply(p, oddRead, p.Nack, ""), rig.Ask(oddRead, 4));
             WorkOrderArgs vetoed = null;
             rig.Meter.BeforeWrite += (s, e) => { vetoed = e; e.Cancel = true; };
             byte[] write = Elvis(0x0A, "010205");
             Assert.Equal(Reply(p, write, p.Nack, ""), rig.Ask(write, 4));
             Assert.Equal(2, vetoed.WorkOrder.ItemList[0].RowId);
             Assert.Equal("0B", rig.Model.FindRow(1, 2).RawData.HexString);
+            rig.Meter.BeforeRead += (s, e) => e.Cancel = true;
+            byte[] read = Elvis(0x02, "0101");
+            Assert.Equal(Reply(p, read, p.Nack, ""), rig.Ask(read, 4));
         }
     }
 }
