@@ -104,9 +104,18 @@ namespace ObvoFen.Tests
             Dh960WorkOrder posted = Order(Dh960WorkOrder.enType.Read, (1, "00000000"));
             Assert.True(adapter.PostWorkOrder(posted));
             Assert.True(posted.WaitCompletion(out report));
+            adapter.ProcessWorkOrder(new Dh960WorkOrder() { Type = Dh960WorkOrder.enType.QueryAca }, out report);
+            Assert.False(report.IsOk);
             adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Write, (2, "0F")), out report);
             Assert.Equal(enErrCode.enErrCode_Nack, report.DhErrCode);
-            Assert.Equal(new[] { "begin", "item 00003039", "complete", "begin", "item ", "failed Nack" }, events);
+            // A plain reset (opcode 18) is refused by the emulated meter; a two-byte reset is not sent.
+            adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Reset, (0, "01")), out report);
+            adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Reset, (0, "0102")), out report);
+            // One group per item: row 2 is refused, row 3 written.
+            (adapter as Dh960ZveiAdapter).MaxMessageLen = 20;
+            adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Write, (2, "0F"), (3, "45464748")), out report);
+            Assert.Equal(new[] { "begin", "item 00003039", "complete", "begin", "failed None", "begin", "item ", "failed Nack",
+                                 "begin", "failed Nack", "begin", "failed InvalidItem", "begin", "item ", "item ", "failed Nack" }, events);
             Assert.Equal("0B", meter.MeterProxy.MemoryModel.FindRow(1, 2).RawData.HexString);
 
             adapter.Disconnect();

@@ -524,9 +524,7 @@ namespace ObvoFen.Dh960Protocol
                         if (OnWorkOrderFailed != null)
                             OnWorkOrderFailed(this, report);
 
-                        // An authentication failure falls through to later groups instead of
-                        // returning.
-                        break;
+                        return false;
                     default:
                         report.OverallResult = Dh960Report.enReportResult.Nack;
                         report.ErrorDescription = "Timeout";
@@ -541,8 +539,8 @@ namespace ObvoFen.Dh960Protocol
                 }
             }
 
-            // Only the last group's result decides the return value, so a Nack in an earlier group
-            // is not reported if the last group succeeds.
+            // A Nack in an earlier group has already set the report to Nack, so the order fails
+            // even when the last group succeeds.
             if (retErr != enErrCode.enErrCode_Ok &&
                 retErr != enErrCode.enErrCode_AckData &&
                 retErr != enErrCode.enErrCode_Ack)
@@ -552,7 +550,7 @@ namespace ObvoFen.Dh960Protocol
                 return false;
             }
 
-            return true;
+            return (report.OverallResult == Dh960Report.enReportResult.Ok);
 
         }
 
@@ -584,7 +582,10 @@ namespace ObvoFen.Dh960Protocol
 
             Dh960WorkOrderItem woItem = wo.ItemList[0];
             if (woItem.RawData.ByteLen != 1)
+            {
+                report.OverallResult = Dh960Report.enReportResult.InvalidItem;
                 return false;
+            }
 
             retErr = deviceChannel_.SendMessage(requestCommand, woItem.RawData.HexString, 
                                                 ref replyCommand, ref replyData);
@@ -607,9 +608,8 @@ namespace ObvoFen.Dh960Protocol
                     break;
             }
 
-            // Returns true whatever the reply was; the outcome is found only in OverallResult and
-            // DhErrCode.
-            return true;
+            // Only an Ack leaves the report Ok; any other reply fails the reset.
+            return (report.OverallResult == Dh960Report.enReportResult.Ok);
         }
 
 
@@ -894,11 +894,11 @@ namespace ObvoFen.Dh960Protocol
         }
 
         /// <summary>
-        /// Always fails with a null report.
+        /// Always fails with an empty report.
         /// </summary>
         private bool QueryAca(Dh960WorkOrder wo, out Dh960Report report)
         {
-            report = null;
+            report = new Dh960Report(wo);
             return (false);
         }
 
@@ -1282,7 +1282,9 @@ namespace ObvoFen.Dh960Protocol
                         if (adapter.OnWorkOrderBegin != null)
                             adapter.OnWorkOrderBegin(adapter, wo.Report);
 
-                        // Finally process the work order
+                        // Finally process the work order; None and other types fail with an
+                        // empty report.
+                        report = new Dh960Report(wo);
                         switch (wo.Type)
                         {
                             case Dh960WorkOrder.enType.None:
