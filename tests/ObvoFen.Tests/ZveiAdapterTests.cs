@@ -121,6 +121,8 @@ namespace ObvoFen.Tests
             adapter.Disconnect();
             for (int i = 0; i < 100 && (adapter as Dh960ZveiAdapter).Status != enAdapterStatus.Disconnected; i++) System.Threading.Thread.Sleep(20);
             Assert.Equal(enAdapterStatus.Disconnected, (adapter as Dh960ZveiAdapter).Status);
+            Dh960WorkOrder disconnect = new Dh960WorkOrder() { Type = Dh960WorkOrder.enType.Disconnect };
+            Assert.True(System.Threading.Tasks.Task.Run(() => adapter.ProcessWorkOrder(disconnect, out _)).Wait(5000));
             (adapter as Dh960ZveiAdapter).StopAutomatonManager();
             dispatcher.Enabled = false;
         }

@@ -1226,6 +1226,8 @@ namespace ObvoFen.Dh960Protocol
                         if (wo.Type == Dh960WorkOrder.enType.Disconnect)
                         {
                             adapter.Disconnect(wo, out report);
+                            wo.NotifyCompletion(report);
+                            wo = null;
                             continue;
                         }
 
