@@ -174,6 +174,12 @@ namespace ObvoFen.Tests
             Assert.Equal(Dh960Report.enReportResult.NotConnected, report.OverallResult);
             Assert.Equal(enErrCode.enErrCode_Timeout, report.DhErrCode);
             (adapter as Dh960ZveiAdapter).StopAutomatonManager();
+
+            // Without a log manager nothing is logged.
+            adapter = new Dh960ZveiAdapter() { SerialPortName = pty.A, EnableAutoConnect = true };
+            Assert.True(adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Read, (1, "00000000")), out report));
+            Assert.Equal(Dh960Report.enReportResult.NotConnected, report.OverallResult);
+            (adapter as Dh960ZveiAdapter).StopAutomatonManager();
         }
         static Dh971WorkOrder Dh971Order(Dh971WorkOrder.enWorkOrderType type, ulong cellId, params (ushort row, string data)[] rows)
         {

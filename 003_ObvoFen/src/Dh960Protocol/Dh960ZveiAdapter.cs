@@ -1410,7 +1410,7 @@ namespace ObvoFen.Dh960Protocol
                 // completed here without being sent.
                 if (wo.TargetAddress.ByteLen != 6)
                 {
-                    logClient_.Log(enLogLevel.enLogLevel_MESSAGE,"SetupValbezaMeter",
+                    logClient_?.Log(enLogLevel.enLogLevel_MESSAGE,"SetupValbezaMeter",
                         "Invalid Target Address", false);
 
                     report = new Dh960Report(wo);
@@ -1526,9 +1526,8 @@ namespace ObvoFen.Dh960Protocol
             {
                 deviceManager = new ZveiDeviceManager();
 
-                // logClient_ is used without a null check from here on, so LogManager must be set
-                // before the automaton starts.
-                logClient_.Log(enLogLevel.enLogLevel_DEBUG, "InitializeZveiObjects",
+                // Without a LogManager there is no log client and nothing is logged.
+                logClient_?.Log(enLogLevel.enLogLevel_DEBUG, "InitializeZveiObjects",
                     "Retrieving device on port " + serialPortName_ + " (" + serialPortDescription_ + ")", false);
 
                 // No need to close it since the ZveiDeviceManager
@@ -1537,7 +1536,7 @@ namespace ObvoFen.Dh960Protocol
 
                 if (genericDevice == null)
                 {
-                    logClient_.Log(enLogLevel.enLogLevel_MESSAGE, "InitializeZveiObjects",
+                    logClient_?.Log(enLogLevel.enLogLevel_MESSAGE, "InitializeZveiObjects",
                         String.Format("Unable to open configured port {0:s}", serialPortName_), false);
 
                     return false;
@@ -1551,13 +1550,13 @@ namespace ObvoFen.Dh960Protocol
                 // references.
                 channel = meterDevice;
 
-                logClient_.Log(enLogLevel.enLogLevel_INFO, "InitializeZveiObjects",
+                logClient_?.Log(enLogLevel.enLogLevel_INFO, "InitializeZveiObjects",
                     String.Format("Port {0:s} allocated.", serialPortName_), false);
             }
             catch (Exception e)
             {
                 // Fatal error without recovery so exit
-                logClient_.Log(enLogLevel.enLogLevel_MESSAGE, "InitializeZveiObjects",
+                logClient_?.Log(enLogLevel.enLogLevel_MESSAGE, "InitializeZveiObjects",
                     e.Message, true);
 
                 return false;
