@@ -1757,11 +1757,8 @@ namespace ObvoFen.Dh960Protocol
                     case Dh960WorkOrder.enType.Read:
                         if (woItem.IsReadable)
                         {
-                            // Only the estimate updated below at 1628 matters; the group total is
-                            // already increased here and again there, so each item is counted
-                            // twice toward the limit.
+                            // The group total is increased below, once the item joins its group.
                             newGroup = ((rdItemLen + (int)woItem.ByteLen) > maxMessageLen_);
-                            rdItemLen += (int)woItem.ByteLen;
                         }
                         else
                             discardItem = true;
@@ -1771,7 +1768,6 @@ namespace ObvoFen.Dh960Protocol
                         {
                             // Consider the row id space
                             newGroup = ((wrItemLen + (int)woItem.ByteLen + 1) > maxMessageLen_);
-                            wrItemLen += ((int)woItem.ByteLen + 1);
                         }
                         else
                             discardItem = true;
