@@ -104,14 +104,25 @@ namespace ObvoFen.Tests
             Dh960WorkOrder posted = Order(Dh960WorkOrder.enType.Read, (1, "00000000"));
             Assert.True(adapter.PostWorkOrder(posted));
             Assert.True(posted.WaitCompletion(out report));
+            adapter.ProcessWorkOrder(new Dh960WorkOrder() { Type = Dh960WorkOrder.enType.QueryAca }, out report);
+            Assert.False(report.IsOk);
             adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Write, (2, "0F")), out report);
             Assert.Equal(enErrCode.enErrCode_Nack, report.DhErrCode);
-            Assert.Equal(new[] { "begin", "item 00003039", "complete", "begin", "item ", "failed Nack" }, events);
+            // A plain reset (opcode 18) is refused by the emulated meter; a two-byte reset is not sent.
+            adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Reset, (0, "01")), out report);
+            adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Reset, (0, "0102")), out report);
+            // One group per item: row 2 is refused, row 3 written.
+            (adapter as Dh960ZveiAdapter).MaxMessageLen = 20;
+            adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Write, (2, "0F"), (3, "45464748")), out report);
+            Assert.Equal(new[] { "begin", "item 00003039", "complete", "begin", "failed None", "begin", "item ", "failed Nack",
+                                 "begin", "failed Nack", "begin", "failed InvalidItem", "begin", "item ", "item ", "failed Nack" }, events);
             Assert.Equal("0B", meter.MeterProxy.MemoryModel.FindRow(1, 2).RawData.HexString);
 
             adapter.Disconnect();
             for (int i = 0; i < 100 && (adapter as Dh960ZveiAdapter).Status != enAdapterStatus.Disconnected; i++) System.Threading.Thread.Sleep(20);
             Assert.Equal(enAdapterStatus.Disconnected, (adapter as Dh960ZveiAdapter).Status);
+            Dh960WorkOrder disconnect = new Dh960WorkOrder() { Type = Dh960WorkOrder.enType.Disconnect };
+            Assert.True(System.Threading.Tasks.Task.Run(() => adapter.ProcessWorkOrder(disconnect, out _)).Wait(5000));
             (adapter as Dh960ZveiAdapter).StopAutomatonManager();
             dispatcher.Enabled = false;
         }
@@ -162,6 +173,12 @@ namespace ObvoFen.Tests
             Assert.True(adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Read, (1, "00000000")), out Dh960Report report));
             Assert.Equal(Dh960Report.enReportResult.NotConnected, report.OverallResult);
             Assert.Equal(enErrCode.enErrCode_Timeout, report.DhErrCode);
+            (adapter as Dh960ZveiAdapter).StopAutomatonManager();
+
+            // Without a log manager nothing is logged.
+            adapter = new Dh960ZveiAdapter() { SerialPortName = pty.A, EnableAutoConnect = true };
+            Assert.True(adapter.ProcessWorkOrder(Order(Dh960WorkOrder.enType.Read, (1, "00000000")), out report));
+            Assert.Equal(Dh960Report.enReportResult.NotConnected, report.OverallResult);
             (adapter as Dh960ZveiAdapter).StopAutomatonManager();
         }
         static Dh971WorkOrder Dh971Order(Dh971WorkOrder.enWorkOrderType type, ulong cellId, params (ushort row, string data)[] rows)

@@ -524,9 +524,7 @@ namespace ObvoFen.Dh960Protocol
                         if (OnWorkOrderFailed != null)
                             OnWorkOrderFailed(this, report);
 
-                        // An authentication failure falls through to later groups instead of
-                        // returning.
-                        break;
+                        return false;
                     default:
                         report.OverallResult = Dh960Report.enReportResult.Nack;
                         report.ErrorDescription = "Timeout";
@@ -541,8 +539,8 @@ namespace ObvoFen.Dh960Protocol
                 }
             }
 
-            // Only the last group's result decides the return value, so a Nack in an earlier group
-            // is not reported if the last group succeeds.
+            // A Nack in an earlier group has already set the report to Nack, so the order fails
+            // even when the last group succeeds.
             if (retErr != enErrCode.enErrCode_Ok &&
                 retErr != enErrCode.enErrCode_AckData &&
                 retErr != enErrCode.enErrCode_Ack)
@@ -552,7 +550,7 @@ namespace ObvoFen.Dh960Protocol
                 return false;
             }
 
-            return true;
+            return (report.OverallResult == Dh960Report.enReportResult.Ok);
 
         }
 
@@ -584,7 +582,10 @@ namespace ObvoFen.Dh960Protocol
 
             Dh960WorkOrderItem woItem = wo.ItemList[0];
             if (woItem.RawData.ByteLen != 1)
+            {
+                report.OverallResult = Dh960Report.enReportResult.InvalidItem;
                 return false;
+            }
 
             retErr = deviceChannel_.SendMessage(requestCommand, woItem.RawData.HexString, 
                                                 ref replyCommand, ref replyData);
@@ -607,9 +608,8 @@ namespace ObvoFen.Dh960Protocol
                     break;
             }
 
-            // Returns true whatever the reply was; the outcome is found only in OverallResult and
-            // DhErrCode.
-            return true;
+            // Only an Ack leaves the report Ok; any other reply fails the reset.
+            return (report.OverallResult == Dh960Report.enReportResult.Ok);
         }
 
 
@@ -894,11 +894,11 @@ namespace ObvoFen.Dh960Protocol
         }
 
         /// <summary>
-        /// Always fails with a null report.
+        /// Always fails with an empty report.
         /// </summary>
         private bool QueryAca(Dh960WorkOrder wo, out Dh960Report report)
         {
-            report = null;
+            report = new Dh960Report(wo);
             return (false);
         }
 
@@ -1226,6 +1226,8 @@ namespace ObvoFen.Dh960Protocol
                         if (wo.Type == Dh960WorkOrder.enType.Disconnect)
                         {
                             adapter.Disconnect(wo, out report);
+                            wo.NotifyCompletion(report);
+                            wo = null;
                             continue;
                         }
 
@@ -1282,7 +1284,9 @@ namespace ObvoFen.Dh960Protocol
                         if (adapter.OnWorkOrderBegin != null)
                             adapter.OnWorkOrderBegin(adapter, wo.Report);
 
-                        // Finally process the work order
+                        // Finally process the work order; None and other types fail with an
+                        // empty report.
+                        report = new Dh960Report(wo);
                         switch (wo.Type)
                         {
                             case Dh960WorkOrder.enType.None:
@@ -1406,7 +1410,7 @@ namespace ObvoFen.Dh960Protocol
                 // completed here without being sent.
                 if (wo.TargetAddress.ByteLen != 6)
                 {
-                    logClient_.Log(enLogLevel.enLogLevel_MESSAGE,"SetupValbezaMeter",
+                    logClient_?.Log(enLogLevel.enLogLevel_MESSAGE,"SetupValbezaMeter",
                         "Invalid Target Address", false);
 
                     report = new Dh960Report(wo);
@@ -1522,9 +1526,8 @@ namespace ObvoFen.Dh960Protocol
             {
                 deviceManager = new ZveiDeviceManager();
 
-                // logClient_ is used without a null check from here on, so LogManager must be set
-                // before the automaton starts.
-                logClient_.Log(enLogLevel.enLogLevel_DEBUG, "InitializeZveiObjects",
+                // Without a LogManager there is no log client and nothing is logged.
+                logClient_?.Log(enLogLevel.enLogLevel_DEBUG, "InitializeZveiObjects",
                     "Retrieving device on port " + serialPortName_ + " (" + serialPortDescription_ + ")", false);
 
                 // No need to close it since the ZveiDeviceManager
@@ -1533,7 +1536,7 @@ namespace ObvoFen.Dh960Protocol
 
                 if (genericDevice == null)
                 {
-                    logClient_.Log(enLogLevel.enLogLevel_MESSAGE, "InitializeZveiObjects",
+                    logClient_?.Log(enLogLevel.enLogLevel_MESSAGE, "InitializeZveiObjects",
                         String.Format("Unable to open configured port {0:s}", serialPortName_), false);
 
                     return false;
@@ -1547,13 +1550,13 @@ namespace ObvoFen.Dh960Protocol
                 // references.
                 channel = meterDevice;
 
-                logClient_.Log(enLogLevel.enLogLevel_INFO, "InitializeZveiObjects",
+                logClient_?.Log(enLogLevel.enLogLevel_INFO, "InitializeZveiObjects",
                     String.Format("Port {0:s} allocated.", serialPortName_), false);
             }
             catch (Exception e)
             {
                 // Fatal error without recovery so exit
-                logClient_.Log(enLogLevel.enLogLevel_MESSAGE, "InitializeZveiObjects",
+                logClient_?.Log(enLogLevel.enLogLevel_MESSAGE, "InitializeZveiObjects",
                     e.Message, true);
 
                 return false;
@@ -1754,11 +1757,8 @@ namespace ObvoFen.Dh960Protocol
                     case Dh960WorkOrder.enType.Read:
                         if (woItem.IsReadable)
                         {
-                            // Only the estimate updated below at 1628 matters; the group total is
-                            // already increased here and again there, so each item is counted
-                            // twice toward the limit.
+                            // The group total is increased below, once the item joins its group.
                             newGroup = ((rdItemLen + (int)woItem.ByteLen) > maxMessageLen_);
-                            rdItemLen += (int)woItem.ByteLen;
                         }
                         else
                             discardItem = true;
@@ -1768,7 +1768,6 @@ namespace ObvoFen.Dh960Protocol
                         {
                             // Consider the row id space
                             newGroup = ((wrItemLen + (int)woItem.ByteLen + 1) > maxMessageLen_);
-                            wrItemLen += ((int)woItem.ByteLen + 1);
                         }
                         else
                             discardItem = true;
