@@ -23,6 +23,8 @@ namespace ObvoFen.Tests
             multi.HexString = "FFEEDD";
             Assert.Equal("EEDD", multi.RawDataList[1].HexString);
             Assert.Equal(0xDD, multi[2]);
+            Assert.Throws<FormatException>(() => multi.HexString = "11ZZ33");
+            Assert.Equal("FFEEDD", multi.HexString);
 
             RawVector<short> vector = new RawVector<short>(ref rd, 0, 32, 16);
             Assert.Equal("0102FFB0", vector.HexString);
@@ -62,6 +64,9 @@ namespace ObvoFen.Tests
             Assert.True(key.IsValid);
             key = new AuthenticationKey(AuthenticationKey.enType.Valbeza, key.Value);
             Assert.False(key.IsValid);
+            key.FixLenghtErrors();
+            Assert.True(key.IsValid);
+            key = new AuthenticationKey(AuthenticationKey.enType.Evvanix, "AB");
             key.FixLenghtErrors();
             Assert.True(key.IsValid);
 

@@ -66,13 +66,13 @@ namespace ObvoFen.Common
         }
 
         /// <summary>
-        /// Pads with zeros and cuts to 32 characters, e.g. "AB" becomes "AB" plus 30 zeros; this is
-        /// always 32, whatever the key type.
+        /// Pads with zeros and cuts to the length of the key type, e.g. a Valbeza key "AB" becomes
+        /// "AB" plus 30 zeros.
         /// </summary>
         public void FixLenghtErrors()
         {
-            Value = Value + new string('0', 32);
-            Value = Value.Substring(0, 32);
+            Value = Value + new string('0', len_);
+            Value = Value.Substring(0, len_);
         }
     }
 }

@@ -81,6 +81,9 @@ namespace ObvoFen.Common
                 // Text must hold exactly two hex characters per byte across all items. For
                 // example, items of 2 and 3 bytes need 10 characters.
                 if (value.Length != ByteLen * 2) throw new Exception("Hex String Lenght mismatch");
+                // An item ignores text that does not parse, so the whole text is checked before any
+                // item is changed.
+                if (new RawData(value).ByteLen != ByteLen) throw new FormatException("Hex String is not hexadecimal");
 
                 try
                 {
