@@ -36,6 +36,15 @@ namespace ObvoFen.Tests
         }
 
         [Fact]
+        public void AnItemTheSoftwareVersionLacksIsNeitherReadNorWritten()
+        {
+            Dh960WorkOrderItem item = new Dh960WorkOrderItem() { AccessMode = enAccessMode.Full };
+            item.QueryVersionDbSupport += (s, e) => item.IsSupportedByCurrentSoftwareVersion = false;
+            Assert.False(item.IsReadable);
+            Assert.False(item.IsWritable);
+        }
+
+        [Fact]
         public void WaitCompletionIsReleasedByAFailure()
         {
             Dh960WorkOrder wo = new Dh960WorkOrder();

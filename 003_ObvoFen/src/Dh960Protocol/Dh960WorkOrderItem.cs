@@ -75,11 +75,12 @@ namespace ObvoFen.Dh960Protocol
         {
             get
             {
-                // Readable whenever the mode is neither None nor WriteOnly; the version flag
-                // is forced to true here, so a false value set earlier never blocks a read.
+                // Readable when the mode is neither None nor WriteOnly and the software version
+                // supports the row; handlers are asked as for IsWritable.
                 if (AccessMode == enAccessMode.None || AccessMode == enAccessMode.WriteOnly)
                     return false;
-                IsSupportedByCurrentSoftwareVersion = true;
+                if (this.QueryVersionDbSupport != null)
+                    this.QueryVersionDbSupport(this, new EventArgs());
                 return IsSupportedByCurrentSoftwareVersion;
             }
         }
