@@ -35,6 +35,13 @@ namespace ObvoFen.Tests
             Assert.Same(energy, table.Rows[1].GetCellById(1));
             Assert.Same(energy, table.Rows[1].CellsByName["Energy"]);
             Assert.NotSame(energy, table.Cells[0, 1]);
+
+            string gaps = Path.GetTempFileName();
+            File.WriteAllText(gaps, "<Table Id=\"3\" Name=\"Gaps\" Rows=\"1\"><Cell Index=\"2\" Name=\"A\" ByteLen=\"1\" Type=\"Binary\"/>"
+                + "<Cell Index=\"5\" Name=\"B\" ByteLen=\"1\" Type=\"Binary\"/></Table>");
+            Assert.True(table.LoadModel(gaps));
+            File.Delete(gaps);
+            Assert.Equal(new[] { "A", "B" }, new[] { table.Cells[0, 0].Name, table.Cells[0, 1].Name });
         }
 
         [Fact]
