@@ -81,6 +81,13 @@ namespace ObvoFen.Tests
             Assert.False(row.Update(new byte[] { 1, 2 }));
             Assert.ThrowsAny<Exception>(() => row.RawData = new ObvoFen.Common.RawData("0102"));
             Assert.Equal("00000000", row.RawData.HexString);
+
+            int writes = 0;
+            ((MemoryModelItem)row).PropertyChanged += (s, e) => writes++;
+            ObvoFen.Common.RawData fresh = new ObvoFen.Common.RawData("00000001");
+            row.RawData = fresh;
+            fresh.SetValue(0, 8, 2);
+            Assert.NotEqual(0, writes);
         }
 
         [Fact]

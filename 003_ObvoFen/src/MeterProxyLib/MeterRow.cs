@@ -59,8 +59,7 @@ namespace ObvoFen.MeterProxyLib
 
     protected void Initialize()
     {
-      // Subscribes to the initial buffer only; a RawData replaced through the setter raises no
-      // change events.
+      // Subscribes to the initial buffer; the setter moves the subscription to a replacing RawData.
       rawData_.PropertyChanged += rawData__PropertyChanged;
       
       // Set initial marks 
@@ -102,7 +101,12 @@ namespace ObvoFen.MeterProxyLib
     			throw new Exception(msg);
     		}
     	  
-    		if (rawData_.HexString != value.HexString) rawData_ = value;
+    		if (rawData_.HexString != value.HexString)
+    		{
+    			rawData_.PropertyChanged -= rawData__PropertyChanged;
+    			rawData_ = value;
+    			rawData_.PropertyChanged += rawData__PropertyChanged;
+    		}
     	}
     }
     
@@ -151,17 +155,19 @@ namespace ObvoFen.MeterProxyLib
     {
     	if (PropertyChanged != null) 
     	{
-    		// Raised on the WPF dispatcher so bound UI updates on its own thread; this requires
-    		// Application.Current.
+    		// Raised on the WPF dispatcher so bound UI updates on its own thread; with no WPF
+    		// application it is raised on this thread.
     		RaiseOnDispatcher(propName);
     	}
     }
 
     // Names WPF types, so it stays out of NotifyPropertyChange: with no subscriber no WPF is loaded.
+    // The handler is read again when the call runs, as the last subscriber may have left by then.
     private void RaiseOnDispatcher(string propName)
     {
-    		Application.Current.Dispatcher.BeginInvoke(new Action(()
-    		   			=> { PropertyChanged(this, new PropertyChangedEventArgs(propName)); }));
+    		if (Application.Current == null) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propName));
+    		else Application.Current.Dispatcher.BeginInvoke(new Action(()
+    		   			=> { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propName)); }));
     }
     
     public virtual bool Update(byte[] data)
