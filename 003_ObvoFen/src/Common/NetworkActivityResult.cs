@@ -154,7 +154,9 @@ namespace ObvoFen.Common {
                 nodeResults_[aca].AddResult(res);
             }
             else {
-                nodeResults_.Add(aca, res);
+                // A copy, so that outcomes added here later leave the other result's entry alone.
+                nodeResults_.Add(aca, new MeterActivityResults());
+                nodeResults_[aca].AddResult(res);
             }
         }
 

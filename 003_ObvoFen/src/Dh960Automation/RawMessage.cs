@@ -207,13 +207,13 @@ namespace ObvoFen.Dh960Automation
                 PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
         /// <summary>
-        /// Only Result raises PropertyChanged here; the reply fields are cleared silently.
+        /// Clears the result and the reply fields, each raising PropertyChanged.
         /// </summary>
         public void ClearResult()
         {
             Result = "";
-            replyId_ = null;
-            replyData_ = null;
+            ReplyId = null;
+            ReplyData = null;
         }
         /// <summary>
         /// With no security only unauthenticated commands fit, while both authenticated levels need

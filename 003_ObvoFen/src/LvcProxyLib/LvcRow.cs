@@ -44,8 +44,9 @@ namespace ObvoFen.LvcProxyLib
 
 		internal void SetCell (int id, LvcCell cell)
 		{
-			// Replaces any cell already under this id or name; a cell with a new name leaves the
-			// old name entry behind.
+			// Replaces any cell already under this id or name; the name entry of a replaced cell
+			// goes with it.
+			if (cellsById_.ContainsKey(id)) cellsByName_.Remove(((LvcCell) cellsById_[id]).Name);
 			cellsById_[id] = cell; 
 			cellsByName_[cell.Name] = cell; 
 		}

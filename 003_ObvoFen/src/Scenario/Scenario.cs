@@ -33,8 +33,8 @@ namespace ObvoFen.Scenario
         public bool Save(string fileName)
         {
 
-            // No using block, so if a write throws the file stays open until finalization.
-            StreamWriter sw = new StreamWriter(fileName);
+            // The using declaration closes the file also when a write throws.
+            using StreamWriter sw = new StreamWriter(fileName);
             foreach (ScenarioStatement statement in rows_)
             {
                 sw.Write(statement.GetLine() + "\r\n");
