@@ -212,6 +212,11 @@ namespace ObvoFen.Tests
             Assert.Equal(expected, rig.Ask(read, expected.Length));
             Assert.True(memory[enCeInternalDevice.Eeprom].Read("0010", 4, out string data));
             Assert.Equal("11223344", data);
+            memory[enCeInternalDevice.Eeprom].OnReadRequest += (s, e) => e.Data = new RawData("AB"); // a shorter reply
+            Assert.True(memory[enCeInternalDevice.Eeprom].Read("0010", 4, out data));
+            Assert.Equal("AB", data);
+            memory.CurrentAddress = "FFFF";
+            Assert.False(memory.Write(new RawData("00010008"))); // no device has code 8
         }
 
         [Fact]

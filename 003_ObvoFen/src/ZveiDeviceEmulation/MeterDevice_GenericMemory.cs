@@ -109,8 +109,8 @@ namespace ObvoFen.ZveiDeviceEmulation
 
             data = args.Data.HexString;
             // Handler changes to the data are also written back into memory, so later reads see
-            // them.
-            Array.Copy(args.Data.ByteArray, 0, this.memory_, memoryOffset, len);
+            // them; a shorter buffer is written back only as far as it goes.
+            Array.Copy(args.Data.ByteArray, 0, this.memory_, memoryOffset, Math.Min(len, args.Data.ByteLen));
             return true;
             
         }

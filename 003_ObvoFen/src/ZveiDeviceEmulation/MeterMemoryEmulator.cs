@@ -62,7 +62,11 @@ namespace ObvoFen.ZveiDeviceEmulation
                     return false;
                 }
 
-                // set the current device
+                // set the current device; a code with no device is rejected
+                if (!deviceList_.ContainsKey(DeviceCode2Enum(data[3])))
+                {
+                    return false;
+                }
                 SelectedDevice = DeviceCode2Enum(data[3]);
 
                 return true;
@@ -78,8 +82,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 
         /// <summary>
         /// Maps a device select code to a device. WriteReq has no code here, and unlisted codes
-        /// such as 8 or 19 give None, which has no entry in deviceList_. A later Read or Write
-        /// after such a selection throws KeyNotFoundException.
+        /// such as 8 or 19 give None, which has no entry in deviceList_, so Write rejects them.
         /// </summary>
         private enCeInternalDevice DeviceCode2Enum(byte devCode)
         {
