@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using ObvoFen.Common;
@@ -133,6 +134,15 @@ namespace ObvoFen.Tests
             Assert.Equal(ZveiChannelEmulator.enProtocolStatus.Idle, rig.Emulator.ProtocolStatus);
             Assert.Equal(enDh960ChannelStatus.Idle, rig.Dispatcher.Status);
             Assert.Equal("Zvei Channel Emulator::Idle", rig.Dispatcher.ProtocolDescription);
+
+            rig.Emulator.Stop(); // an emulator left in the default mode, EmulationMode never assigned
+            ZveiChannelEmulator plain = new ZveiChannelEmulator() { PortName = rig.Emulator.PortName, SerialNumber = "/EMU5TEST", IsEnabled = true };
+            Assert.True(plain.Start());
+            rig.OpenIecSession();
+            Assert.Equal(new byte[] { 0x06 }, rig.Ask(Iec("P2", "", "00010C05090B2B00C8A27D81792ABBD6"), 1));
+            rig.AskUnanswered(Ascii("\u0001B0\u0003q"));
+            plain.Stop();
+            Assert.Equal(ZveiChannelEmulator.enProtocolStatus.Idle, plain.ProtocolStatus);
         }
 
         [Fact]
@@ -148,6 +158,9 @@ namespace ObvoFen.Tests
             byte[] write = Elvis(0x0A, "010100000042");
             Assert.Equal(Reply(p, write, p.Ack, ""), rig.Ask(write, 4));
             Assert.Equal("00000042", rig.Model.FindRow(1, 1).RawData.HexString);
+            SerialPort port = (SerialPort)typeof(ZveiChannelEmulator).GetField("commPort_", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rig.Emulator);
+            rig.Emulator.EmulationMode = Mode.KaifaMeter;
+            Assert.Equal((7, Parity.Even), (port.DataBits, port.Parity));
         }
 
         [Fact]
@@ -162,6 +175,7 @@ namespace ObvoFen.Tests
             byte[] read = Valbeza("010203040506", 0x06, "010102");
             byte[] expected = Reply(p, read, 0x07, Rows);
             Assert.Equal(expected, rig.Ask(read, expected.Length));
+            Assert.Equal(19200, ((SerialPort)typeof(ZveiChannelEmulator).GetField("commPort_", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rig.Emulator)).BaudRate);
             rig.AskUnanswered(Valbeza("0A0B0C0D0E0F", 0x06, "0101"));
         }
 
@@ -206,6 +220,10 @@ namespace ObvoFen.Tests
             Assert.Equal(enCeInternalDevice.Eeprom, memory.SelectedDevice);
             Assert.Equal(ack, rig.Ask(Iec("NL", "0010", "04"), 1));
             Assert.Equal(ack, rig.Ask(Iec("W1", "0010", "001011223344"), 1));
+            byte[] split = Iec("W1", "0010", "001011223344");
+            rig.Hhu.Write(split, 0, 4); // the same command again, over two receive events
+            Thread.Sleep(500);
+            Assert.Equal(ack, rig.Ask(split[4..], 1));
 
             byte[] read = Iec("R1", "0010", "04");
             byte[] expected = Reply(new ZveiEvvanixProtocol(), read, 0x07, "11223344");

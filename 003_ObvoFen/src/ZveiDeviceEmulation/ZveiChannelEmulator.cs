@@ -56,8 +56,9 @@ namespace ObvoFen.ZveiDeviceEmulation
 		
 		protected ObvoFen.DeviceEmulation.enDh960ChannelStatus status_ = ObvoFen.DeviceEmulation.enDh960ChannelStatus.Idle; 
 		/// <summary>
-		/// Only the EmulationMode setter assigns this. Until then it is null, and SendMessage,
-		/// ProcessIncomingMsg and a break check in IdleSession all use it.
+		/// The constructor sets the protocol of the default Kaifa mode and the EmulationMode
+		/// setter changes it. SendMessage, ProcessIncomingMsg and a break check in IdleSession all
+		/// use it.
 		/// </summary>
 		private IZveiProtocol currentProtocol_;
 		internal ZveiEvvanixProtocol evvanixProtocol_ = new ZveiEvvanixProtocol(); 
@@ -100,6 +101,7 @@ namespace ObvoFen.ZveiDeviceEmulation
             commPort_.ErrorReceived += new SerialErrorReceivedEventHandler(commPort__ErrorReceived);
 			commPort_.RtsEnable = false;
 			commPort_.DtrEnable = false;
+			currentProtocol_ = evvanixProtocol_;
 		}
 
 
@@ -174,10 +176,12 @@ namespace ObvoFen.ZveiDeviceEmulation
 						{
 							case enMatchResult.Ok:
 				                // The Valbeza meter has no P2 exchange. Its speed confirmation
-				                // opens the session directly.
+				                // opens the session directly: the echo goes out at the initial
+				                // speed, then the port switches to the session speed.
 				                if (emulationMode_ == enEmulationMode.ValbezaMeter)
 				                {
                                     SetStatusIdleSession();
+                                    commPort_.BaudRate = sessionSpeed_;
 				                }
 				                else
 				                {
@@ -199,9 +203,12 @@ namespace ObvoFen.ZveiDeviceEmulation
 								SetStatusIdleSession();
 								break;
 							// Anything that does not match P2 is handled as an NL request in its
-							// own session. The FindNlMsg result does not change this path.
+							// own session. The FindNlMsg result does not change this path, and
+							// the offset it clears on a match is kept for the request.
 							case enMatchResult.Fail:
+							    int nlMsgLen = currentMsgOffset_;
 							    FindNlMsg();
+							    currentMsgOffset_ = nlMsgLen;
 							    SetStatusIdleNLSession();
 								ProcessIncomingNLMsg();
 								break;
@@ -453,10 +460,10 @@ namespace ObvoFen.ZveiDeviceEmulation
 						currentProtocol_ = valbezaProtocol_;
 						break;
 				}
-				// This runs before emulationMode_ is assigned, so the port is opened with the
-				// parity and data bits of the mode held until now.
-				SetStatusIdle();
+				// emulationMode_ is assigned first, so the port is opened with the parity and data
+				// bits of the new mode.
 				emulationMode_ = value; 
+				SetStatusIdle();
 			}
 		}
 		#endregion
@@ -739,11 +746,15 @@ namespace ObvoFen.ZveiDeviceEmulation
 		private void ProcessIncomingNLMsg()
 		{
 
-            // Splits the whole buffer, not only up to the offset. The capture groups keep the
+            // A command is handled once its ETX has arrived, so one split over several receive
+            // events waits for the rest.
+            if (Array.IndexOf(currentMsg_, (byte) 0x03, 0, currentMsgOffset_) < 0)
+                return;
+            // Splits the buffer up to the offset. The capture groups keep the
             // delimiters in the result. For example, "\x01NL\x02FFFF(02)\x03" gives [2]="NL",
             // [4]="FFFF" and [6]="02".
             string[] messageParts = Regex.Split(
-                Encoding.ASCII.GetString(currentMsg_), "(\\x01)|(\\x02)|([(])|([)])");
+                Encoding.ASCII.GetString(currentMsg_, 0, currentMsgOffset_), "(\\x01)|(\\x02)|([(])|([)])");
             if (messageParts.Length < 9)
             {
                 var xc = new Dh960TransactionArgs();
