@@ -52,6 +52,17 @@ namespace ObvoFen.Tests
             Assert.Equal("Idle", server.State);
             client.Disconnect();
             Assert.False(client.Send(new GenericMessage { Name = "Ping" }, out _));
+
+            // A client that closes its end ends the session; a new Start serves the next client.
+            server.Start();
+            Connect(port).Disconnect();
+            Assert.True(SpinWait.SpinUntil(() => server.State == "Idle", 5000));
+            server.Start();
+            GenericMessage ping = new GenericMessage { Name = "Ping" };
+            ping.AddParameter("Text", "string", "again");
+            Assert.True(Connect(port).Send(ping, out GenericMessage again));
+            Assert.Equal("again", again.GetParamValue("Echo"));
+            server.Stop();
         }
 
         [Fact]

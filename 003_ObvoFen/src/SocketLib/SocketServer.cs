@@ -99,9 +99,10 @@ public class SocketServer
         {
             self.tcpListener_.Start();
 
-            // Only one client is accepted. When that session ends the thread returns, and Start
-            // must be called again.
+            // Only one client is accepted, so the listener is stopped and the port freed. When that
+            // session ends the thread returns, and Start must be called again.
             Socket s = self.sessionSocket_ = self.tcpListener_.AcceptSocket();
+            self.tcpListener_.Stop();
             self.state_ = "InSession";
             if (self.StatusChanged != null)
             {
@@ -135,7 +136,8 @@ public class SocketServer
             byte[] answer;
             IProtocol protocol = protocol_ ?? new SoapProtocol();
 
-            // The loop ends only by an exception, which closes the socket.
+            // The loop ends only by an exception, which closes the socket. A client that closes
+            // its end leaves the socket readable with nothing available.
             while (true)
             {
                 if (s.Available > 0)
@@ -197,14 +199,19 @@ public class SocketServer
                     // The whole buffer is dropped after each reply.
                     received = 0;
                 }
+                else if (s.Poll(100000, SelectMode.SelectRead) && s.Available == 0)
+                {
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                }
             }
         }
-        catch (Exception ex)
+        catch
         {
             ObvoFen.Logger.LogServiceManager.Instance[this].Log(LOGGERATLLib.enLogLevel.enLogLevelDebug, "ProcessIncomingMessage", "Closing socket......");
             s.Close();
-            // The socket closed by Stop or Start ends the session as a failure of the main thread.
-            if (ex is ObjectDisposedException) throw;
+            // The session's end, by the client or by Stop or Start, ends the main thread as a
+            // failure, which sets the state back to Idle.
+            throw;
         }
     }
 
