@@ -31,8 +31,9 @@ namespace ObvoFen.SocketLib
         {
             // Only the first address returned is used.
             IPAddress[] addr = System.Net.Dns.GetHostAddresses("testhost.example");
-            // Each Start click creates a new server and replaces the reference to the previous
-            // one.
+            // Each Start click stops the previous server, freeing its port, then creates a new
+            // server and replaces the reference to the previous one.
+            if (srv_ != null) srv_.Stop();
             srv_ = new SocketServer(addr[0], 10000);
             srv_.MessageReceived += new EventHandler<MessageReceivedArgs>(srv__MessageReceived);
             srv_.StatusChanged += new System.EventHandler(srv__StatusChanged);
