@@ -119,11 +119,13 @@ namespace ObvoFen.Tests
             {
                 Dh960Report read = Done(PostOrder(adapter, Dh960WorkOrder.enType.Read, Meter1, "", ""));
                 Assert.Equal(Dh960Report.enReportResult.Ok, read.OverallResult);
+                Assert.Equal(enErrCode.EC_ACK_OK, read.DhErrCode);
                 Assert.Equal(new[] { "11121314", "21222324" }, read.ItemList.Select(i => i.RawData.HexString));
 
                 Assert.Equal(Dh960Report.enReportResult.Ok, Done(PostOrder(adapter, Dh960WorkOrder.enType.Write, Meter1, "A1A2A3A4", "B1B2B3B4")).OverallResult);
                 read = Done(PostOrder(adapter, Dh960WorkOrder.enType.Read, Meter1, "", ""));
                 Assert.Equal(new[] { "A1A2A3A4", "B1B2B3B4" }, read.ItemList.Select(i => i.RawData.HexString));
+                Assert.Equal(Dh960Report.enReportResult.Nack, Done(PostOrder(adapter, Dh960WorkOrder.enType.Set, Meter1, "")).OverallResult);
 
                 // Queued behind the unknown meter's order: a short address, then a good read.
                 Dh960WorkOrder unknown = PostOrder(adapter, Dh960WorkOrder.enType.Read, "FFEEDDCCBBAA", "");

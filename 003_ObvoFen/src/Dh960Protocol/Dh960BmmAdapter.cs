@@ -342,7 +342,6 @@ namespace ObvoFen.Dh960Protocol
                         break;
                 }
             }
-            report.DhErrCode = enErrCode.EC_ACK_NACK;
             return true;
         }
 
@@ -917,6 +916,9 @@ namespace ObvoFen.Dh960Protocol
                                 adapter.OnWorkOrderBegin(adapter, null);
                             }
 
+                            // A type served by none of the cases below fails with a Nack report of
+                            // its own, not the previous order's.
+                            report = new Dh960Report(wo) { OverallResult = Dh960Report.enReportResult.Nack };
                             switch (wo.Type)
                             {
                                 case Dh960WorkOrder.enType.None:
