@@ -96,8 +96,9 @@ namespace ObvoFen.BmmProxyLib
         {
             GenericMessage request = new GenericMessage();
 
-            // Guards on the selected meter, although the target is the address passed in.
-            if (selectedMeter_ == null)
+            // Guards on the target address passed in (the selected meter's is null until the list
+            // is loaded).
+            if (targetAddress == null)
                 return enErrCode.ArgumentError;
 
             request.Name = MSG_SEND_MESSAGE;
