@@ -1,4 +1,6 @@
+using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ObvoFen.Dh960Protocol;
 using ObvoFen.Stubs.Devices;
@@ -29,6 +31,22 @@ namespace ObvoFen.Tests
             Task<double[]> second = Task.Run(() => ConnectTo(-7.25, 88.5));
             Assert.Equal(new[] { 1, 23.45, 41.2 }, first.Result);
             Assert.Equal(new[] { 1, -7.25, 88.5 }, second.Result);
+
+            // A line in another form (units first) is dropped; the readings after it still count.
+            using (PtyPair pair = new PtyPair())
+            using (SerialPort device = new SerialPort(pair.B, 19200))
+            {
+                device.Open();
+                VaisalaHMT300 sensor = new VaisalaHMT300() { SerialPortName = pair.A };
+                Task.Run(() =>
+                {
+                    foreach (string line in new[] { "'C T= 20.00 %RH RH= 50.00", "RH= 50.00 %RH T= 20.00 'C", "RH= 50.00 %RH T= 20.00 'C" })
+                    { Thread.Sleep(1000); device.Write(line + "\r\n"); }
+                });
+                Assert.True(sensor.Connect());
+                sensor.Disconnect();
+                Assert.Equal(20.0, sensor.Temperature);
+            }
         }
 
         internal static Dh960WorkOrder Order(Dh960WorkOrder.enType type, params int[] rows)
@@ -80,6 +98,12 @@ namespace ObvoFen.Tests
                 Assert.Equal(Dh960Report.enReportResult.NotConnected, report.OverallResult);
                 Assert.False(adapter.IsConnected);
                 Assert.Equal(enAdapterStatus.ConnectionError, adapter.Status);
+
+                // The sensor is switched on: the next order connects on the same port, closed and opened again.
+                SerialPort first = ((Dh960VaisalaHMT300Adapter)adapter).VaisalaHMT300.SerialPort;
+                using (new Hmt300(pair.B, 21.5, 40))
+                    Assert.True(adapter.ProcessWorkOrder(VaisalaTests.Order(Dh960WorkOrder.enType.Read, 1), out report) && report.OverallResult == Dh960Report.enReportResult.Ok);
+                Assert.False(first.IsOpen);
                 adapter.Disconnect();
             }
         }

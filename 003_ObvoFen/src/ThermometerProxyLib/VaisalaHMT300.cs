@@ -96,6 +96,9 @@ namespace ObvoFen.ThermometerProxyLib
             {
                 return true;
             }
+            // A port left open by an earlier Connect that got no reading is closed first, so it
+            // can be opened again.
+            Disconnect();
 
             if(serialPortName_ == "")
             {
@@ -208,6 +211,8 @@ namespace ObvoFen.ThermometerProxyLib
             catch(Exception ex)
             {
                 LogServiceManager.Instance[this].Log(enLogLevel.LOG_DEBUG, "serialPort__DataReceived", "Reading serialport error " + ex.Message);
+                // The line that failed is dropped, or every later event would parse it again.
+                inputBuffer_ = "";
             }
         }
         #endregion
