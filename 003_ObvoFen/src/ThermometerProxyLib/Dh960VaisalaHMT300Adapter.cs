@@ -833,7 +833,7 @@ namespace ObvoFen.ThermometerProxyLib
                 // that thread. A status handler or a work order event raised on it would block
                 // forever.
                 woProcessAbort_.Set();
-                automatonManager_.Join();
+                automatonManager_?.Join(); // the thread clears the field as it ends
                 automatonManager_ = null;
             }
         }
