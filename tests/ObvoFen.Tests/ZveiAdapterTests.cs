@@ -190,9 +190,13 @@ namespace ObvoFen.Tests
         {
             IDh971Adapter fake = new Dh971FakeAdapter();
             Assert.True(fake.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Write, 0, (1, "0A0B"), (2, "0C")), out Dh971Report report));
-            // A whole-row read (no cell id) with no row structure.
-            Assert.True(fake.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, Dh971WorkOrderItem.INVALID_CELL_ID, (1, "0000"), (2, "00")), out report));
             Assert.Equal(new[] { "0A0B", "0C" }, Bytes(report));
+            // Whole-row reads (no cell id), with no row structure and with one; row 3 was never written.
+            Dh971WorkOrder rows = Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, Dh971WorkOrderItem.INVALID_CELL_ID, (1, "0000"), (2, "00"), (3, "0000"));
+            ((Dh971WorkOrderItem)rows.Items[1]).RowStruct = new byte[] { 0 };
+            Assert.True(fake.ExecuteTransaction(rows, out report));
+            Assert.Equal(new[] { "0A0B", "0C", "0000" }, Bytes(report));
+            Assert.Equal(Dh971Report.enReportResult.Ok, report.OverallResult);
 
             using PtyPair pty = new PtyPair();
             ZveiConcentratorClass concentrator = (ZveiConcentratorClass)new ZveiDeviceManagerClass().get_device(pty.A).Concentrator;

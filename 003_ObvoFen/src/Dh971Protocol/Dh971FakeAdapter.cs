@@ -47,6 +47,7 @@ namespace ObvoFen.Dh971Protocol
             report = new Dh971Report( );
 
             // Read always reports ERR_ACK and Ok for each item, whatever the cache holds.
+            report.OverallResult = Dh971Report.enReportResult.Ok;
             report.DhErrCode = ZVEIOBJECTSLIBLib.enErrCode.ERR_ACK;
 
 
@@ -104,7 +105,10 @@ namespace ObvoFen.Dh971Protocol
                 // write data
                 woItem.RawData = item.RawData;
 
-                repItem = (Dh971ReportItem)woItem;
+                repItem.TableId = woItem.TableId;
+                repItem.RowId   = woItem.RowId;
+                repItem.ByteLen = woItem.ByteLen;
+                repItem.RawData = woItem.RawData;
 
                 repItem.Result = Dh971Report.enReportResult.Ok;
             }
@@ -168,6 +172,18 @@ namespace ObvoFen.Dh971Protocol
             key = string.Format("{0:X2}{1:X2}", item.TableId, item.RowId);
             if (ret == null && cache_.ContainsKey(key))
                 ret = (Dh971WorkOrderItem)cache_[key];
+
+            // A row that Write has not stored reads as ByteLen zero bytes.
+            if (ret == null)
+            {
+                ret = new Dh971WorkOrderItem();
+                ret.TableId     = item.TableId;
+                ret.RowId       = item.RowId;
+                ret.AccessMode  = item.AccessMode;
+                ret.IsOptional  = item.IsOptional;
+                ret.ByteLen     = item.ByteLen;
+                ret.RawData     = new byte[item.ByteLen];
+            }
 
             return ret;
         }
