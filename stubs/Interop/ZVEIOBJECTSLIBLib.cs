@@ -52,7 +52,7 @@ namespace ZVEIOBJECTSLIBLib {
     }
     public interface IDh971 {
         bool SessionIsOpen { get; }
-        void OpenSession(string accessKey, bool p2, int p3, int p4);
+        enErrCode OpenSession(string accessKey, bool p2, int p3, int p4);
         void CloseSession();
         enErrCode SendMessageSync(int p1, int p2, int transactionId, int p4, string requestData,
             ref object actualBitrate, ref object eventDecoded, ref object packetsLost, ref object accessLink, ref object responseData);
@@ -399,6 +399,7 @@ namespace ZVEIOBJECTSLIBLib {
     /// "06" and 4-digit row ids gives "07" and those rows' cells one after the other (a row read
     /// names no table: the first table holding the row, in table order, answers); "02", table,
     /// 4-digit row and cell ids gives those cells one after the other. A row or cell it lacks is Nack.
+    /// A session opens only with its AccessKey; another key is Nack.
     /// </summary>
     public class ZveiConcentratorClass : ZveiConcentrator, IDh971 {
         private readonly SortedList<int, SortedList<int, SortedList<int, byte[]>>> tables_ = new SortedList<int, SortedList<int, SortedList<int, byte[]>>>();
@@ -406,7 +407,14 @@ namespace ZVEIOBJECTSLIBLib {
 
         public bool SessionIsOpen { get { return sessionIsOpen_; } }
 
-        public void OpenSession(string accessKey, bool p2, int p3, int p4) { sessionIsOpen_ = true; }
+        public string AccessKey { get; set; } = "000000000000000000000000";
+
+        public enErrCode OpenSession(string accessKey, bool p2, int p3, int p4) {
+            if (accessKey != AccessKey)
+                return enErrCode.Nack;
+            sessionIsOpen_ = true;
+            return enErrCode.ErrCodeOk;
+        }
 
         public void CloseSession() { sessionIsOpen_ = false; }
 

@@ -203,7 +203,12 @@ namespace ObvoFen.Tests
             concentrator.SetCell(1, 1, 0, new byte[] { 0x0A, 0x0B });
             concentrator.SetCell(1, 2, 0, new byte[] { 0x0C });
             concentrator.SetCell(1, 2, 1, new byte[] { 0x0D });
+            concentrator.SetCell(2, 1, 0, new byte[] { 0x0E });
             IDh971Adapter zvei = new Dh971ZveiAdapter() { CommPortName = pty.A };
+            Assert.False(zvei.IsConnected());
+            // A read before any connect opens the session itself when autoconnect is on.
+            Assert.True(((IDh971Adapter)new Dh971ZveiAdapter() { CommPortName = pty.A, EnableAutoConnect = true }).ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, Dh971WorkOrderItem.INVALID_CELL_ID, (1, "0000")), out report));
+            Assert.Equal(new[] { "0A0B" }, Bytes(report));
             Assert.True(zvei.Connect());
             // Writes are not carried out by this adapter: the concentrator keeps its cells.
             Assert.True(zvei.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Write, 0, (1, "FFFF")), out report));
@@ -211,8 +216,23 @@ namespace ObvoFen.Tests
             Assert.Equal(new[] { "0A0B", "0C0D" }, Bytes(report));
             Assert.True(zvei.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, 1, (2, "00")), out report));
             Assert.Equal(new[] { "0D" }, Bytes(report));
+            // Cells of several rows and tables, and a whole row.
+            Dh971WorkOrder cells = Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, 0, (1, "0000"), (2, "00"), (2, "0000"), (1, "00"));
+            ((Dh971WorkOrderItem)cells.Items[2]).CellId = Dh971WorkOrderItem.INVALID_CELL_ID;
+            ((Dh971WorkOrderItem)cells.Items[3]).TableId = 2;
+            Assert.True(zvei.ExecuteTransaction(cells, out report));
+            Assert.Equal(new[] { "0A0B", "0C", "0C0D", "0E" }, Bytes(report));
+            // With a 1-byte limit every item, the first one too, goes in a request of its own.
+            ((Dh971ZveiAdapter)zvei).MaxMessageLen = 1;
+            Assert.True(zvei.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, Dh971WorkOrderItem.INVALID_CELL_ID, (1, "0000"), (2, "0000")), out report));
+            Assert.Equal(new[] { "0A0B", "0C0D" }, Bytes(report));
             Assert.False(zvei.ExecuteTransaction(Dh971Order(Dh971WorkOrder.enWorkOrderType.Read, 5, (2, "00")), out report));
             Assert.Equal(Dh971Report.enReportResult.Nack, report.OverallResult);
+            // A key the concentrator refuses fails the connect.
+            zvei.Disconnect();
+            Assert.False(zvei.IsConnected());
+            ((Dh971ZveiAdapter)zvei).AccessKey = "111111111111111111111111";
+            Assert.False(zvei.Connect());
         }
     }
 }

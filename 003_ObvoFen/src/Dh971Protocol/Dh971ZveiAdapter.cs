@@ -75,11 +75,11 @@ namespace ObvoFen.Dh971Protocol
         }
 
         /// <summary>
-        /// Reads deviceChannel_ directly, so it throws if the DeviceChannel getter has never run.
+        /// Reads deviceChannel_ directly, so it is false until the DeviceChannel getter has run.
         /// </summary>
         bool IDh971Adapter.IsConnected()
         {
-            if (deviceChannel_.SessionIsOpen)
+            if (deviceChannel_ != null && deviceChannel_.SessionIsOpen)
                 return (true);
             else
                 return false;
@@ -92,6 +92,7 @@ namespace ObvoFen.Dh971Protocol
 
         void IDh971Adapter.Disconnect()
         {
+            Disconnect();
         }
 
         #endregion
@@ -112,9 +113,9 @@ namespace ObvoFen.Dh971Protocol
 
         /// <summary>
         /// Groups items into requests whose summed lengths stay under maxMessageLen_. The first
-        /// group is created empty, so a split on the first item leaves an empty group at index 0.
-        /// Items whose access mode doesn't match the order type are skipped. tableId ends up as the
-        /// table of the last accepted item.
+        /// group is created empty and dropped at the end if a split on the first item (or no item)
+        /// left it so. Items whose access mode doesn't match the order type are skipped. tableId
+        /// ends up as the table of the last accepted item.
         /// </summary>
         private bool SplitWorkOrder(Dh971WorkOrder wo, out ArrayList requestList, out byte tableId)
         {
@@ -125,6 +126,7 @@ namespace ObvoFen.Dh971Protocol
             requestList = new ArrayList();
             requestList.Add(new ArrayList());
             bool usedForDispatch;
+            Dh971WorkOrderItem prev = null;
             foreach (Dh971WorkOrderItem woi in wo.Items)
             {
                 usedForDispatch = false;
@@ -138,8 +140,11 @@ namespace ObvoFen.Dh971Protocol
                         if (woi.AccessMode == enAccessMode.Full || woi.AccessMode == enAccessMode.ReadOnly)
                         {
                             // Example: with maxMessageLen_ 60, 58 bytes so far and a 4-byte item,
-                            // 62 > 60, so a new group is started.
-                            split = (byteLen_read + woi.ByteLen > maxMessageLen_) ? true : false;
+                            // 62 > 60, so a new group is started. A group holds either whole rows
+                            // or cells of one table and row, so a change of those starts one too.
+                            split = (byteLen_read + woi.ByteLen > maxMessageLen_ || (prev != null
+                                && (prev.CellId == Dh971WorkOrderItem.INVALID_CELL_ID ? woi.CellId != Dh971WorkOrderItem.INVALID_CELL_ID
+                                    : woi.CellId == Dh971WorkOrderItem.INVALID_CELL_ID || prev.TableId != woi.TableId || prev.RowId != woi.RowId))) ? true : false;
                             byteLen_read += woi.ByteLen;
                         }
                         else
@@ -174,10 +179,13 @@ namespace ObvoFen.Dh971Protocol
                     // fill at about twice the real byte rate.
                     byteLen_read += woi.ByteLen;
                     tableId = woi.TableId;
+                    prev = woi;
                 }
 
             }
 
+            if (((ArrayList)requestList[0]).Count == 0)
+                requestList.RemoveAt(0);
             return (true);
         }
 
@@ -215,7 +223,7 @@ namespace ObvoFen.Dh971Protocol
 
             DisconnectByTimeout();
 
-            if (deviceChannel_.SessionIsOpen)
+            if (DeviceChannel.SessionIsOpen)
                 return (true);
 
             if (enableAutoconnect_)
@@ -231,7 +239,7 @@ namespace ObvoFen.Dh971Protocol
         {
             DateTime now = DateTime.Now;
             // A session idle for more than 55 seconds is closed before the next request.
-            // lastMessageTimeStamp_ is only set on connect, not after each message.
+            // lastMessageTimeStamp_ is set on connect and after each message.
             if ((now - lastMessageTimeStamp_).TotalSeconds > 55)
             {
                 Disconnect();
@@ -243,8 +251,8 @@ namespace ObvoFen.Dh971Protocol
 
         private void Disconnect()
         {
-            deviceChannel_.CloseSession();
-            // Closing resets the error, so a later failed connect reports ErrCodeOk via IsSuccess.
+            DeviceChannel.CloseSession();
+            // Closing resets the error.
             lastError_ = ZVEIOBJECTSLIBLib.enErrCode.ErrCodeOk;
         }
 
@@ -261,7 +269,7 @@ namespace ObvoFen.Dh971Protocol
 
             // Goes through the DeviceChannel property so the COM device is created lazily on first
             // connect.
-            DeviceChannel.OpenSession(accessKey_, true, 3000, 300);
+            lastError_ = DeviceChannel.OpenSession(accessKey_, true, 3000, 300);
 
             if (((IDh971Adapter)this).IsConnected() == true)
             {
@@ -330,10 +338,10 @@ namespace ObvoFen.Dh971Protocol
                 if (sparse)
                 {
                     // Sparse request format: opcode 02, table, the first item's row as 4 hex
-                    // digits, then one cell byte per item. Every item's cell id is taken as
-                    // belonging to that row.
+                    // digits, then one cell byte per item. SplitWorkOrder keeps the cells of a
+                    // group in that table and row.
                     requestData = string.Format("{0:X2}", (byte)2);
-                    requestData += string.Format("{0:X2}{1:X4}", tableId, ((Dh971WorkOrderItem)arr[0]).RowId);
+                    requestData += string.Format("{0:X2}{1:X4}", ((Dh971WorkOrderItem)arr[0]).TableId, ((Dh971WorkOrderItem)arr[0]).RowId);
                     foreach (Dh971WorkOrderItem woi in arr)
                     {
                         requestData += string.Format("{0:X2}", woi.CellId);
@@ -350,6 +358,7 @@ namespace ObvoFen.Dh971Protocol
                 }
                 errCode = deviceChannel_.SendMessageSync(1, 2, GetNewRequestTransactionId(),
                     1, requestData, ref actualBitrate, ref eventDecoded, ref packetsLost, ref accessLink, ref responseData);
+                lastMessageTimeStamp_ = DateTime.Now;
 
                 ObvoFen.Common.RawData rd = new ObvoFen.Common.RawData();
                 int offset;
