@@ -63,6 +63,10 @@ namespace ObvoFen.Tests
                 frame[4] ^= 0xFF;
                 Assert.Equal(St7581Modem.enModemErrCode.Nack, modem.PostRawMessage(frame));
                 modem.Disconnect();
+                // The device is gone: the port no longer opens.
+                modem.SerialPortName = pty.A + ".gone";
+                Assert.False(modem.Connect());
+                Assert.False(modem.IsConnected);
             }
         }
 

@@ -576,6 +576,7 @@ namespace ObvoFen.ST7581ProxyLib
         /// </summary>
         public void Disconnect()
         {
+            this.isConnected_ = false;
             try
             {
                 if (this.serialPort_ != null)
@@ -586,8 +587,15 @@ namespace ObvoFen.ST7581ProxyLib
                     // under it let a running handler finish and keep a queued one from reading a closed port.
                     lock (this.serialPort_.BaseStream)
                     {
-                        this.serialPort_.DiscardInBuffer();
-                        this.serialPort_.DiscardOutBuffer();
+                        // A vanished device cannot discard: the port is closed all the same.
+                        try
+                        {
+                            this.serialPort_.DiscardInBuffer();
+                            this.serialPort_.DiscardOutBuffer();
+                        }
+                        catch
+                        {
+                        }
                         this.serialPort_.Close();
                     }
                     this.serialPort_.Dispose();
