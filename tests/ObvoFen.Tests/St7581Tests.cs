@@ -93,6 +93,7 @@ namespace ObvoFen.Tests
                 modem.Disconnect();
 
                 Assert.Equal("C1C2C3C4C5C6", Assert.Single(bad).CrpLastNode.HexString);
+                Assert.Equal(0x0100, bad[0].TransactionId);   // bytes 3 and 4: 01 00
                 Assert.Equal(2, good.Count);
                 Assert.Equal(ModemMessage.enCommandCode.MibWrite_Nack, good[0].CommandCode);
                 Assert.Equal("0E", good[0].Info.HexString);
@@ -114,6 +115,15 @@ namespace ObvoFen.Tests
                 File.Delete(file);
                 Assert.IsType<ModemMessage_Sniffer>(loaded);
                 Assert.Equal(sniffer.SerializeToXml().ToString(), loaded.SerializeToXml().ToString());
+
+                // A frame that is not a MacData indication, and a new sniffer message, are saved too.
+                Assert.True(good[0].Save(file));
+                Assert.Equal(good[0].SerializeToXml().ToString(), ModemMessageFactory.LoadMessage(file).SerializeToXml().ToString());
+                Assert.True(new ModemMessage_Sniffer().Save(file));
+                // A body that does not deserialize gives no message.
+                File.WriteAllText(file, "<ModemMessage><Type>Generic</Type><CommandCode>MacData_Ack</CommandCode></ModemMessage>");
+                Assert.Null(ModemMessageFactory.LoadMessage(file));
+                File.Delete(file);
             }
         }
 
@@ -150,6 +160,9 @@ namespace ObvoFen.Tests
             File.Delete(file);
             Assert.Equal(150, loaded.MibTimeouts.StatusTimeout);
             Assert.Equal(6, loaded.MibStat.Timeouts);
+            St7581Modem modem = new St7581Modem();
+            Assert.Same(modem, new ModemConfig(modem).Modem);
+            Assert.Same(modem, new ModemConfig(modem.Config).Modem);
             foreach (Func<ModemConfig, MibBase> mib in new Func<ModemConfig, MibBase>[] {
                 c => c.MibMac, c => c.MibPhysical, c => c.MibStat, c => c.MibSecurityFlags, c => c.MibTimeouts })
                 Assert.Equal(mib(config).RawData.HexString, mib(loaded).RawData.HexString);

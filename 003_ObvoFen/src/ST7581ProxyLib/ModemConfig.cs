@@ -32,6 +32,7 @@ namespace ObvoFen.ST7581ProxyLib
         }
         private void CreateMibs(St7581Modem modem)
         {
+            modem_ = modem;
             MibMac = new MibMac();
             MibMac.RxMode = MibMac.enRxMode.RxNormal;
             MibMac.TxMode = MibMac.enTxMode.TxNormal;

@@ -201,6 +201,13 @@ namespace ObvoFen.ST7581ProxyLib
         {
             TimeStamp = System.DateTime.Now;
             Type = enMessageType.Generic;
+            // Empty until ParseBuffer or DeserializeFromXml fills them: a new message, one that is
+            // not a MacData indication or one whose parsing stopped early still serializes.
+            ProtocolInfo = new ModemMessage_ProtocolInfo();
+            Info = new RawData(0);
+            Data = new RawData(0);
+            Address = new RawData(0);
+            RepeaterChain = new List<RawData>();
         }
 
         /// <summary>
@@ -420,6 +427,7 @@ namespace ObvoFen.ST7581ProxyLib
             }
             catch
             {
+                throw;
             }
         }
 
@@ -475,8 +483,8 @@ namespace ObvoFen.ST7581ProxyLib
                     return inputBuffer_.ByteLen;
                 }
 
-                // Multiplies the high byte by 0xFF rather than 0x100, so bytes 01 02 give 257.
-                TransactionId = inputBuffer_[3] * 0xFF + inputBuffer_[4];
+                // High byte first: bytes 01 02 give 258.
+                TransactionId = inputBuffer_[3] * 0x100 + inputBuffer_[4];
                 MessageLenght = inputBuffer_[5];
 
                 // Setting Ctl here fills RepeaterCount, which sizes the repeater chain read next.

@@ -56,6 +56,7 @@ namespace ObvoFen.ST7581ProxyLib
             }
             catch
             {
+                message = null;
             }
 
             return (message);

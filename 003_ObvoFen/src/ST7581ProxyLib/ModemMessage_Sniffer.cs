@@ -11,7 +11,7 @@ namespace ObvoFen.ST7581ProxyLib
 	/// </summary>
 	public class ModemMessage_Sniffer: ModemMessage
 	{
-		protected RawData payload_ = null;
+		protected RawData payload_ = new RawData(0);
 		
 		public ModemMessage_Sniffer()
 		{
