@@ -97,6 +97,25 @@ namespace ObvoFen.Tests
             Dh960Report report = Run(Order(Dh960WorkOrder.enType.Read, Meter1, "0101=0000", "0102=00000000"));
             Assert.True(report.IsOk);
             Assert.Equal("0A0B 11223344", Rows(report));
+            // Connect while the worker runs wakes it with no order queued: it runs none again.
+            int begun = 0;
+            ((IDh960Adapter)line_.Adapter).WorkOrderBegin += (s, e) => begun++;
+            ((IDh960Adapter)line_.Adapter).Connect();
+            Thread.Sleep(500);
+            Assert.Equal(0, begun);
+            // An order of no type fails with its own report.
+            Assert.False(Run(Order(Dh960WorkOrder.enType.None, Meter1)).IsOk);
+            // Items that cannot be read (or written) send nothing and leave the report empty.
+            Dh960WorkOrder none = Order(Dh960WorkOrder.enType.Read, Meter1, "0101=0000");
+            none.ItemList[0].AccessMode = enAccessMode.WriteOnly;
+            Assert.Empty(Run(none).ItemList);
+            none = Order(Dh960WorkOrder.enType.Write, Meter1, "0101=CAFE");
+            none.ItemList[0].AccessMode = enAccessMode.ReadOnly;
+            Assert.Empty(Run(none).ItemList);
+            // With no modem a disconnect order fails with a report.
+            Dh960Report noModem;
+            ((IDh960Adapter)new Dh960ST7581Adapter()).ProcessWorkOrder(new Dh960WorkOrder() { Type = Dh960WorkOrder.enType.Disconnect }, out noModem);
+            Assert.False(noModem.IsOk);
 
             Assert.True(Run(Order(Dh960WorkOrder.enType.Write, Meter1, "0101=CAFE")).IsOk);
             Assert.Equal("CAFE", line_.Device.Meters[0].Rows[0x0101].HexString);

@@ -138,6 +138,7 @@ namespace ObvoFen.ST7581ProxyLib
           //returns the wo with the highest priority (null otherwise)
           lock (adapter.woList_)
           { 
+            currentWo = null;
             // SortedList enumerates in ascending key order, so the first non-empty queue in
             // enPriority order is served first. Within a priority, orders are served FIFO.
             foreach (Queue<Dh960WorkOrder> q in adapter.woList_.Values)
@@ -221,6 +222,9 @@ namespace ObvoFen.ST7581ProxyLib
               // are made, and only while retry is enabled: for example, MaxRetryCount 2 allows 3
               // passes.
               int iAttempts = 0;
+              // An order of no type, or of a type this adapter does not run, fails with a report of
+              // its own.
+              currentReport = new Dh960Report(currentWo);
 
               do
               {
@@ -1042,6 +1046,10 @@ namespace ObvoFen.ST7581ProxyLib
       NetworkActivityResult result;
       foreach (ArrayList woPartList in requestList)
       {
+        // Only the first part can be empty, when no item is readable or the first one opened a new
+        // part; it sends no message.
+        if (woPartList.Count == 0)
+          continue;
         //compose string request data
         if (wo.IsMultiTable)
         {
@@ -1231,6 +1239,10 @@ namespace ObvoFen.ST7581ProxyLib
       //foreach part of the wo...
       foreach (ArrayList woPartList in requestList)
       {
+        // Only the first part can be empty, when no item is writable or the first one opened a new
+        // part; it sends no message.
+        if (woPartList.Count == 0)
+          continue;
         //compose string request data
         requestData = string.Format("{0:X2}", tableIds[0]);
         // The request is the table id followed by each item's row id and its data.
@@ -1486,13 +1498,12 @@ namespace ObvoFen.ST7581ProxyLib
     private bool Disconnect(Dh960WorkOrder wo, out Dh960Report report)
     {
       LogServiceManager.Instance[this].Log(enLogLevel.enLogLevelInfo, "Disconnect", "Begin");
-      report = null;
+      report = new Dh960Report(wo);
       if (modem_ == null)
       {
         return false;
       }
       modem_.Disconnect();
-      report = new Dh960Report(wo);
       report.OverallResult = Dh960Report.enReportResult.Ok;
       LogServiceManager.Instance[this].Log(enLogLevel.enLogLevelInfo, "Disconnect", "Done");
       return true;
