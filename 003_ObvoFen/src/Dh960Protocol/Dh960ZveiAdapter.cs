@@ -1202,6 +1202,8 @@ namespace ObvoFen.Dh960Protocol
                     // are served first.
                     lock (adapter.woList_)
                     {
+                        // An order left here by a path that ended with continue is not taken again.
+                        wo = null;
                         foreach (Queue<Dh960WorkOrder> woQueue in adapter.woList_.Values)
                         {
                             if (woQueue.Count != 0)

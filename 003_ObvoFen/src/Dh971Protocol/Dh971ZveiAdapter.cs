@@ -145,7 +145,6 @@ namespace ObvoFen.Dh971Protocol
                             split = (byteLen_read + woi.ByteLen > maxMessageLen_ || (prev != null
                                 && (prev.CellId == Dh971WorkOrderItem.INVALID_CELL_ID ? woi.CellId != Dh971WorkOrderItem.INVALID_CELL_ID
                                     : woi.CellId == Dh971WorkOrderItem.INVALID_CELL_ID || prev.TableId != woi.TableId || prev.RowId != woi.RowId))) ? true : false;
-                            byteLen_read += woi.ByteLen;
                         }
                         else
                             usedForDispatch = true;
@@ -175,8 +174,7 @@ namespace ObvoFen.Dh971Protocol
                         byteLen_write = 1;
                     }
                     ((ArrayList)requestList[requestList.Count - 1]).Add(woi); 
-                    // Read length is added a second time here for accepted items, so read groups
-                    // fill at about twice the real byte rate.
+                    // The read length of an accepted item is counted here, once.
                     byteLen_read += woi.ByteLen;
                     tableId = woi.TableId;
                     prev = woi;
