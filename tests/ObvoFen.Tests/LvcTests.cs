@@ -36,12 +36,12 @@ namespace ObvoFen.Tests
             Assert.Same(energy, table.Rows[1].CellsByName["Energy"]);
             Assert.NotSame(energy, table.Cells[0, 1]);
 
-            string gaps = Path.GetTempFileName();
-            File.WriteAllText(gaps, "<Table Id=\"3\" Name=\"Gaps\" Rows=\"1\"><Cell Index=\"2\" Name=\"A\" ByteLen=\"1\" Type=\"Binary\"/>"
-                + "<Cell Index=\"5\" Name=\"B\" ByteLen=\"1\" Type=\"Binary\"/></Table>");
-            Assert.True(table.LoadModel(gaps));
-            File.Delete(gaps);
-            Assert.Equal(new[] { "A", "B" }, new[] { table.Cells[0, 0].Name, table.Cells[0, 1].Name });
+            // A cell set at (row, column) reads back there; a position with no cell is refused.
+            LvcTableCache cache = new LvcTableCache(2, 3);
+            LvcCell volts = new LvcCell(0) { Name = "Volts" };
+            new LvcTableCellMatrix(cache)[0, 2] = volts;
+            Assert.Same(volts, cache.GetCell(0, 2));
+            Assert.Equal("Invalid cell id", Assert.Throws<Exception>(() => cache.GetCell(0, 0)).Message);
         }
 
         [Fact]

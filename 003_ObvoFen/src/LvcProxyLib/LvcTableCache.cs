@@ -79,10 +79,10 @@ namespace ObvoFen.LvcProxyLib
 		{
 			ValidateRowIndex( rowIndex );
 			// Column bounds are checked here but not in GetCellById, where the value is an id code
-			// rather than a position: the cell is the colIndex-th in id order.
+			// rather than a position.
 			validateColIndex( colIndex );
 			LvcRow r = GetRow( rowIndex );
-			LvcCell c = (LvcCell) r.CellsByColId.GetByIndex( colIndex );
+			LvcCell c = r.GetCellById( colIndex );
 
 			return c;
 		}
