@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using ObvoFen.Common;
 using ObvoFen.ST7581ProxyLib;
@@ -67,6 +68,9 @@ namespace ObvoFen.Tests
                 modem.SerialPortName = pty.A + ".gone";
                 Assert.False(modem.Connect());
                 Assert.False(modem.IsConnected);
+                // Disconnect releases the port that did not open.
+                modem.Disconnect();
+                Assert.Null(typeof(St7581Modem).GetField("serialPort_", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(modem));
             }
         }
 

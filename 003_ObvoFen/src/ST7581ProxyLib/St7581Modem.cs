@@ -585,9 +585,10 @@ namespace ObvoFen.ST7581ProxyLib
                     // ObvoFen.DevProxy application without any warning. (A reset may be required)
                     // SerialPort raises DataReceived under the lock of its stream: discarding and closing
                     // under it let a running handler finish and keep a queued one from reading a closed port.
-                    lock (this.serialPort_.BaseStream)
+                    // A port that is not open has no stream: the port itself is locked.
+                    lock (this.serialPort_.IsOpen ? this.serialPort_.BaseStream : (object)this.serialPort_)
                     {
-                        // A vanished device cannot discard: the port is closed all the same.
+                        // A vanished device, or a port that is not open, cannot discard: the port is closed all the same.
                         try
                         {
                             this.serialPort_.DiscardInBuffer();
@@ -605,8 +606,9 @@ namespace ObvoFen.ST7581ProxyLib
                     this.serialPort_ = null;
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Logger.LogServiceManager.Instance[this].Log(LOGGERATLLib.enLogLevel.logERROR, "Disconnect", "ST7581Modem Disconnect error " + e.Message);
             }
         }
 
