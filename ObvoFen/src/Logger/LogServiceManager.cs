@@ -16,7 +16,7 @@ namespace ObvoFen.Logger
 
         private List<LogServiceClient> anonymousLogClients_ = new List<LogServiceClient>();
 
-        private List<LogServiceClient> namedClients_ = new List<LogServiceClient>();
+        private List<LogServiceClient> ownedClients_ = new List<LogServiceClient>();
 
         private LogServiceManager()
         {
@@ -65,8 +65,7 @@ namespace ObvoFen.Logger
         }
         public object GetLogClientAsVariant(string typeName, string instanceName)
         {
-            LOGGERATLLib.LogClient logClient = GetLogClient(typeName, instanceName);
-            return logClient;
+            return GetLogClient(typeName, instanceName);
         }
 
         public bool CacheActive
@@ -176,15 +175,15 @@ namespace ObvoFen.Logger
 
                 // Matches by owner reference identity, so two equal but distinct objects get
                 // separate clients. A new client is created and kept on first access.
-                if (namedClients_.Count(x => (object.ReferenceEquals(x.Owner, obj))) != 0)
+                if (ownedClients_.Count(x => (object.ReferenceEquals(x.Owner, obj))) != 0)
                 {
-                    logClient = (LogServiceClient)namedClients_.First(x => (object.ReferenceEquals(x.Owner, obj)));
+                    logClient = ownedClients_.First(x => (object.ReferenceEquals(x.Owner, obj)));
                 }
                 
                 if (logClient == null)
                 {
                     logClient = new LogServiceClient { LoggingManager = this, Owner = obj };
-                    namedClients_.Add(logClient);
+                    ownedClients_.Add(logClient);
                 }
                 return logClient;
             }
