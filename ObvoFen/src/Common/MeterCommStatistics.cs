@@ -41,9 +41,7 @@ namespace ObvoFen.Common
 
         public XElement SerializeToXml()
         {
-            var xe = new XElement(NODENAME);
-
-            return xe;
+            return new XElement(NODENAME);
         }
 
         /// <summary>
@@ -53,28 +51,28 @@ namespace ObvoFen.Common
         internal void Update(enRole role, MeterActivityResults results)
         {
             DateTime dt;
-            string s, nm;
+            string dayFolder, meterFolder;
 
             dt = DateTime.Now;
             // Zero-padded year.month.day names keep daily folders in date order; CreateDirectory
             // does nothing if the folder exists.
-            s = Path.Combine(StorageFolder, string.Format("{0:d04}.{1:d02}.{2:d02}", dt.Year, dt.Month, dt.Day));
-            Directory.CreateDirectory(s);
+            dayFolder = Path.Combine(StorageFolder, string.Format("{0:d04}.{1:d02}.{2:d02}", dt.Year, dt.Month, dt.Day));
+            Directory.CreateDirectory(dayFolder);
             // Index 4 gives folder "005_" plus the Aca hex string; Index 999 spills to four
             // digits.
-            nm = Path.Combine(s, string.Format("{0:d03}_", Index + 1) + Aca.HexString);
-            Directory.CreateDirectory(nm);
+            meterFolder = Path.Combine(dayFolder, string.Format("{0:d03}_", Index + 1) + Aca.HexString);
+            Directory.CreateDirectory(meterFolder);
 
             // Any other role value adds and saves nothing but still moves LastUpdate.
             switch (role)
             {
                 case enRole.TargetNode:
                     TargetStatistics.AddResult(results);
-                    TargetStatistics.Save(nm, ".TARGET.xml");
+                    TargetStatistics.Save(meterFolder, ".TARGET.xml");
                     break;
                 case enRole.RepeaterNode:
                     RepeaterStatistics.AddResult(results);
-                    RepeaterStatistics.Save(nm, ".REPEATER.xml");
+                    RepeaterStatistics.Save(meterFolder, ".REPEATER.xml");
                     break;
             }
 
