@@ -161,8 +161,8 @@ namespace ObvoFen.Common {
         }
 
         internal void AddNodeResult(System.Collections.Generic.List<RawData> repeaterChain, enNetworkErrCode errCode) {
-            foreach(RawData i in repeaterChain) {
-                AddNodeResult(i, errCode);
+            foreach(RawData repeater in repeaterChain) {
+                AddNodeResult(repeater, errCode);
             }
         }
 

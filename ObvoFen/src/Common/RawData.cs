@@ -185,15 +185,15 @@ namespace ObvoFen.Common
 					return null;
 				}
 				byte[] result = new byte[data_.Length/8];
-				byte[] a ;
+				byte[] reversed ;
 
-				a = this.BitArrayToByteArray(data_) ;
+				reversed = this.BitArrayToByteArray(data_) ;
 				for(int i = 0; i < result.Length; i++)
 				{
 					// This undoes the reversal the setter applies. For 0x01 0x02 stored,
 					// BitArrayToByteArray returns {0x02,0x01}, and this loop gives back
 					// {0x01,0x02}.
-					result[i] = a[result.Length-i-1];
+					result[i] = reversed[result.Length-i-1];
 				}
 
 				return result;
@@ -283,7 +283,7 @@ namespace ObvoFen.Common
 			//convert the value in BitArray
 			BitArray temporary = new BitArray(BitConverter.GetBytes(value));
 
-			string tmp = this.HexString;
+			string oldHexString = this.HexString;
 			if (ValidationRequest != null)
 			{
 				// The validator sees a copy with the change already applied, and this instance
@@ -309,7 +309,7 @@ namespace ObvoFen.Common
 			DumpBinary();
 
 			//notify property has changed
-			if (tmp != this.HexString)
+			if (oldHexString != this.HexString)
 			{
 				NotifyPropertyChange("Value");
 				NotifyPropertyChange("HexString");

@@ -44,26 +44,26 @@ namespace ObvoFen.Common
         {
             get 
             {
-                int value_;
+                int rawValue;
                 T   result;
                 Type type = typeof(T);
 
                 // The raw bits come back as an int and are narrowed per T below, so wide items can
                 // wrap when cast to byte or short.
-                value_ = rawData_.GetValue(CalculateItemBitOffset(index), itemBitSize_);
+                rawValue = rawData_.GetValue(CalculateItemBitOffset(index), itemBitSize_);
 
                 switch(type.FullName)
                 {
                     case "System.Byte":
-                        result = (T)(Object)(byte)value_;
+                        result = (T)(Object)(byte)rawValue;
                         break;
 
                     case "System.Int16":
-                        result = (T)(Object)(short)value_;
+                        result = (T)(Object)(short)rawValue;
                         break;
      
                     case "System.Int32":
-                        result = (T)(Object)(Int32)value_;
+                        result = (T)(Object)(Int32)rawValue;
                         break;
 
                     default:
