@@ -245,14 +245,14 @@ namespace ObvoFen.Dh960Protocol
                     }
                     tableId = ev.Request.Data[0];
 
-                    int i1 = 1;
+                    int dataIndex = 1;
                     int rawDataLen;            
-                    int i2;
+                    int byteIndex;
 
-                    while (i1 < ev.Request.Data.ByteLen)
+                    while (dataIndex < ev.Request.Data.ByteLen)
                     {
-                        rowId = ev.Request.Data[i1];
-                        i1++;
+                        rowId = ev.Request.Data[dataIndex];
+                        dataIndex++;
 
                         item = wo.AddItem( );
                         item.TableId = tableId;
@@ -275,14 +275,14 @@ namespace ObvoFen.Dh960Protocol
 
                         // A truncated request leaves the rest of the row zero-filled and ends the
                         // loop.
-                        for( i2 = 0; i2 < rawDataLen && ( i1 + i2 ) < ev.Request.Data.ByteLen;  i2 ++ )
+                        for( byteIndex = 0; byteIndex < rawDataLen && ( dataIndex + byteIndex ) < ev.Request.Data.ByteLen;  byteIndex ++ )
                         {
-                            item.RawData[i2] = ev.Request.Data[i1 + i2];
+                            item.RawData[byteIndex] = ev.Request.Data[dataIndex + byteIndex];
                         }
 
-                        // Moves past only the bytes actually copied, which puts i1 on the next row
+                        // Moves past only the bytes actually copied, which puts dataIndex on the next row
                         // id.
-                        i1 += i2;
+                        dataIndex += byteIndex;
                     }
 
                     if (IncomingWorkOrder != null)
@@ -426,28 +426,28 @@ namespace ObvoFen.Dh960Protocol
         /// </summary>
         private byte GetReplyCode( byte requestId )
         {
-            byte retAck;
+            byte replyCode;
 
             switch( (Dh960CommandDictionary.enOpCodes)requestId )
             {
                 case Dh960CommandDictionary.enOpCodes.READTAB_REQ_006:
-                    retAck = (byte)Dh960CommandDictionary.enOpCodes.READTAB_RESP_006;
+                    replyCode = (byte)Dh960CommandDictionary.enOpCodes.READTAB_RESP_006;
                     break;
 
                 case Dh960CommandDictionary.enOpCodes.WRITETAB_REQ_AUTH_110:
-                    retAck = (byte)Dh960CommandDictionary.enOpCodes.WRITETAB_RESP_111;
+                    replyCode = (byte)Dh960CommandDictionary.enOpCodes.WRITETAB_RESP_111;
                     break;
 
                 case Dh960CommandDictionary.enOpCodes.READ_REQ_002:
-                    retAck = (byte)Dh960CommandDictionary.enOpCodes.READ_RESP_002;
+                    replyCode = (byte)Dh960CommandDictionary.enOpCodes.READ_RESP_002;
                     break;
 
                 default:
-                    retAck = (byte)Dh960CommandDictionary.enOpCodes.NONE_000;
+                    replyCode = (byte)Dh960CommandDictionary.enOpCodes.NONE_000;
                     break;
             }
 
-            return retAck;
+            return replyCode;
 
         }
 
