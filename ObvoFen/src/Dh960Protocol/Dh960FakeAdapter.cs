@@ -154,14 +154,14 @@ namespace ObvoFen.Dh960Protocol
             {
                 Dh960ReportItem ri = report.AddItem();
                 // A row not yet cached is created zero-filled on first read.
-                Dh960WorkOrderItem roi = GetFromCache(woi);
-                ri.AccessMode = roi.AccessMode;
-                ri.ByteLen = roi.ByteLen;
-                ri.IsOptional = roi.IsOptional;
-                ri.RawData = roi.RawData;
+                Dh960WorkOrderItem cachedWoi = GetFromCache(woi);
+                ri.AccessMode = cachedWoi.AccessMode;
+                ri.ByteLen = cachedWoi.ByteLen;
+                ri.IsOptional = cachedWoi.IsOptional;
+                ri.RawData = cachedWoi.RawData;
                 ri.Result = Dh960Report.enReportResult.Ok;
-                ri.RowId = roi.RowId;
-                ri.TableId = roi.TableId;
+                ri.RowId = cachedWoi.RowId;
+                ri.TableId = cachedWoi.TableId;
             }
 
 
