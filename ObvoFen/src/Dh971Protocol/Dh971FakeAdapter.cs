@@ -153,7 +153,7 @@ namespace ObvoFen.Dh971Protocol
 
             // 0xFFFFFFFF in CellId marks a request for a whole row struct, looked up one cached
             // entry per struct element.
-            if (item.CellId == 0xFFFFFFFF && item.RowStruct != null)  // um raw data
+            if (item.CellId == Dh971WorkOrderItem.INVALID_CELL_ID && item.RowStruct != null)  // um raw data
             {
                 for (int i = 0; i < item.RowStruct.Length; i++)
                 {

@@ -125,11 +125,11 @@ namespace ObvoFen.Dh971Protocol
             bool split;
             requestList = new ArrayList();
             requestList.Add(new ArrayList());
-            bool usedForDispatch;
+            bool skipItem;
             Dh971WorkOrderItem prev = null;
             foreach (Dh971WorkOrderItem woi in wo.Items)
             {
-                usedForDispatch = false;
+                skipItem = false;
                 // Stays true for skipped items, but the split is only acted on for accepted ones.
                 split = true;
                 switch (wo.Type)
@@ -147,7 +147,7 @@ namespace ObvoFen.Dh971Protocol
                                     : woi.CellId == Dh971WorkOrderItem.INVALID_CELL_ID || prev.TableId != woi.TableId || prev.RowId != woi.RowId))) ? true : false;
                         }
                         else
-                            usedForDispatch = true;
+                            skipItem = true;
                         break;
                     case Dh971WorkOrder.enWorkOrderType.Write:
                         if (woi.AccessMode == enAccessMode.WriteOnly || woi.AccessMode == enAccessMode.Full)
@@ -157,13 +157,13 @@ namespace ObvoFen.Dh971Protocol
                             byteLen_write += woi.ByteLen + 1;
                         }
                         else
-                            usedForDispatch = true;
+                            skipItem = true;
                         break;
                     default:
                         throw (new Exception("SplitWordOrder Invalid Work Order Type"));
                 }
 
-                if (!usedForDispatch)
+                if (!skipItem)
                 {
                     if (split)
                     {
@@ -338,7 +338,7 @@ namespace ObvoFen.Dh971Protocol
                     // Sparse request format: opcode 02, table, the first item's row as 4 hex
                     // digits, then one cell byte per item. SplitWorkOrder keeps the cells of a
                     // group in that table and row.
-                    requestData = string.Format("{0:X2}", (byte)2);
+                    requestData = string.Format("{0:X2}", Dh971Dispatcher.READTAB_SPARSECELLS_REQ);
                     requestData += string.Format("{0:X2}{1:X4}", ((Dh971WorkOrderItem)arr[0]).TableId, ((Dh971WorkOrderItem)arr[0]).RowId);
                     foreach (Dh971WorkOrderItem woi in arr)
                     {
@@ -348,7 +348,7 @@ namespace ObvoFen.Dh971Protocol
                 else
                 {
                     // Row request format: opcode 06, then each row id as 4 hex digits.
-                    requestData = string.Format("{0:X2}", (byte)6);
+                    requestData = string.Format("{0:X2}", Dh971Dispatcher.READTAB_SPARSEROWS_REQ);
                     foreach (Dh971WorkOrderItem woi in arr)
                     {
                         requestData += string.Format("{0:X4}", woi.RowId);
@@ -426,7 +426,7 @@ namespace ObvoFen.Dh971Protocol
         {
             if (req.Count == 0)
                 throw (new Exception("Invalid request"));
-            if (((Dh971WorkOrderItem)req[0]).CellId == 0xffffffff)
+            if (((Dh971WorkOrderItem)req[0]).CellId == Dh971WorkOrderItem.INVALID_CELL_ID)
                 return(false);
             else
                 return(true);
