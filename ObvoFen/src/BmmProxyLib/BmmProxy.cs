@@ -84,8 +84,7 @@ namespace ObvoFen.BmmProxyLib
             request.Name = MSG_OPEN_SESSION;
 
             GenericMessage reply;
-            bool result = SocketClient.Send(request, out reply);
-            return result;
+            return SocketClient.Send(request, out reply);
         }
 
         /// <summary>
