@@ -289,7 +289,7 @@ namespace ObvoFen.Dh960Protocol
             foreach (ArrayList reqItemList in woSplit)
             {
                 // Table id is the first three bytes
-                requestData = string.Format("{0:X2}", (int)tableId);
+                requestData = string.Format("{0:X2}", tableId);
 
                 foreach (Dh960WorkOrderItem woItem in reqItemList)
                         requestData += string.Format("{0:X2}", woItem.RowId);
@@ -447,7 +447,7 @@ namespace ObvoFen.Dh960Protocol
                 if (reqItemList.Count == 0)
                     continue; // Do not process empty group of items
 
-                requestData = String.Format("{0:X2}", (int)tableId);
+                requestData = String.Format("{0:X2}", tableId);
                 foreach (Dh960WorkOrderItem woItem in reqItemList)
                    requestData += String.Format("{0:X2}", woItem.RowId) + 
                                   woItem.RawData.HexString;
@@ -1063,10 +1063,7 @@ namespace ObvoFen.Dh960Protocol
         {
             get
             {
-                DateTime current = System.DateTime.Now;
-                TimeSpan elapsed = current - lastMessageTimeStamp_;
-
-                return elapsed;
+                return System.DateTime.Now - lastMessageTimeStamp_;
             }
         }
 
@@ -1686,7 +1683,7 @@ namespace ObvoFen.Dh960Protocol
         // alive
         static private void ActivityMonitor(object param)
         {
-            Dh960ZveiAdapter iDevice = (Dh960ZveiAdapter)param;
+            Dh960ZveiAdapter adapter = (Dh960ZveiAdapter)param;
 
             try
             {
@@ -1697,17 +1694,17 @@ namespace ObvoFen.Dh960Protocol
                     // closes the session.
                     Thread.Sleep(5000);
 
-                    if (iDevice.deviceChannel_ != null)
+                    if (adapter.deviceChannel_ != null)
                     {
                         // Send heartbeats to avoid that the meter closes its win32 port
-                        if (iDevice.ElapsedSinceLastCommunication.TotalSeconds > HEARTBEAT_INTERVAL)
+                        if (adapter.ElapsedSinceLastCommunication.TotalSeconds > HEARTBEAT_INTERVAL)
                         {
                             // The monitor sends nothing by itself; subscribers are expected to
                             // post a request that refreshes lastMessageTimeStamp_.
-                            if (iDevice.OnHeartBeatRequest != null)
+                            if (adapter.OnHeartBeatRequest != null)
                             {
                                 Console.WriteLine(System.DateTime.Now.ToLogTimeFormat() + " requesting heartbeat");
-                                iDevice.OnHeartBeatRequest(iDevice, new EventArgs());
+                                adapter.OnHeartBeatRequest(adapter, new EventArgs());
                             }
 
                         }
@@ -1760,7 +1757,7 @@ namespace ObvoFen.Dh960Protocol
                         if (woItem.IsReadable)
                         {
                             // The group total is increased below, once the item joins its group.
-                            newGroup = ((rdItemLen + (int)woItem.ByteLen) > maxMessageLen_);
+                            newGroup = ((rdItemLen + woItem.ByteLen) > maxMessageLen_);
                         }
                         else
                             discardItem = true;
@@ -1769,7 +1766,7 @@ namespace ObvoFen.Dh960Protocol
                         if (woItem.IsWritable)
                         {
                             // Consider the row id space
-                            newGroup = ((wrItemLen + (int)woItem.ByteLen + 1) > maxMessageLen_);
+                            newGroup = ((wrItemLen + woItem.ByteLen + 1) > maxMessageLen_);
                         }
                         else
                             discardItem = true;
@@ -1796,12 +1793,12 @@ namespace ObvoFen.Dh960Protocol
                     // Assume one table per workorder
                     // Assume one group becomes one item (one connection)
                     ((ArrayList)requestList[requestList.Count - 1]).Add(woItem);
-                    wrItemLen += ((int)woItem.ByteLen + 1);
-                    rdItemLen += (int)woItem.ByteLen;
+                    wrItemLen += (woItem.ByteLen + 1);
+                    rdItemLen += woItem.ByteLen;
 
                     // Only the last kept item's table id is returned, and all groups are sent with
                     // it, so all items of one order must share a table.
-                    tableId = (int)woItem.TableId;
+                    tableId = woItem.TableId;
 
                     filteredItemsCount++;
                 }
