@@ -200,12 +200,12 @@ namespace ObvoFen.Dh960Protocol
                 return false;
             }
 
-            foreach (ArrayList al in requestList)
+            foreach (ArrayList chunk in requestList)
             {
                 // Request data is the table id byte followed by one byte per row id, two hex
                 // digits each. For example, table 0x12 with rows 3 and 4 gives "120304".
                 messageData = String.Format("{0:X2}", tableId);
-                foreach (Dh960WorkOrderItem item in al)
+                foreach (Dh960WorkOrderItem item in chunk)
                 {
                     messageData += String.Format("{0:X2}", item.RowId);
                 }
@@ -250,7 +250,7 @@ namespace ObvoFen.Dh960Protocol
                 // need at least 12 characters and are read from positions 2-5 and 6-11.
                 int dataIndex = 2; 
                 report.DhErrCode = err;
-                foreach (Dh960WorkOrderItem woItem in al)
+                foreach (Dh960WorkOrderItem woItem in chunk)
                 {
                     Dh960ReportItem reportItem = report.AddItem();
                     reportItem.TableId = woItem.TableId;
@@ -259,12 +259,11 @@ namespace ObvoFen.Dh960Protocol
                     switch (bmmProxy_.LastTbResult)
                     {
                         case BmmProxy.enTbResult.Ack:
-                            string tmpStr = replyData;
                             // A reply too short for this item fails the whole order as Nack with
                             // EC_NACK_OTHER. The item keeps the full reply for diagnosis.
                             if (dataIndex + (woItem.ByteLen * 2) <= replyData.Length)
                             {
-                                reply.HexString = tmpStr.Substring(dataIndex, woItem.ByteLen * 2);
+                                reply.HexString = replyData.Substring(dataIndex, woItem.ByteLen * 2);
                                 reportItem.Result = Dh960Report.enReportResult.Ok;
                                 reportItem.RawData.HexString = reply.HexString;
                                 logClient_.Log(enLogLevel.LOG_INF, "Read", "Reply = " + reply.HexString, false, 0);
@@ -364,10 +363,10 @@ namespace ObvoFen.Dh960Protocol
             }
 
             enErrCode wError;
-            foreach (ArrayList al in requestList)
+            foreach (ArrayList chunk in requestList)
             {
                 messageData = String.Format("{0:X2}", tableId);
-                foreach (Dh960WorkOrderItem item in al)
+                foreach (Dh960WorkOrderItem item in chunk)
                 {
                     // Each item adds its row id byte followed by its own raw data. For example,
                     // table 0x20 and row 1 with data AABB give "2001AABB".
@@ -405,7 +404,7 @@ namespace ObvoFen.Dh960Protocol
                 } while (bmmProxy_.Status == BmmProxy.enStatus.WaitingTbReply);
 
                 ObvoFen.Common.RawData reply = new RawData();
-                foreach (Dh960WorkOrderItem woItem in al)
+                foreach (Dh960WorkOrderItem woItem in chunk)
                 {
                     Dh960ReportItem reportItem = report.AddItem();
                     reportItem.TableId = woItem.TableId;
@@ -662,8 +661,8 @@ namespace ObvoFen.Dh960Protocol
             out int filteredItemsCount
         )
         {
-            int messageLen = 0x11;
-            int woItemLen = 1;
+            int writeMessageLen = 0x11;
+            int readMessageLen = 1;
             tableId = 0;
             filteredItemsCount = 0;
             requestList = new ArrayList();
@@ -684,8 +683,8 @@ namespace ObvoFen.Dh960Protocol
                     case Dh960WorkOrder.enType.Read:
                         if (item.IsReadable)
                         {                           
-                            mustSplit = (woItemLen + item.ByteLen) > maxMessageLen_;
-                            woItemLen += item.ByteLen;
+                            mustSplit = (readMessageLen + item.ByteLen) > maxMessageLen_;
+                            readMessageLen += item.ByteLen;
                         }
                         else
                         {
@@ -696,8 +695,8 @@ namespace ObvoFen.Dh960Protocol
                     case Dh960WorkOrder.enType.Write:
                         if (item.IsWritable)
                         {
-                            mustSplit = (messageLen + item.ByteLen + 1) > maxMessageLen_;
-                            messageLen += item.ByteLen + 1;
+                            mustSplit = (writeMessageLen + item.ByteLen + 1) > maxMessageLen_;
+                            writeMessageLen += item.ByteLen + 1;
                         }
                         else
                         {
@@ -718,12 +717,12 @@ namespace ObvoFen.Dh960Protocol
                     if (mustSplit)
                     {                       
                         requestList.Add(new ArrayList());
-                        woItemLen = 1;
-                        messageLen = 0x11;
+                        readMessageLen = 1;
+                        writeMessageLen = 0x11;
                     }
                     ((ArrayList)requestList[requestList.Count - 1]).Add(item);
-                    messageLen += item.ByteLen + 1;
-                    woItemLen += item.ByteLen;
+                    writeMessageLen += item.ByteLen + 1;
+                    readMessageLen += item.ByteLen;
                     tableId = item.TableId;
                     filteredItemsCount++;
                 }
@@ -1042,15 +1041,15 @@ namespace ObvoFen.Dh960Protocol
         {
             get
             {
-                int tmp = 0;
+                int totalCount = 0;
                 lock (woList_)
                 {
                     foreach (var item in woList_.Values)
                     {
-                        tmp += item.Count;
+                        totalCount += item.Count;
                     }
                 }
-                return tmp;
+                return totalCount;
             }
         }
         #endregion
