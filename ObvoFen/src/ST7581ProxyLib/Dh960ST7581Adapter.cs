@@ -481,8 +481,8 @@ namespace ObvoFen.ST7581ProxyLib
       St7581Modem.enModemErrCode stErrCode;
 
       //before send a message, query for keys
-      string key1 = "";
-      string key2 = "";
+      string readKey = "";
+      string writeKey = "";
 
       replyId = "";
       replyData = "";
@@ -501,7 +501,7 @@ namespace ObvoFen.ST7581ProxyLib
       if (securityLevel != GenericMeterProxy.enSecurityLevel.None)
       {
         LogServiceManager.Instance[this].Log(enLogLevel.enLogLevelDebug, "SendMessage", "querying key database ...");
-        success = KeyDataBase.GetKeys(wo.TargetAddress.HexString, out key1, out key2);
+        success = KeyDataBase.GetKeys(wo.TargetAddress.HexString, out readKey, out writeKey);
         if (!success)
         {
           LogServiceManager.Instance[this].Log(enLogLevel.enLogLevelError, "SendMessage", "keys not found ...");
@@ -538,8 +538,8 @@ namespace ObvoFen.ST7581ProxyLib
         wo.RepeaterChain,
         securityLevel,
         lmon_,
-        key1,
-        key2,
+        readKey,
+        writeKey,
         requestId, requestData + GetFakeDateBytes(securityLevel), timeout);
 
 
@@ -778,8 +778,8 @@ namespace ObvoFen.ST7581ProxyLib
       St7581Modem.enModemErrCode stErrCode;
 
       //before send a message, query for keys
-      string key1 = "";
-      string key2 = "";
+      string readKey = "";
+      string writeKey = "";
 
       //check if keys are correct before
       if (KeyDataBase == null && securityLevel != GenericMeterProxy.enSecurityLevel.None)
@@ -793,7 +793,7 @@ namespace ObvoFen.ST7581ProxyLib
       if (securityLevel != GenericMeterProxy.enSecurityLevel.None)
       {
         LogServiceManager.Instance[this].Log(enLogLevel.enLogLevelDebug, "SendMessage", "querying key database ...");
-        success = KeyDataBase.GetKeys(wo.TargetAddress.HexString, out key1, out key2);
+        success = KeyDataBase.GetKeys(wo.TargetAddress.HexString, out readKey, out writeKey);
         if (!success)
         {
           LogServiceManager.Instance[this].Log(enLogLevel.enLogLevelError, "SendMessage", "keys not found ...");
@@ -824,8 +824,8 @@ namespace ObvoFen.ST7581ProxyLib
         wo.RepeaterChain,
         securityLevel,
         lmon_,
-        key1,
-        key2,
+        readKey,
+        writeKey,
         requestId, requestData + GetFakeDateBytes(securityLevel), timeout);
 
 
@@ -916,15 +916,15 @@ namespace ObvoFen.ST7581ProxyLib
     private bool SplitWorkOrder(Dh960WorkOrder wo, out ArrayList requestList, out List<int> tableIds, out int filteredItemsCount)
     {
       //header 
-      int len = 2 + 15;
-      int headerLen;
+      int writeLen = 2 + 15;
+      int readLen;
       if (wo.IsMultiTable)
       {
-        headerLen = 0;
+        readLen = 0;
       }
       else
       {
-        headerLen = 1;
+        readLen = 1;
       }
       tableIds = new List<int>();
       filteredItemsCount = 0;
@@ -946,8 +946,8 @@ namespace ObvoFen.ST7581ProxyLib
             {
               // In single-table mode the header byte for the table id is counted from the start,
               // while multi-table starts from 0.
-              split = (headerLen + item.ByteLen) > maxMessageLen_;
-              headerLen += item.ByteLen;
+              split = (readLen + item.ByteLen) > maxMessageLen_;
+              readLen += item.ByteLen;
             }
             else
             {
@@ -959,8 +959,8 @@ namespace ObvoFen.ST7581ProxyLib
             {
               // Each written item costs its data length plus one byte for the row id, on top of a
               // 17-byte fixed overhead.
-              split = (len + item.ByteLen + 1) > maxMessageLen_;
-              len += item.ByteLen + 1;
+              split = (writeLen + item.ByteLen + 1) > maxMessageLen_;
+              writeLen += item.ByteLen + 1;
             }
             else
             {
@@ -980,17 +980,17 @@ namespace ObvoFen.ST7581ProxyLib
             requestList.Add(new ArrayList());
             if (wo.IsMultiTable)
             {
-              headerLen = 0;
+              readLen = 0;
             }
             else
             {
-              headerLen = 1;
+              readLen = 1;
             }
-            len = 2 + 15;
+            writeLen = 2 + 15;
           }
           ((ArrayList)requestList[requestList.Count - 1]).Add(item);
-          len += item.ByteLen + 1;
-          headerLen += item.ByteLen;
+          writeLen += item.ByteLen + 1;
+          readLen += item.ByteLen;
           tableIds.Add(item.TableId);
           filteredItemsCount++;
         }
@@ -1008,7 +1008,7 @@ namespace ObvoFen.ST7581ProxyLib
       string requestData, replyData, replyId;
       ArrayList requestList;
       List<int> tableIds;
-      int t;
+      int filteredItemsCount;
       int itemIndex = 0;
       report = new Dh960Report(wo);
       report.OverallResult = Dh960Report.enReportResult.Ok;
@@ -1037,7 +1037,7 @@ namespace ObvoFen.ST7581ProxyLib
       }
 
       //split wo
-      if (!SplitWorkOrder(wo, out requestList, out tableIds, out t))
+      if (!SplitWorkOrder(wo, out requestList, out tableIds, out filteredItemsCount))
       {
         return false;
       }
@@ -1102,12 +1102,11 @@ namespace ObvoFen.ST7581ProxyLib
           {
             case NetworkActivityResult.enNetworkErrCode.Ack:
               {
-                string dataString = replyData;
                 // Each item occupies ByteLen*2 hex characters, taken in order from the reply
                 // payload.
                 if (index + item.ByteLen * 2 <= replyData.Length)
                 {
-                  raw.HexString = dataString.Substring(index, item.ByteLen * 2);
+                  raw.HexString = replyData.Substring(index, item.ByteLen * 2);
                   repItem.Result = Dh960Report.enReportResult.Ok;
                   repItem.RawData.HexString = raw.HexString;//call requires null or matches with byteLen 
                 }
@@ -1156,9 +1155,9 @@ namespace ObvoFen.ST7581ProxyLib
 
           if (OnWorkOrderItemProcessed != null)
           {
-            OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = t, Index = itemIndex, ReportItem = repItem });
+            OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = filteredItemsCount, Index = itemIndex, ReportItem = repItem });
           }
-          wo.NotifyItemCompletion(itemIndex, t, repItem);
+          wo.NotifyItemCompletion(itemIndex, filteredItemsCount, repItem);
           itemIndex++;
         }
 
@@ -1216,7 +1215,7 @@ namespace ObvoFen.ST7581ProxyLib
       NetworkActivityResult result;
       ArrayList requestList;
       List<int> tableIds;
-      int t;
+      int filteredItemsCount;
       int itemIndex = 1;
       report = new Dh960Report(wo);
       report.OverallResult = Dh960Report.enReportResult.Ok;
@@ -1231,7 +1230,7 @@ namespace ObvoFen.ST7581ProxyLib
       }
 
       //split wo
-      if (!SplitWorkOrder(wo, out requestList, out tableIds, out t))
+      if (!SplitWorkOrder(wo, out requestList, out tableIds, out filteredItemsCount))
       {
         return false;
       }
@@ -1265,10 +1264,10 @@ namespace ObvoFen.ST7581ProxyLib
           if (result.GetNodeResults(wo.TargetAddress).GetNodeResult() == NetworkActivityResult.enNetworkErrCode.Ack)
           {
             repItem.Result = Dh960Report.enReportResult.Ok;
-            wo.NotifyItemCompletion(itemIndex, t, repItem);
+            wo.NotifyItemCompletion(itemIndex, filteredItemsCount, repItem);
             if (OnWorkOrderItemProcessed != null)
             {
-              OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = t, Index = itemIndex, ReportItem = repItem });
+              OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = filteredItemsCount, Index = itemIndex, ReportItem = repItem });
             }
             itemIndex++;
           }
@@ -1368,16 +1367,16 @@ namespace ObvoFen.ST7581ProxyLib
       string requestId, replyData, replyId;
       int itemIndex = 0;
       NetworkActivityResult result;
-      Dh960RawWorkOrder wop = wo as Dh960RawWorkOrder;
+      Dh960RawWorkOrder rawWo = wo as Dh960RawWorkOrder;
       report = new Dh960Report(wo);
-      if (wop == null)
+      if (rawWo == null)
       {
         return false;
       }
       report.OverallResult = Dh960Report.enReportResult.Ok;
 
       //for each raw message  
-      foreach (RawMessage raw in wop.MessageList)
+      foreach (RawMessage raw in rawWo.MessageList)
       {
         // Messages of unknown type are skipped without a report item or progress event, yet they
         // are still counted in the TotalCount passed to progress handlers.
@@ -1393,7 +1392,7 @@ namespace ObvoFen.ST7581ProxyLib
             // Decides what to do with a message that does not match the order's security level. It
             // can be dropped, sent with its own id and its own authentication, or sent with the id
             // variant for the order's level.
-            switch (wop.SecurityIncompatibleCmdAction)
+            switch (rawWo.SecurityIncompatibleCmdAction)
             {
               case Dh960RawWorkOrder.enSecurityIncompatibleCmdAction.Skip:
                 continue;
@@ -1421,7 +1420,7 @@ namespace ObvoFen.ST7581ProxyLib
           }
      
 
-          result = SendMessage(wo, securityLevel, requestId, raw.MessageData == null ? "" : raw.MessageData, out replyData, out replyId);
+          result = SendMessage(wo, securityLevel, requestId, raw.MessageData == null ? "" : raw.MessageData, out replyId, out replyData);
 
           //copy the new set of stats
           wo.NetworkResult += result;
@@ -1432,7 +1431,7 @@ namespace ObvoFen.ST7581ProxyLib
           switch (targetNodeResult)
           {
             case NetworkActivityResult.enNetworkErrCode.Ack:
-              repItem.RawData = new RawData(replyData + replyId);
+              repItem.RawData = new RawData(replyId + replyData);
               repItem.Result = Dh960Report.enReportResult.Ack;
               break;
             case NetworkActivityResult.enNetworkErrCode.AuthenticationFailed:
@@ -1451,9 +1450,9 @@ namespace ObvoFen.ST7581ProxyLib
           }
           if (OnWorkOrderItemProcessed != null)
           {
-            OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = wop.MessageList.Count, Index = itemIndex, ReportItem = repItem });
+            OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = rawWo.MessageList.Count, Index = itemIndex, ReportItem = repItem });
           }
-          wo.NotifyItemCompletion(itemIndex, wop.MessageList.Count, repItem);
+          wo.NotifyItemCompletion(itemIndex, rawWo.MessageList.Count, repItem);
           itemIndex++;
 
           switch (targetNodeResult)
@@ -1482,7 +1481,7 @@ namespace ObvoFen.ST7581ProxyLib
           if (targetNodeResult != NetworkActivityResult.enNetworkErrCode.Ack)
           {
 
-            if (wop.StopOnError)
+            if (rawWo.StopOnError)
             {
               return false;
             }
@@ -1615,7 +1614,7 @@ namespace ObvoFen.ST7581ProxyLib
       return true;
     }
 
-    private NetworkActivityResult SendPacket(Dh960Report report, Dh960BinDownloadWorkOrder downloadWo, out string replyId, out string replyData, string requestId, Dh960ReportItem repItem, int i)
+    private NetworkActivityResult SendPacket(Dh960Report report, Dh960BinDownloadWorkOrder downloadWo, out string replyId, out string replyData, string requestId, Dh960ReportItem repItem, int packetIndex)
     {
       //exact same logic as in meters
       string requestData;
@@ -1624,7 +1623,7 @@ namespace ObvoFen.ST7581ProxyLib
       int retries = 0;
 
       //compose packet id, data packet
-      requestData = string.Format("{0:X04}", i) + downloadWo.GetPacket(i).HexString;
+      requestData = string.Format("{0:X04}", packetIndex) + downloadWo.GetPacket(packetIndex).HexString;
 
 
       // Makes up to MAX_METER_RETRIES (5) attempts, independent of the work order's retry
@@ -1637,9 +1636,9 @@ namespace ObvoFen.ST7581ProxyLib
         {//packet sent
           if (OnWorkOrderItemProcessed != null)
           {
-            OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = downloadWo.PacketsCount, Index = i, ReportItem = repItem });
+            OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = downloadWo.PacketsCount, Index = packetIndex, ReportItem = repItem });
           }
-          downloadWo.NotifyPacketSent(i);
+          downloadWo.NotifyPacketSent(packetIndex);
           break;//exit 
         }
         retries++;
@@ -1649,10 +1648,10 @@ namespace ObvoFen.ST7581ProxyLib
       return networkResult;
     }
 
-    private NetworkActivityResult BroadcastPacket(Dh960Report report, Dh960BinDownloadWorkOrder downloadWo, string requestId, Dh960ReportItem repItem, int i)
+    private NetworkActivityResult BroadcastPacket(Dh960Report report, Dh960BinDownloadWorkOrder downloadWo, string requestId, Dh960ReportItem repItem, int packetIndex)
     {
       //compose packet id, data packet
-      string requestData = string.Format("{0:X04}", i) + downloadWo.GetPacket(i).HexString;
+      string requestData = string.Format("{0:X04}", packetIndex) + downloadWo.GetPacket(packetIndex).HexString;
 
       //broadcast the message with NO reply expected.
       NetworkActivityResult networkResult = SendMessageNoReply(downloadWo,GenericMeterProxy.enSecurityLevel.None, requestId, requestData, CalculateTimeout(downloadWo));
@@ -1663,9 +1662,9 @@ namespace ObvoFen.ST7581ProxyLib
         // as sent.
         if (OnWorkOrderItemProcessed != null)
         {
-          OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = downloadWo.PacketsCount, Index = i, ReportItem = repItem });
+          OnWorkOrderItemProcessed(this, new WorkOrderItemArgs() { TotalCount = downloadWo.PacketsCount, Index = packetIndex, ReportItem = repItem });
         }
-        downloadWo.NotifyPacketSent(i);
+        downloadWo.NotifyPacketSent(packetIndex);
       }
       // Pauses after each broadcast, scaled by chain length, so repeaters can relay the packet
       // before the next one is sent. For example, 3 repeaters give 310*3 + 150 = 1080 ms. A null
