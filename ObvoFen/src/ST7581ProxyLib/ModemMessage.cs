@@ -388,10 +388,10 @@ namespace ObvoFen.ST7581ProxyLib
                 ProtocolInfo = new ModemMessage_ProtocolInfo();
                 ProtocolInfo.DeserializeFromXml(element.Element("ProtocolInfo"));
 
-                DateTime? t1 = element.Element("TimeStamp").Value.ParseTimeStampFormat();
-                if (t1.HasValue)
+                DateTime? parsedTimeStamp = element.Element("TimeStamp").Value.ParseTimeStampFormat();
+                if (parsedTimeStamp.HasValue)
                 {
-                    TimeStamp = (DateTime)t1;
+                    TimeStamp = (DateTime)parsedTimeStamp;
                 }
                 else
                 {
@@ -450,68 +450,68 @@ namespace ObvoFen.ST7581ProxyLib
         /// Returns the length of the frame at the start of the buffer, so a frame behind it stays for
         /// the caller; a buffer too short to decode returns its whole length.
         /// </summary>
-        public virtual int ParseBuffer(RawData inputBuffer_, ModemMessage_ProtocolInfo protocolInfo)
+        public virtual int ParseBuffer(RawData inputBuffer, ModemMessage_ProtocolInfo protocolInfo)
         {
             int iBytesProcessed = 0;
             ProtocolInfo = protocolInfo;
 
-            if (inputBuffer_.ByteLen < 6)
+            if (inputBuffer.ByteLen < 6)
             {
-                return inputBuffer_.ByteLen;
+                return inputBuffer.ByteLen;
             }
 
             // Byte 1 holds the packet length minus one; the frame needs three more bytes beyond
             // that before decoding starts.
-            int totalLenght = inputBuffer_[1] + 1;
+            int totalLenght = inputBuffer[1] + 1;
 
-            if (inputBuffer_.ByteLen < totalLenght + 3)
+            if (inputBuffer.ByteLen < totalLenght + 3)
             {
-                return inputBuffer_.ByteLen;
+                return inputBuffer.ByteLen;
             }
 
-            FullPacketLenght = inputBuffer_[1]; //the expected full packet lenght
-            CommandCode = (enCommandCode)inputBuffer_[2];          
+            FullPacketLenght = inputBuffer[1]; //the expected full packet lenght
+            CommandCode = (enCommandCode)inputBuffer[2];          
             // Bytes 6 to 11 are the device address, stored reversed.
-            Address = RawData.Reverse(new RawData(inputBuffer_.ByteArray, 6, 6));
+            Address = RawData.Reverse(new RawData(inputBuffer.ByteArray, 6, 6));
             // Info starts at byte 3 (hex offset 6) and spans totalLenght bytes.
-            Info = new RawData(inputBuffer_.HexString.Substring(6, totalLenght * 2));
+            Info = new RawData(inputBuffer.HexString.Substring(6, totalLenght * 2));
 
             if (CommandCode == enCommandCode.MacData_Indication)
             {
-                if (inputBuffer_.ByteLen < 16)
+                if (inputBuffer.ByteLen < 16)
                 {
-                    return inputBuffer_.ByteLen;
+                    return inputBuffer.ByteLen;
                 }
 
                 // High byte first: bytes 01 02 give 258.
-                TransactionId = inputBuffer_[3] * 0x100 + inputBuffer_[4];
-                MessageLenght = inputBuffer_[5];
+                TransactionId = inputBuffer[3] * 0x100 + inputBuffer[4];
+                MessageLenght = inputBuffer[5];
 
                 // Setting Ctl here fills RepeaterCount, which sizes the repeater chain read next.
-                Ctl = inputBuffer_[12];
+                Ctl = inputBuffer[12];
 
                 if (Adce.IsAdbr(Address))
                 {
                     // Repeater addresses are 2 bytes when the device address is an ADBR and 6
                     // bytes otherwise; Nb and Lsap follow the chain at offsets +1 and +3.
-                    if (inputBuffer_.ByteLen < 16 + (RepeaterCount * 2))
+                    if (inputBuffer.ByteLen < 16 + (RepeaterCount * 2))
                     {
-                        return inputBuffer_.ByteLen;
+                        return inputBuffer.ByteLen;
                     }
-                    SetRepeaterChain(inputBuffer_.GetRange(13, RepeaterCount * 2), 2);
-                    Nb = inputBuffer_[12 + (RepeaterCount * 2) + 1];
-                    Lsap = inputBuffer_[12 + (RepeaterCount * 2) + 3];
+                    SetRepeaterChain(inputBuffer.GetRange(13, RepeaterCount * 2), 2);
+                    Nb = inputBuffer[12 + (RepeaterCount * 2) + 1];
+                    Lsap = inputBuffer[12 + (RepeaterCount * 2) + 3];
                     iBytesProcessed = 16 + (RepeaterCount * 2);//se le suma 16 porque en esta posicion comienza la trama de datos
                 }
                 else
                 {
-                    if (inputBuffer_.ByteLen < 16 + (RepeaterCount * 6))
+                    if (inputBuffer.ByteLen < 16 + (RepeaterCount * 6))
                     {
-                        return inputBuffer_.ByteLen;
+                        return inputBuffer.ByteLen;
                     }
-                    SetRepeaterChain(inputBuffer_.GetRange(13, RepeaterCount * 6), 6);
-                    Nb = inputBuffer_[12 + (RepeaterCount * 6) + 1];
-                    Lsap = inputBuffer_[12 + (RepeaterCount * 6) + 3];
+                    SetRepeaterChain(inputBuffer.GetRange(13, RepeaterCount * 6), 6);
+                    Nb = inputBuffer[12 + (RepeaterCount * 6) + 1];
+                    Lsap = inputBuffer[12 + (RepeaterCount * 6) + 3];
                     iBytesProcessed = 16 + (RepeaterCount * 6);//se le suma 16 porque en esta posicion comienza la trama de datos
                 }
 
@@ -522,26 +522,26 @@ namespace ObvoFen.ST7581ProxyLib
                 }
 
                 // The last two bytes are the CRC and are left out of Data.
-                Data = new RawData(inputBuffer_.ByteArray, iBytesProcessed, dataLen - iBytesProcessed - 2 /*CRC*/ );
+                Data = new RawData(inputBuffer.ByteArray, iBytesProcessed, dataLen - iBytesProcessed - 2 /*CRC*/ );
             }
 
-            IsValid = ProtocolValbeza.CrcIsValid(inputBuffer_);
+            IsValid = ProtocolValbeza.CrcIsValid(inputBuffer);
 
             if (ProtocolInfo.ProtocolType != ModemMessage_ProtocolInfo.enProtocolType.Sniffer)
             {
                 // In non-sniffer mode an indication frame whose byte 3 has bit 0 clear is marked
                 // discarded.
-                if ((inputBuffer_[2] == 0x26) && ((inputBuffer_[3] & 0x01) != 0x01)) //Indication Octet and Reserved Bit 0 OR Reserved Bit 1
+                if ((inputBuffer[2] == (byte)enCommandCode.MacData_Indication) && ((inputBuffer[3] & 0x01) != 0x01)) //Indication Octet and Reserved Bit 0 OR Reserved Bit 1
                 {
                     IsDiscarded = true;
                 }
 
-                else if ((inputBuffer_[2] == 0x26)  && (inputBuffer_[3] != 0x00) && (inputBuffer_.ByteLen >= 19) && (inputBuffer_[12] == 0x03)) //Indication Octet and Reserved = 0, Ctl = 0x03
+                else if ((inputBuffer[2] == (byte)enCommandCode.MacData_Indication)  && (inputBuffer[3] != 0x00) && (inputBuffer.ByteLen >= 19) && (inputBuffer[12] == 0x03)) //Indication Octet and Reserved = 0, Ctl = 0x03
                 {
                     IsCrp = true;
                     // For CRP frames the last node is the 6 bytes after Ctl, reversed like
                     // Address.
-                    CrpLastNode = RawData.Reverse(new RawData(inputBuffer_.ByteArray, 13, 6));
+                    CrpLastNode = RawData.Reverse(new RawData(inputBuffer.ByteArray, 13, 6));
                 }
             }
 

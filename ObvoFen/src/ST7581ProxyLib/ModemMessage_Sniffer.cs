@@ -151,8 +151,8 @@ namespace ObvoFen.ST7581ProxyLib
 			
 			try
 			{
-			  XElement cne = e.Element("Sniffer");
-			  payload_ = new RawData(cne.Element("Payload").Value);
+			  XElement snifferNode = e.Element("Sniffer");
+			  payload_ = new RawData(snifferNode.Element("Payload").Value);
 			}
 			catch 
 			{
@@ -161,9 +161,9 @@ namespace ObvoFen.ST7581ProxyLib
 		}
 		
 		
-		public override int ParseBuffer(RawData inputBuffer_, ModemMessage_ProtocolInfo protocolInfo)
+		public override int ParseBuffer(RawData inputBuffer, ModemMessage_ProtocolInfo protocolInfo)
 		{
-			int ret = base.ParseBuffer(inputBuffer_, protocolInfo);
+			int ret = base.ParseBuffer(inputBuffer, protocolInfo);
 			
 			if (CommandCode == enCommandCode.MacData_Indication)
 			{

@@ -281,10 +281,10 @@ namespace ObvoFen.ST7581ProxyLib
         /// Parse an input buffer in search for a generic message. If a successful decode is made, msg
         /// will hold the parsed message.
         /// </summary>
-        /// <param name="inputBuffer_"></param>
+        /// <param name="inputBuffer"></param>
         /// <param name="msg"></param>
         /// <returns></returns>
-        private int ParseGenericMessage(RawData inputBuffer_, out ModemMessage msg)
+        private int ParseGenericMessage(RawData inputBuffer, out ModemMessage msg)
         {
             msg = null;
 
@@ -296,17 +296,17 @@ namespace ObvoFen.ST7581ProxyLib
             */
             
             // 1.- wait for more chars 
-            if (inputBuffer_.ByteLen < 2)
+            if (inputBuffer.ByteLen < 2)
                 return 0;
 
             // 2.- is the buffer long enough ? if not, wait for more data
-            int msgLen = inputBuffer_[1] + 1 + 5;
-            if (inputBuffer_.ByteLen < msgLen)
+            int msgLen = inputBuffer[1] + 1 + 5;
+            if (inputBuffer.ByteLen < msgLen)
                 return 0;
 
             // Byte 3 selects the protocol type, which decides whether a sniffer message or a
             // generic message is built.
-            ModemMessage_ProtocolInfo protocolInfo = new ModemMessage_ProtocolInfo(inputBuffer_[3]);
+            ModemMessage_ProtocolInfo protocolInfo = new ModemMessage_ProtocolInfo(inputBuffer[3]);
 
             // 3.- chose messcage type
             if (protocolInfo.ProtocolType == ModemMessage_ProtocolInfo.enProtocolType.Sniffer)
@@ -315,7 +315,7 @@ namespace ObvoFen.ST7581ProxyLib
                 msg = ModemMessageFactory.CreateMessage(ModemMessage.enMessageType.Generic);
 
             // 4.- parse buffer
-            int numBytes = msg.ParseBuffer(inputBuffer_, protocolInfo);
+            int numBytes = msg.ParseBuffer(inputBuffer, protocolInfo);
 
             // 5.- log it
             if(msg.ProtocolInfo.ProtocolType != ModemMessage_ProtocolInfo.enProtocolType.Sniffer)
@@ -486,7 +486,7 @@ namespace ObvoFen.ST7581ProxyLib
         /// </summary>
         private enModemErrCode PostRawMessage(RawData msg, int timeout)
         {
-            bool busy;
+            bool statusReceived;
             enModemErrCode ret = enModemErrCode.Timeout;
 
             try
@@ -500,10 +500,10 @@ namespace ObvoFen.ST7581ProxyLib
                         this.serialPort_.RtsEnable = true;
                         // Status is requested by raising RTS; the reply sets
                         // statusMessageReceived_ from ParseInputBuffer.
-                        busy = this.statusMessageReceived_.WaitOne(250);
+                        statusReceived = this.statusMessageReceived_.WaitOne(250);
 
                         // status response expected; de modem timeout spec is 100ms + async operation master->modem 
-                        if (!busy) 
+                        if (!statusReceived) 
                         {
                             Logger.LogServiceManager.Instance[this].Log(LOGGERATLLib.enLogLevel.logERROR, "PostRawMessage", "Status message not received", false, 0);
                             this.serialPort_.RtsEnable = false;

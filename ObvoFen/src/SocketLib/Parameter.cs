@@ -35,10 +35,10 @@ namespace ObvoFen.SocketLib
 		public Parameter()
 		{ }
 
-		public Parameter(string t, string n)
+		public Parameter(string type, string name)
 		{
-			type_ = t;
-			name_ = n;
+			type_ = type;
+			name_ = name;
 		}
 
 		public Parameter(XElement sourceNode)
