@@ -153,8 +153,8 @@ namespace ObvoFen.ZveiDeviceEmulation
 				switch (protocolStatus_) 
 				{
 					case enProtocolStatus.Idle:
-						var mrs = FindChallenge();
-						switch (mrs) 
+						var challengeResult = FindChallenge();
+						switch (challengeResult) 
 						{
 							// A partial challenge keeps the buffer so the next bytes can complete
 							// it.
@@ -171,8 +171,8 @@ namespace ObvoFen.ZveiDeviceEmulation
 						}
 						break;
 					case enProtocolStatus.WaitSpeedSwitch:
-						var mrss = FindSpeedChangeMsg();
-						switch (mrss) 
+						var speedChangeResult = FindSpeedChangeMsg();
+						switch (speedChangeResult) 
 						{
 							case enMatchResult.Ok:
 				                // The Valbeza meter has no P2 exchange. Its speed confirmation
@@ -196,8 +196,8 @@ namespace ObvoFen.ZveiDeviceEmulation
 						}
 						break;
 					case enProtocolStatus.WaitP2:
-						var mp2rs = FindP2Msg();
-						switch (mp2rs) 
+						var p2Result = FindP2Msg();
+						switch (p2Result) 
 						{
 							case enMatchResult.Ok:
 								SetStatusIdleSession();
@@ -238,7 +238,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 			byte[] rep = new byte[reply.Length];
 			for (int i=0;i<reply.Length;i++) 
 			{
-				rep[i] = Convert.ToByte(reply[i]);
+				rep[i] = reply[i];
 			}
 			commPort_.Write(rep, 0, rep.Length);
 			Console.WriteLine(DateTime.Now.ToLogTimeFormat() + " Reply = " + new RawData(rep).HexString);
@@ -693,32 +693,32 @@ namespace ObvoFen.ZveiDeviceEmulation
 			enStubErrCode ec;
 			ec = currentProtocol_.ValidateRequest(currentMsg_[..currentMsgOffset_], currentMsgOffset_);
 			Dh960Message request;
-			Dh960TransactionArgs rv;
+			Dh960TransactionArgs transactionArgs;
 			RawData target;
-			Dh960TransactionArgs xc;
+			Dh960TransactionArgs invalidArgs;
 
 			switch (ec) 
 			{
 				case enStubErrCode.Ok:
-					rv = new Dh960TransactionArgs();
+					transactionArgs = new Dh960TransactionArgs();
 					ec = currentProtocol_.ParseRequest(currentMsg_[..currentMsgOffset_], currentMsgOffset_, out request, out target);
 					// A parse failure still raises OnInvalidRequest, with args that have no
 					// request set.
 					if (ec == enStubErrCode.Ok) 
 					{
-						rv.Request = request;
-						rv.Request.TargetAddress.HexString = target.HexString;
+						transactionArgs.Request = request;
+						transactionArgs.Request.TargetAddress.HexString = target.HexString;
 						if(OnRequest != null)
-							OnRequest(this, rv);
+							OnRequest(this, transactionArgs);
 					} 
 					else 
 					{
 						if(OnInvalidRequest != null)
-							OnInvalidRequest(this, rv);
+							OnInvalidRequest(this, transactionArgs);
 					}
 					// A reply is sent only when a handler sets Handled and fills Reply.
-					if (rv.Handled)
-						SendMessage(rv.Reply);
+					if (transactionArgs.Handled)
+						SendMessage(transactionArgs.Reply);
 					currentMsgOffset_ = 0;
 					break;
 				// A break found by the protocol ends the session the same way as the FindBreak
@@ -730,9 +730,9 @@ namespace ObvoFen.ZveiDeviceEmulation
 					break;
 				case enStubErrCode.InternalError:
 				default:
-					xc = new Dh960TransactionArgs();
+					invalidArgs = new Dh960TransactionArgs();
 					if(OnInvalidRequest != null)
-						OnInvalidRequest(this, xc);
+						OnInvalidRequest(this, invalidArgs);
 					currentMsgOffset_ = 0;
 					break;
 				// The buffer is kept so the rest of the message can accumulate.
@@ -757,12 +757,12 @@ namespace ObvoFen.ZveiDeviceEmulation
                 Encoding.ASCII.GetString(currentMsg_, 0, currentMsgOffset_), "(\\x01)|(\\x02)|([(])|([)])");
             if (messageParts.Length < 9)
             {
-                var xc = new Dh960TransactionArgs();
+                var invalidArgs = new Dh960TransactionArgs();
                 if (OnInvalidRequest != null)
-                    OnInvalidRequest(this, xc);
+                    OnInvalidRequest(this, invalidArgs);
                 else
-                    xc.Reply.Id = 21;
-                SendMessage(xc.Reply);
+                    invalidArgs.Reply.Id = ZveiEvvanixProtocol.NACK;
+                SendMessage(invalidArgs.Reply);
                 return;
             }
 
@@ -782,7 +782,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 		        };
 
 		        OnNlAddressChangeRequest(this, requestArgs);
-                SendMessage(new Dh960Message {Id = requestArgs.Cancel ? (byte) 0x15 : (byte) 0x06});
+                SendMessage(new Dh960Message {Id = requestArgs.Cancel ? ZveiEvvanixProtocol.NACK : ZveiEvvanixProtocol.ACK});
 			}
             else if (commandCode == "R1" && OnNlReadRequest != null)
             {
@@ -798,7 +798,7 @@ namespace ObvoFen.ZveiDeviceEmulation
                 var replyMsg = new Dh960Message();
                 if (requestArgs.Cancel)
                 {
-                    replyMsg.Id = 0x15;
+                    replyMsg.Id = ZveiEvvanixProtocol.NACK;
                 }
                 else
                 {
@@ -819,16 +819,16 @@ namespace ObvoFen.ZveiDeviceEmulation
                 };
 
                 OnNlWriteRequest(this, requestArgs);
-                SendMessage(new Dh960Message { Id = requestArgs.Cancel ? (byte)0x15 : (byte)0x06 });
+                SendMessage(new Dh960Message { Id = requestArgs.Cancel ? ZveiEvvanixProtocol.NACK : ZveiEvvanixProtocol.ACK });
             }
             else
             {
-                var xc = new Dh960TransactionArgs();
+                var invalidArgs = new Dh960TransactionArgs();
                 if (OnInvalidRequest != null)
-                    OnInvalidRequest(this, xc);
+                    OnInvalidRequest(this, invalidArgs);
                 else
-                    xc.Reply.Id = 21;
-                SendMessage(xc.Reply);
+                    invalidArgs.Reply.Id = ZveiEvvanixProtocol.NACK;
+                SendMessage(invalidArgs.Reply);
             }
 
 		}
