@@ -29,7 +29,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 
             for (int i = 1; i < input.Length; i++)
             {
-                switch (Convert.ToByte(input[i]))
+                switch (input[i])
                 {
                     case 0x7E:
                         buffer[n] = 0x7D;
@@ -67,7 +67,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 
             for (int i = 1; i <= numChar; i++)
             {
-                c = Convert.ToByte(request[i]);
+                c = request[i];
                 crc ^= c;
             }
 
@@ -256,12 +256,12 @@ namespace ObvoFen.ZveiDeviceEmulation
 
         public byte Nack
         {
-            get { return (byte)0x01; }
+            get { return 0x01; }
         }
 
         public byte Ack
         {
-            get { return (byte)0x00; }
+            get { return 0x00; }
         }
 
         public Common.RawData AckExtraInfo

@@ -362,12 +362,12 @@ namespace ObvoFen.ZveiDeviceEmulation
 
         public byte Nack
         {
-            get { return (byte)NACK; }
+            get { return NACK; }
         }
 
         public byte Ack
         {
-            get { return (byte)ACK; }
+            get { return ACK; }
         }
 
         public RawData AckExtraInfo
