@@ -454,7 +454,7 @@ namespace ObvoFen.ThermometerProxyLib
         private bool Read(Dh960WorkOrder wo, out Dh960Report report)
         {
             bool success = true;
-            string itemResultDescription="";
+            string itemHexValue="";
             int index = 0;
             enErrCode retValue = enErrCode.Ok;
             report = new Dh960Report(wo);
@@ -480,13 +480,13 @@ namespace ObvoFen.ThermometerProxyLib
                             case 1: // Temperature
                                 // The value is scaled by 100, rounded and written as 8 hex digits
                                 // (a negative one in two's complement), e.g. 23.45 becomes 2345, which is "00000929".
-                                itemResultDescription = String.Format("{0:X08}", (int)Math.Round(vaisalaHMT300_.Temperature * 100));
+                                itemHexValue = String.Format("{0:X08}", (int)Math.Round(vaisalaHMT300_.Temperature * 100));
                                 break;
                             case 2: // Relative humidity
-                                itemResultDescription = String.Format("{0:X08}", (long)Math.Round(vaisalaHMT300_.RelativeHumidity * 100));
+                                itemHexValue = String.Format("{0:X08}", (long)Math.Round(vaisalaHMT300_.RelativeHumidity * 100));
                                 break;
                             default:
-                                itemResultDescription = "";
+                                itemHexValue = "";
                                 retValue = enErrCode.Nack;
                                 break;
                         }
@@ -494,7 +494,7 @@ namespace ObvoFen.ThermometerProxyLib
                     else
                     {
                         retValue = enErrCode.Nack;
-                        itemResultDescription = "";
+                        itemHexValue = "";
                     }
                 }
                 DateTime endTime = DateTime.Now;
@@ -508,7 +508,7 @@ namespace ObvoFen.ThermometerProxyLib
                 switch (retValue)
                 {
                     case enErrCode.Ok:
-                        reportItem.RawData.HexString = itemResultDescription;
+                        reportItem.RawData.HexString = itemHexValue;
                         reportItem.Result = Dh960Report.enReportResult.Ok;
                         break;
                     case enErrCode.Nack:
