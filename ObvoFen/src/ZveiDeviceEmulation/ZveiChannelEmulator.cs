@@ -748,7 +748,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 
             // A command is handled once its ETX has arrived, so one split over several receive
             // events waits for the rest.
-            if (Array.IndexOf(currentMsg_, (byte) 0x03, 0, currentMsgOffset_) < 0)
+            if (Array.IndexOf(currentMsg_, ZveiEvvanixProtocol.ETX, 0, currentMsgOffset_) < 0)
                 return;
             // Splits the buffer up to the offset. The capture groups keep the
             // delimiters in the result. For example, "\x01NL\x02FFFF(02)\x03" gives [2]="NL",

@@ -37,7 +37,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 
             for (int i = 1; i < len; i++)
             {
-                crc ^= Convert.ToInt32(msg[i]);
+                crc ^= msg[i];
             }
 
             return (byte)crc;
