@@ -37,7 +37,7 @@ namespace ObvoFen.ZveiDeviceEmulation
 
             for (int i = 1; i < len; i++)
             {
-                crc ^= Convert.ToInt32(msg[i]);
+                crc ^= msg[i];
             }
 
             return (byte)crc;
@@ -362,12 +362,12 @@ namespace ObvoFen.ZveiDeviceEmulation
 
         public byte Nack
         {
-            get { return (byte)NACK; }
+            get { return NACK; }
         }
 
         public byte Ack
         {
-            get { return (byte)ACK; }
+            get { return ACK; }
         }
 
         public RawData AckExtraInfo
