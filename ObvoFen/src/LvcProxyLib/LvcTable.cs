@@ -56,8 +56,8 @@ public class LvcTable : MemoryModelItem
 
     public bool LoadModel(string modelFileName)
     {
-        TableModel modelAtl_ = new TableModel();
-        bool retStatus = modelAtl_.Load(modelFileName);
+        TableModel tableModel = new TableModel();
+        bool retStatus = tableModel.Load(modelFileName);
         // If the load fails, the table keeps its previous contents.
         if (! retStatus)
         {
@@ -65,18 +65,18 @@ public class LvcTable : MemoryModelItem
         }
 
         // The id is cut to a byte. For example, a model id of 300 becomes 44.
-        id_ = (byte)modelAtl_.Id;
-        name_ = modelAtl_.Name;
-        description_ = modelAtl_.Description_ENG;
-        rowCount_ = modelAtl_.MaxRowNumber;
-        colCount_ = ((ILvcTable_CellMap)((ILvcTable_RowStructure)modelAtl_.RowStructure).CellMap).GetSize();
-        Initialize(modelAtl_.MaxRowNumber, ((ILvcTable_CellMap)((ILvcTable_RowStructure)modelAtl_.RowStructure).CellMap).GetSize());
+        id_ = (byte)tableModel.Id;
+        name_ = tableModel.Name;
+        description_ = tableModel.Description_ENG;
+        rowCount_ = tableModel.MaxRowNumber;
+        colCount_ = ((ILvcTable_CellMap)((ILvcTable_RowStructure)tableModel.RowStructure).CellMap).GetSize();
+        Initialize(tableModel.MaxRowNumber, ((ILvcTable_CellMap)((ILvcTable_RowStructure)tableModel.RowStructure).CellMap).GetSize());
 
         // Rows are taken from the new cache, so Initialize must run first.
-        for (int i=0; i<modelAtl_.MaxRowNumber; i++)
+        for (int i=0; i<tableModel.MaxRowNumber; i++)
         {
             LvcRow r = cache_.GetRow(i);
-            r.Initialize(modelAtl_.MaxRowNumber, modelAtl_.RowStructure);
+            r.Initialize(tableModel.MaxRowNumber, tableModel.RowStructure);
         }
         return true;
     }
