@@ -80,11 +80,9 @@ namespace ObvoFen.LvcProxyLib
 			ValidateRowIndex( rowIndex );
 			// Column bounds are checked here but not in GetCellById, where the value is an id code
 			// rather than a position.
-			validateColIndex( colIndex );
+			ValidateColIndex( colIndex );
 			LvcRow r = GetRow( rowIndex );
-			LvcCell c = r.GetCellById( colIndex );
-
-			return c;
+			return r.GetCellById( colIndex );
 		}
 
 
@@ -103,7 +101,7 @@ namespace ObvoFen.LvcProxyLib
 
 		#region private
 
-		private void validateColIndex( int colIndex )
+		private void ValidateColIndex( int colIndex )
 		{
 			if( colIndex < 0 || colIndex >= colCount_ )
 			{
