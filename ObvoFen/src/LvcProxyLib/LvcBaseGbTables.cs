@@ -52,8 +52,7 @@ namespace ObvoFen.LvcProxyLib
             {
                 // Casts the stored entry to LvcTable; an entry of any other type throws
                 // InvalidCastException here.
-                LvcTable t = (LvcTable)memoryModel_.TablesById[tableId];
-                return t;
+                return (LvcTable)memoryModel_.TablesById[tableId];
             }
         }
 
@@ -66,8 +65,7 @@ namespace ObvoFen.LvcProxyLib
             {
                 // The lookup is by name in TablesByName, a separate collection from TablesById. A
                 // name present in only one of them is not reachable through the other indexer.
-                LvcTable t = (LvcTable)memoryModel_.TablesByName[tableName];
-                return t;
+                return (LvcTable)memoryModel_.TablesByName[tableName];
             }
         }
     #endregion

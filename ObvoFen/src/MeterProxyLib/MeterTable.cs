@@ -145,8 +145,7 @@ namespace ObvoFen.MeterProxyLib
         /// </summary>
         public MeterRow FindRow(string name)
         {
-            MeterRow aRow = rowsByName_[name];
-            return aRow;
+            return rowsByName_[name];
         }
 
         public MeterMemoryModel MemoryModel
