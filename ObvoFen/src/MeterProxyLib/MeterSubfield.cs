@@ -85,24 +85,24 @@ namespace ObvoFen.MeterProxyLib
         }
         private string ArrayValueToString(MeterRow parentRow)
         {
-            int arraySize;
+            int elementBitLen;
             string s = "";
 
             switch (ValueDataType)
             {
-                case enValueDataType.ArrayUint8: case enValueDataType.vdtByteString: arraySize = 8; break;
-                case enValueDataType.ArrayUint16: case enValueDataType.vdtInt16Array: arraySize = 16; break;
-                case enValueDataType.ArrayUint32: case enValueDataType.vdtUInt32Array: arraySize = 32; break;
+                case enValueDataType.ArrayUint8: case enValueDataType.vdtByteString: elementBitLen = 8; break;
+                case enValueDataType.ArrayUint16: case enValueDataType.vdtInt16Array: elementBitLen = 16; break;
+                case enValueDataType.ArrayUint32: case enValueDataType.vdtUInt32Array: elementBitLen = 32; break;
                 default: throw new InvalidOperationException("Array data type expected");
             }
 
             // Trailing bits that do not fill a whole element are ignored; for example BitLen 40 as
             // ArrayUint16 gives two elements.
-            int count = BitLen / arraySize;
+            int count = BitLen / elementBitLen;
 
             for (int i = 0; i < count; i++)
             {
-                ulong b = Convert.ToUInt64(parentRow.RawData.GetValue(BitOffset + i * arraySize, arraySize));
+                ulong b = Convert.ToUInt64(parentRow.RawData.GetValue(BitOffset + i * elementBitLen, elementBitLen));
                 s += "," + (b).ToString();
             }
             // Drops the leading comma; when the length holds no whole element the string is empty
