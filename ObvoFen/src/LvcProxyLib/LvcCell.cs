@@ -220,17 +220,17 @@ namespace ObvoFen.LvcProxyLib
 				iter.MoveFirst();
 
 				string key = null;
-				LVCTABLE_Lib.SubField subField = null;
+				LVCTABLE_Lib.SubField modelSubField = null;
 				
 				
-				while( iter.GetPair( ref key, ref subField ) )
+				while( iter.GetPair( ref key, ref modelSubField ) )
 				{
 					LvcSubfield subfield = new LvcSubfield();
-					subfield.BitLen			= subField.BitLen;
-					subfield.BitOffset		= subField.BitOffset;
-					subfield.Description	= subField.Description_ENG;
+					subfield.BitLen			= modelSubField.BitLen;
+					subfield.BitOffset		= modelSubField.BitOffset;
+					subfield.Description	= modelSubField.Description_ENG;
 					subfield.Name			= key;
-					subfield.DataType		= subField.ValueDataType;
+					subfield.DataType		= modelSubField.ValueDataType;
 					
 					// Subfields hold the cell's buffer, so replacing rawData_ later detaches them.
 					subfield.SetRawData( ref rawData_ );
