@@ -196,7 +196,7 @@ namespace ObvoFen.Dh960Automation
         /// <summary>
         /// Ids above 100 count as authenticated commands; 100 itself does not.
         /// </summary>
-        public bool IsAuthenticated { get { return this.MessageId > (byte)100; } }
+        public bool IsAuthenticated { get { return this.MessageId > 100; } }
         public byte? AuthVersion { get; set; }
         public byte? NotAuthVersion { get; set; }
 

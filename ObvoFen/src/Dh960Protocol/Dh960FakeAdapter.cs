@@ -219,8 +219,6 @@ namespace ObvoFen.Dh960Protocol
             }
             else
             {
-                newItem = new Dh960WorkOrderItem();
-                
                 // The caller's item is stored and its RawData replaced with ByteLen zero bytes, so
                 // the caller sees that change too.
                 newItem = item;

@@ -198,7 +198,7 @@ namespace ObvoFen.Dh960Protocol
             else
             {
                 // Byte arithmetic wraps. For example, 200 + 100 gives 44.
-                byte auth_command = (byte)(commandId + (byte)100);
+                byte auth_command = (byte)(commandId + 100);
                 if (GetCommandType(auth_command) != enCmdType.UnKnown)
                     result = auth_command;
                 else
